@@ -1,0 +1,4 @@
+using System.Windows;
+using BridaLor.Dash;
+
+namespace BridaLor.Services;
