@@ -1,0 +1,29 @@
+using System.Windows;
+using BridaLor.Services;
+using BridaLor.Settings;
+using Calnevo.Localization;
+
+namespace BridaLor;
+
+/// <summary>
+/// The start: loads the settings and the language, creates the shared services once and hands them
+/// to the main window, which hands them on to the views.
+/// </summary>
+public partial class App : Application
+{
+    public SettingsService SettingsService { get; } = new();
+
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+
+        var settings = SettingsService.Load();
+        LocalizationService.LanguageChanged += (_, _) => ModuleLanguage.Instance.SetLanguage(LocalizationService.CurrentLanguage);
+        LocalizationService.CurrentLanguage = settings.Language;
+        ModuleLanguage.Instance.SetLanguage(LocalizationService.CurrentLanguage);
+
+        DebugLogger.Log("BridaLor starting.");
+        MainWindow = new MainWindow(SettingsService);
+        MainWindow.Show();
+    }
+}

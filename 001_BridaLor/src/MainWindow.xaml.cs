@@ -1,0 +1,85 @@
+using System.Windows;
+using System.Windows.Controls;
+using BridaLor.Models;
+using BridaLor.Services;
+using BridaLor.Settings;
+using BridaLor.Views;
+
+namespace BridaLor;
+
+/// <summary>
+/// Navigates over NavigationPage in the Calnevo section and shows TeamShellView in the Team section.
+/// Each page's view is created once and kept. A page without a view in the build is left off.
+/// </summary>
+public partial class MainWindow : Window
+{
+    private readonly SettingsService _settingsService;
+    private readonly Dictionary<NavigationPage, Func<FrameworkElement>> _pageFactories;
+    private readonly Dictionary<NavigationPage, FrameworkElement> _pageViews = new();
+    private TeamShellView? _teamShell;
+
+    public MainWindow(SettingsService settingsService)
+    {
+        InitializeComponent();
+        _settingsService = settingsService;
+        _pageFactories = new()
+        {
+            [NavigationPage.Dashboard] = () => new DashboardView(0, Navigate),
+        };
+
+        foreach (var page in _pageFactories.Keys.OrderBy(page => page))
+        {
+            var button = new Button { Content = page.ToString(), Tag = page, Style = (Style)FindResource("NavButtonStyle") };
+            button.Click += (_, _) => Navigate(page);
+            NavigationPanel.Children.Add(button);
+        }
+
+        var lastPage = _settingsService.Load().LastPage;
+        Navigate(_pageFactories.ContainsKey(lastPage) ? lastPage : NavigationPage.Dashboard);
+    }
+
+    public AppSection CurrentSection { get; private set; } = AppSection.Calnevo;
+
+    public NavigationPage CurrentPage { get; private set; } = NavigationPage.Dashboard;
+
+    public void Navigate(NavigationPage page)
+    {
+        if (!_pageFactories.TryGetValue(page, out var factory)) return;
+        if (!_pageViews.TryGetValue(page, out var view))
+        {
+            view = factory();
+            _pageViews[page] = view;
+        }
+
+        CurrentSection = AppSection.Calnevo;
+        CurrentPage = page;
+        NavigationPanel.Visibility = Visibility.Visible;
+        PageContent.Content = view;
+
+        var settings = _settingsService.Load();
+        if (settings.LastPage != page)
+        {
+            settings.LastPage = page;
+            _settingsService.Save(settings);
+        }
+    }
+
+    public void ShowSection(AppSection section)
+    {
+        if (section == AppSection.Calnevo)
+        {
+            Navigate(CurrentPage);
+            return;
+        }
+
+        CurrentSection = AppSection.Team;
+        NavigationPanel.Visibility = Visibility.Collapsed;
+        PageContent.Content = _teamShell ??= new TeamShellView();
+    }
+
+    private void SectionButton_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is Button { Tag: string tag } && Enum.TryParse<AppSection>(tag, out var section))
+            ShowSection(section);
+    }
+}

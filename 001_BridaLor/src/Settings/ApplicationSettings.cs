@@ -1,0 +1,26 @@
+using BridaLor.Services;
+using BridaLor.Vision;
+
+namespace BridaLor.Settings;
+
+/// <summary>
+/// Everything the hub saves, as one JSON document. A missing section reads as its default.
+/// </summary>
+public sealed class ApplicationSettings
+{
+    public bool MinimizeToTray { get; set; }
+
+    /// <summary>
+    /// "de" or "en"; null follows the Windows UI language.
+    /// </summary>
+    public string? Language { get; set; }
+
+    /// <summary>
+    /// The page MainWindow opens at the next start.
+    /// </summary>
+    public NavigationPage LastPage { get; set; }
+
+    public VisionSettings? Vision { get; set; }
+
+    public WindSettings Wind { get; set; } = new();
+}
