@@ -163,6 +163,8 @@ public sealed class VisionBrowserServer : IDisposable
                     $"ETag: {scene.ETag}\r\nContent-Encoding: gzip\r\nVary: Accept-Encoding\r\n");
                 return;
             }
+            // The page itself is served at the bare prefix, the URL that Url gives.
+            if (parts[1] == _prefix) parts[1] += "index.html";
             // An unknown path leaves default, whose Body is null, which produces the 404 below.
             var asset = _assets.FirstOrDefault(pair => parts[1] == _prefix + pair.Key).Value.Body != null
                 ? _assets.First(pair => parts[1] == _prefix + pair.Key).Value
