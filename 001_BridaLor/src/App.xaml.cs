@@ -13,6 +13,8 @@ public partial class App : Application
 {
     public SettingsService SettingsService { get; } = new();
 
+    public UpdateService UpdateService { get; private set; } = null!;
+
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
@@ -23,7 +25,10 @@ public partial class App : Application
         ModuleLanguage.Instance.SetLanguage(LocalizationService.CurrentLanguage);
 
         DebugLogger.Log("BridaLor starting.");
-        MainWindow = new MainWindow(SettingsService);
+        UpdateService = new UpdateService(new Uri(settings.UpdateServerAddress));
+        var mainWindow = new MainWindow(SettingsService);
+        AccountSession.Current.OpenAccount = () => mainWindow.Navigate(NavigationPage.Account);
+        MainWindow = mainWindow;
         MainWindow.Show();
     }
 }

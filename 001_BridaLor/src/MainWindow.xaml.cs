@@ -4,6 +4,7 @@ using BridaLor.Models;
 using BridaLor.Services;
 using BridaLor.Settings;
 using BridaLor.Views;
+using Forms = System.Windows.Forms;
 
 namespace BridaLor;
 
@@ -17,6 +18,7 @@ public partial class MainWindow : Window
     private readonly Dictionary<NavigationPage, Func<FrameworkElement>> _pageFactories;
     private readonly Dictionary<NavigationPage, FrameworkElement> _pageViews = new();
     private TeamShellView? _teamShell;
+    private Forms.NotifyIcon? _trayIcon;
 
     public MainWindow(SettingsService settingsService)
     {
@@ -25,6 +27,7 @@ public partial class MainWindow : Window
         _pageFactories = new()
         {
             [NavigationPage.Dashboard] = () => new DashboardView(0, Navigate),
+            [NavigationPage.Account] = () => new AccountView(),
         };
 
         foreach (var page in _pageFactories.Keys.OrderBy(page => page))
@@ -81,5 +84,34 @@ public partial class MainWindow : Window
     {
         if (sender is Button { Tag: string tag } && Enum.TryParse<AppSection>(tag, out var section))
             ShowSection(section);
+    }
+
+    /// <summary>
+    /// With MinimizeToTray set, minimising hides the window behind a tray icon; a double click on
+    /// the icon brings it back.
+    /// </summary>
+    protected override void OnStateChanged(EventArgs e)
+    {
+        base.OnStateChanged(e);
+        if (WindowState != WindowState.Minimized || !_settingsService.Load().MinimizeToTray) return;
+        if (_trayIcon is null)
+        {
+            _trayIcon = new Forms.NotifyIcon { Icon = System.Drawing.SystemIcons.Application, Text = Title };
+            _trayIcon.DoubleClick += (_, _) =>
+            {
+                Show();
+                WindowState = WindowState.Normal;
+                Activate();
+                _trayIcon.Visible = false;
+            };
+        }
+        _trayIcon.Visible = true;
+        Hide();
+    }
+
+    protected override void OnClosed(EventArgs e)
+    {
+        _trayIcon?.Dispose();
+        base.OnClosed(e);
     }
 }

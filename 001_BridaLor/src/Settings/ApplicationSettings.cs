@@ -23,4 +23,14 @@ public sealed class ApplicationSettings
     public VisionSettings? Vision { get; set; }
 
     public WindSettings Wind { get; set; } = new();
+
+    /// <summary>
+    /// The account service that signs in and grants the entitlements.
+    /// </summary>
+    public string AccountServiceAddress { get; set; } = "https://pitwall.example/account/";
+
+    /// <summary>
+    /// The update server: manifest.json for the app, firmware/{device}.json for device firmware.
+    /// </summary>
+    public string UpdateServerAddress { get; set; } = "https://pitwall.example/updates/";
 }
