@@ -1,4 +1,3 @@
-using System.Windows.Media;
 using DrawingColor = System.Drawing.Color;
 
 namespace BridaLor.Models;
