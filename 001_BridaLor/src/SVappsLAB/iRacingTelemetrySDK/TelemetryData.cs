@@ -149,6 +149,11 @@ namespace SVappsLAB.iRacingTelemetrySDK
         public double? Lat { get; init; }                           // deg / TelemetryTypes.Double
         public double? Lon { get; init; }                           // deg / TelemetryTypes.Double
         public float? YawNorth { get; init; }                       // rad / TelemetryTypes.Float
+        public float[]? CarIdxF2Time { get; init; }                 // s / remote car index
+        public int[]? CarIdxFastRepairsUsed { get; init; }          // count / remote car index
+        public SVappsLAB.iRacingTelemetrySDK.SessionState? SessionState { get; init; }
+        public bool? PitsOpen { get; init; }                        // bool / TelemetryTypes.Bool
+        public SVappsLAB.iRacingTelemetrySDK.PaceMode? PaceMode { get; init; }
     }
 
 

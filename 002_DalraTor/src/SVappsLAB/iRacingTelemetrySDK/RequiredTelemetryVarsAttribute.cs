@@ -8,7 +8,7 @@ internal sealed class RequiredTelemetryVarsAttribute : Attribute
 {
     private readonly TelemetryVar[] _vars;
     
-    public RequiredTelemetryVarsAttribute(TelemetryVar[] vars)
+    public RequiredTelemetryVarsAttribute(params TelemetryVar[] vars)
     {
         _vars = vars;
     }

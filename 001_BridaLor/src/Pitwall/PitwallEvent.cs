@@ -1,0 +1,10 @@
+namespace BridaLor.Pitwall;
+
+/// <summary>An entry of the pit wall's event list, with the place in the session it happened.</summary>
+public sealed record PitwallEvent
+{
+    public string Number { get; init; } = string.Empty;
+    public string SessionIdentity { get; init; } = string.Empty;
+    public int SessionNumber { get; init; } = -1;
+    public double SessionTime { get; init; } = -1;
+}
