@@ -1,6 +1,7 @@
 using System.Windows;
 using BridaLor.Services;
 using BridaLor.Settings;
+using BridaLor.Telemetry;
 using Calnevo.Localization;
 
 namespace BridaLor;
@@ -13,6 +14,8 @@ public partial class App : Application
 {
     public SettingsService SettingsService { get; } = new();
 
+    public TelemetryManager TelemetryManager { get; } = new();
+
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
@@ -23,7 +26,8 @@ public partial class App : Application
         ModuleLanguage.Instance.SetLanguage(LocalizationService.CurrentLanguage);
 
         DebugLogger.Log("BridaLor starting.");
-        MainWindow = new MainWindow(SettingsService);
+        _ = TelemetryManager.StartAsync();
+        MainWindow = new MainWindow(SettingsService, TelemetryManager);
         MainWindow.Show();
     }
 }

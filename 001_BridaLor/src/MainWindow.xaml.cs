@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using BridaLor.Models;
 using BridaLor.Services;
 using BridaLor.Settings;
+using BridaLor.Telemetry;
 using BridaLor.Views;
 
 namespace BridaLor;
@@ -18,13 +19,19 @@ public partial class MainWindow : Window
     private readonly Dictionary<NavigationPage, FrameworkElement> _pageViews = new();
     private TeamShellView? _teamShell;
 
-    public MainWindow(SettingsService settingsService)
+    public MainWindow(SettingsService settingsService, TelemetryManager telemetryManager)
     {
         InitializeComponent();
         _settingsService = settingsService;
         _pageFactories = new()
         {
             [NavigationPage.Dashboard] = () => new DashboardView(0, Navigate),
+            [NavigationPage.Telemetry] = () =>
+            {
+                var view = new TelemetryView(telemetryManager.CurrentData);
+                telemetryManager.TelemetryUpdated += view.UpdateTelemetry;
+                return view;
+            },
         };
 
         foreach (var page in _pageFactories.Keys.OrderBy(page => page))

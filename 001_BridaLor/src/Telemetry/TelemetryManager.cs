@@ -379,7 +379,7 @@ public sealed class UnifiedTelemetryData
     /// <summary>
     /// Only the listed fields are set; the rest keep their default of zero or false.
     /// </summary>
-    public static UnifiedTelemetryData Disconnected(string gameName) => new()
+    public static UnifiedTelemetryData Disconnected(string gameName = "") => new()
     {
         GameName = gameName,
         IsConnected = false,

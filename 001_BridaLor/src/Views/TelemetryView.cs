@@ -59,6 +59,7 @@ namespace BridaLor.Views
             }
 
             _currentData = data;
+            ProviderValueText.Text = string.IsNullOrWhiteSpace(data.GameName) ? "-" : data.GameName;
 
             if (data.IsConnected)
             {
