@@ -1,6 +1,7 @@
 using System.Windows;
 using BridaLor.Services;
 using BridaLor.Settings;
+using BridaLor.Telemetry;
 using Calnevo.Localization;
 
 namespace BridaLor;
@@ -14,6 +15,7 @@ public partial class App : Application
     public SettingsService SettingsService { get; } = new();
 
     public UpdateService UpdateService { get; private set; } = null!;
+    public TelemetryManager TelemetryManager { get; } = new();
 
     protected override void OnStartup(StartupEventArgs e)
     {
@@ -26,7 +28,8 @@ public partial class App : Application
 
         DebugLogger.Log("BridaLor starting.");
         UpdateService = new UpdateService(new Uri(settings.UpdateServerAddress));
-        var mainWindow = new MainWindow(SettingsService);
+        _ = TelemetryManager.StartAsync();
+        var mainWindow = new MainWindow(SettingsService, TelemetryManager);
         AccountSession.Current.OpenAccount = () => mainWindow.Navigate(NavigationPage.Account);
         MainWindow = mainWindow;
         MainWindow.Show();

@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using BridaLor.Models;
 using BridaLor.Services;
 using BridaLor.Settings;
+using BridaLor.Telemetry;
 using BridaLor.Views;
 using Forms = System.Windows.Forms;
 
@@ -20,7 +21,7 @@ public partial class MainWindow : Window
     private TeamShellView? _teamShell;
     private Forms.NotifyIcon? _trayIcon;
 
-    public MainWindow(SettingsService settingsService)
+    public MainWindow(SettingsService settingsService, TelemetryManager telemetryManager)
     {
         InitializeComponent();
         _settingsService = settingsService;
@@ -28,6 +29,12 @@ public partial class MainWindow : Window
         {
             [NavigationPage.Dashboard] = () => new DashboardView(0, Navigate),
             [NavigationPage.Account] = () => new AccountView(),
+            [NavigationPage.Telemetry] = () =>
+            {
+                var view = new TelemetryView(telemetryManager.CurrentData);
+                telemetryManager.TelemetryUpdated += view.UpdateTelemetry;
+                return view;
+            },
         };
 
         foreach (var page in _pageFactories.Keys.OrderBy(page => page))
