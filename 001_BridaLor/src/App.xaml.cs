@@ -22,9 +22,9 @@ public partial class App : Application
         base.OnStartup(e);
 
         var settings = SettingsService.Load();
-        LocalizationService.LanguageChanged += (_, _) => ModuleLanguage.Instance.SetLanguage(LocalizationService.CurrentLanguage);
+        LocalizationService.LanguageChanged += (_, _) => ApplyLanguage();
         LocalizationService.CurrentLanguage = settings.Language;
-        ModuleLanguage.Instance.SetLanguage(LocalizationService.CurrentLanguage);
+        ApplyLanguage();
 
         DebugLogger.Log("BridaLor starting.");
         UpdateService = new UpdateService(new Uri(settings.UpdateServerAddress));
@@ -33,5 +33,16 @@ public partial class App : Application
         AccountSession.Current.OpenAccount = () => mainWindow.Navigate(NavigationPage.Account);
         MainWindow = mainWindow;
         MainWindow.Show();
+    }
+
+    /// <summary>
+    /// Hands the current language on to the module and to the "Language_*" resources that views
+    /// reference dynamically, so both follow a change.
+    /// </summary>
+    private void ApplyLanguage()
+    {
+        ModuleLanguage.Instance.SetLanguage(LocalizationService.CurrentLanguage);
+        foreach (var key in LocalizationService.Keys)
+            Resources["Language_" + key] = LocalizationService.Get(key);
     }
 }

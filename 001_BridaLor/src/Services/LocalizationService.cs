@@ -94,6 +94,12 @@ public static class LocalizationService
         ["GenericCalnevoDevice"] = ("Calnevo-Gerät", "Calnevo device"),
         ["TeamSectionComingSoon"] = ("Dieser Bereich folgt in Kürze.", "This section is coming soon."),
         ["TeamLoginComingSoon"] = ("Die Team-Anmeldung folgt in Kürze.", "Team sign-in is coming soon."),
+        ["TeamRoleFounder"] = ("Gründer", "Founder"),
+        ["TeamRoleCoAdmin"] = ("Co-Admin", "Co-admin"),
+        ["TeamRoleManagement"] = ("Management", "Management"),
+        ["TeamRoleOrganization"] = ("Organisation", "Organisation"),
+        ["TeamRoleDriver"] = ("Fahrer", "Driver"),
+        ["TeamRoleCandidate"] = ("Anwärter", "Candidate"),
     };
 
     private static string _currentLanguage = Normalize(null);
@@ -115,6 +121,11 @@ public static class LocalizationService
             LanguageChanged?.Invoke(null, EventArgs.Empty);
         }
     }
+
+    /// <summary>
+    /// Every key Get knows; App publishes each as a "Language_{key}" resource.
+    /// </summary>
+    public static IEnumerable<string> Keys => Texts.Keys;
 
     public static string Get(string key)
     {
