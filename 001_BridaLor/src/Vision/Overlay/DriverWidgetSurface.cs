@@ -74,7 +74,7 @@ public sealed class DriverWidgetSurface : FrameworkElement
 
     private void Spotter(DrawingContext dc, double w, double h, double y)
     {
-        var s = DriverTelemetryModel.Spotter(Snapshot);
+        var s = DriverTelemetryModel.Spotter(Snapshot) is var t ? (Available: t.Valid, LeftState: t.Left, RightState: t.Right) : default;
         if (!s.Available) { Text(dc, L("Spotter nicht verfügbar", "Spotter unavailable"), 12, y + 9, 14, Muted, w - 24); return; }
         var barH = Math.Max(15, h - y - 12); var barW = Math.Max(40, w * 0.22);
         Box(dc, new Rect(12, y, barW, barH), s.LeftState > 0 ? Gold : Frozen("#353535"));
