@@ -44,7 +44,9 @@ public enum VisionWidgetKind
     DriverDashboard,
     LapHistory,
     PaceChart,
-    DeltaTrace
+    DeltaTrace,
+    Flag,
+    RaceSummary
 }
 
 /// <summary>

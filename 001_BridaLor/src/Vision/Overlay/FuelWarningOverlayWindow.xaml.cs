@@ -15,6 +15,7 @@ namespace BridaLor.Vision.Overlay
 
         private bool _isEditMode;
         private bool _isResizing;
+        private System.Windows.Point _resizeStart;
         private double _resizeStartWidth;
         private double _resizeStartHeight;
         private System.DateTime _testUntilUtc = System.DateTime.MinValue;

@@ -35,6 +35,7 @@ namespace BridaLor.Vision.Overlay
         private bool _isEditMode;
         private bool _isConnected;
         private bool _isResizing;
+        private System.Windows.Point _resizeStart;
         private double _resizeStartWidth;
         private double _resizeStartHeight;
         /// <summary>

@@ -128,7 +128,7 @@ internal sealed class StreamChatOverlayWindow : Window, IDisposable
         LayoutTransform = new ScaleTransform(Math.Clamp(_theme.FontScale, 0.5, 2.5), Math.Clamp(_theme.FontScale, 0.5, 2.5));
         // The client restarts only when platform or channel changes, so theme edits do not
         // reconnect chat.
-        string configurationKey = $"{_settings.ChatPlatform}|{_settings.TwitchChannel}|{_settings.YouTubeChannel}";
+        string configurationKey = $"{_settings.ChatPlatform}|{_settings.TwitchChannel}|{_settings.YouTubeChannel}|{_settings.YouTubeVideoId}|{_settings.YouTubeApiKey}";
         if (!string.Equals(configurationKey, _configurationKey, StringComparison.Ordinal))
         {
             _configurationKey = configurationKey;

@@ -26,6 +26,7 @@ public partial class TrackMapOverlayWindow : Window
     private double _appliedFontScale = -1;
     private double _rotationStartAngle;
     private double _rotationStartDegrees;
+    private System.Windows.Point _resizeStart;
     private double _resizeStartWidth;
     private double _resizeStartHeight;
     private readonly ObservableCollection<MarkerView> _markerViews = [];
@@ -105,7 +106,7 @@ public partial class TrackMapOverlayWindow : Window
             marker.SetBackground(widget.TrackMapTurnNumberBackground);
         }
 
-        _markerAnimationFramesPerSecond = settings.PerformanceMode == PerformanceMode.Performance ? 30 : 60;
+        _markerAnimationFramesPerSecond = settings.PerformanceMode == VisionPerformanceMode.Eco ? 30 : 60;
         if (!FontFamily.Source.Equals(theme.FontFamily, StringComparison.OrdinalIgnoreCase))
         {
             FontFamily = VisionFontCatalog.Create(theme.FontFamily);

@@ -1,6 +1,6 @@
 using System.Globalization;
 
-namespace BridaLor.Vision.Relative;
+namespace BridaLor.Vision;
 
 public sealed record VisionIRatingCompetitor(int CarIdx, int Position, int IRating);
 
