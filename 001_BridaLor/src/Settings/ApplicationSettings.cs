@@ -1,3 +1,4 @@
+using BridaLor.Models;
 using BridaLor.Services;
 using BridaLor.Vision;
 
@@ -23,4 +24,11 @@ public sealed class ApplicationSettings
     public VisionSettings? Vision { get; set; }
 
     public WindSettings Wind { get; set; } = new();
+
+    /// <summary>
+    /// The Hydro pump's power in percent and the button that pumps while held.
+    /// </summary>
+    public int HydroPumpPower { get; set; } = 100;
+
+    public InputBinding HydroInputBinding { get; set; } = new();
 }
