@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Threading;
 using BridaLor.Services;
 using BridaLor.Settings;
 using BridaLor.Telemetry;
@@ -14,7 +15,15 @@ public partial class App : Application
 {
     public SettingsService SettingsService { get; } = new();
 
-    public TelemetryManager TelemetryManager { get; } = new();
+    /// <summary>
+    /// The one DeviceService: it owns the TelemetryManager, the serial devices and the controllers.
+    /// </summary>
+    public DeviceService DeviceService { get; } = new();
+
+    public TelemetryManager TelemetryManager => DeviceService.Telemetry;
+
+    private readonly DispatcherTimer _deviceRefreshTimer = new() { Interval = TimeSpan.FromSeconds(2) };
+    private bool _isRefreshingDevices;
 
     protected override void OnStartup(StartupEventArgs e)
     {
@@ -26,8 +35,42 @@ public partial class App : Application
         ModuleLanguage.Instance.SetLanguage(LocalizationService.CurrentLanguage);
 
         DebugLogger.Log("BridaLor starting.");
-        _ = TelemetryManager.StartAsync();
-        MainWindow = new MainWindow(SettingsService, TelemetryManager);
+        MainWindow = new MainWindow(SettingsService, DeviceService);
         MainWindow.Show();
+        _ = StartDevicesAsync();
+    }
+
+    private async Task StartDevicesAsync()
+    {
+        await DeviceService.StartAsync();
+        _deviceRefreshTimer.Tick += async (_, _) => await RefreshDevicesAsync();
+        _deviceRefreshTimer.Start();
+        await RefreshDevicesAsync();
+    }
+
+    private async Task RefreshDevicesAsync()
+    {
+        if (_isRefreshingDevices) return;
+        _isRefreshingDevices = true;
+        try
+        {
+            await DeviceService.RefreshDevicesAsync();
+        }
+        catch (Exception ex) when (ex is not ObjectDisposedException)
+        {
+            DebugLogger.Log($"Device refresh failed: {ex.Message}");
+        }
+        finally
+        {
+            _isRefreshingDevices = false;
+        }
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        _deviceRefreshTimer.Stop();
+        // Off the UI thread, so the controllers' awaits do not wait for the blocked dispatcher.
+        Task.Run(() => DeviceService.DisposeAsync().AsTask()).Wait(TimeSpan.FromSeconds(5));
+        base.OnExit(e);
     }
 }

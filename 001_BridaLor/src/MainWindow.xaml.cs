@@ -19,7 +19,7 @@ public partial class MainWindow : Window
     private readonly Dictionary<NavigationPage, FrameworkElement> _pageViews = new();
     private TeamShellView? _teamShell;
 
-    public MainWindow(SettingsService settingsService, TelemetryManager telemetryManager)
+    public MainWindow(SettingsService settingsService, DeviceService deviceService)
     {
         InitializeComponent();
         _settingsService = settingsService;
@@ -28,11 +28,23 @@ public partial class MainWindow : Window
             [NavigationPage.Dashboard] = () => new DashboardView(0, Navigate),
             [NavigationPage.Telemetry] = () =>
             {
-                var view = new TelemetryView(telemetryManager.CurrentData);
-                telemetryManager.TelemetryUpdated += view.UpdateTelemetry;
+                var view = new TelemetryView(deviceService.CurrentTelemetry);
+                deviceService.TelemetryUpdated += view.UpdateTelemetry;
                 return view;
             },
+            [NavigationPage.Devices] = () => new HomeView(
+                deviceService.GetDevicesSnapshot(),
+                device => Navigate(device.Info.Device == "HYDRO" ? NavigationPage.Hydro : NavigationPage.Wind),
+                deviceService.Rumble.Device,
+                () => Navigate(NavigationPage.Rumble)),
         };
+
+        // The scan runs on App's timer; the Devices page is built anew from each change it finds.
+        deviceService.DevicesChanged += () => Dispatcher.BeginInvoke(() =>
+        {
+            _pageViews.Remove(NavigationPage.Devices);
+            if (CurrentSection == AppSection.Calnevo && CurrentPage == NavigationPage.Devices) Navigate(NavigationPage.Devices);
+        });
 
         foreach (var page in _pageFactories.Keys.OrderBy(page => page))
         {

@@ -686,7 +686,7 @@ public WindView(
 
             SpeedBasedWindMode selectedCurveMode = SpeedBasedCurveModeComboBox.SelectedIndex == 1
                 ? SpeedBasedWindMode.ManualCurve
-                : SpeedBasedWindMode.Linear;
+                : SpeedBasedWindMode.Automatic;
 
             _windController.SetSpeedBasedMode(selectedCurveMode);
             UpdateCurveModeDisplay();
