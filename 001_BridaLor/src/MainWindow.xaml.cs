@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using BridaLor.Models;
 using BridaLor.Services;
 using BridaLor.Settings;
+using BridaLor.Telemetry;
 using BridaLor.Views;
 
 namespace BridaLor;
@@ -18,14 +19,32 @@ public partial class MainWindow : Window
     private readonly Dictionary<NavigationPage, FrameworkElement> _pageViews = new();
     private TeamShellView? _teamShell;
 
-    public MainWindow(SettingsService settingsService)
+    public MainWindow(SettingsService settingsService, DeviceService deviceService)
     {
         InitializeComponent();
         _settingsService = settingsService;
         _pageFactories = new()
         {
             [NavigationPage.Dashboard] = () => new DashboardView(0, Navigate),
+            [NavigationPage.Telemetry] = () =>
+            {
+                var view = new TelemetryView(deviceService.CurrentTelemetry);
+                deviceService.TelemetryUpdated += view.UpdateTelemetry;
+                return view;
+            },
+            [NavigationPage.Devices] = () => new HomeView(
+                deviceService.GetDevicesSnapshot(),
+                device => Navigate(device.Info.Device == "HYDRO" ? NavigationPage.Hydro : NavigationPage.Wind),
+                deviceService.Rumble.Device,
+                () => Navigate(NavigationPage.Rumble)),
         };
+
+        // The scan runs on App's timer; the Devices page is built anew from each change it finds.
+        deviceService.DevicesChanged += () => Dispatcher.BeginInvoke(() =>
+        {
+            _pageViews.Remove(NavigationPage.Devices);
+            if (CurrentSection == AppSection.Calnevo && CurrentPage == NavigationPage.Devices) Navigate(NavigationPage.Devices);
+        });
 
         foreach (var page in _pageFactories.Keys.OrderBy(page => page))
         {
