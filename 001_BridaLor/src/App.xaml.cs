@@ -3,6 +3,7 @@ using System.Windows.Threading;
 using BridaLor.Services;
 using BridaLor.Settings;
 using BridaLor.Telemetry;
+using BridaLor.Vision;
 using Calnevo.Localization;
 
 namespace BridaLor;
@@ -22,6 +23,10 @@ public partial class App : Application
 
     public TelemetryManager TelemetryManager => DeviceService.Telemetry;
 
+    /// <summary>The Vision overlays, fed by DeviceService's vision events, and their hotkeys.</summary>
+    public VisionEngine VisionEngine { get; private set; } = null!;
+    public VisionHotkeyService VisionHotkeyService { get; private set; } = null!;
+
     private readonly DispatcherTimer _deviceRefreshTimer = new() { Interval = TimeSpan.FromSeconds(2) };
     private bool _isRefreshingDevices;
 
@@ -35,8 +40,11 @@ public partial class App : Application
         ModuleLanguage.Instance.SetLanguage(LocalizationService.CurrentLanguage);
 
         DebugLogger.Log("BridaLor starting.");
+        VisionEngine = new VisionEngine(SettingsService, DeviceService);
+        VisionHotkeyService = new VisionHotkeyService(DeviceService.Input, VisionEngine);
         MainWindow = new MainWindow(SettingsService, DeviceService);
         MainWindow.Show();
+        VisionEngine.StartEnabledOverlays();
         _ = StartDevicesAsync();
     }
 
@@ -69,6 +77,8 @@ public partial class App : Application
     protected override void OnExit(ExitEventArgs e)
     {
         _deviceRefreshTimer.Stop();
+        VisionHotkeyService?.Dispose();
+        VisionEngine?.Dispose();
         // Off the UI thread, so the controllers' awaits do not wait for the blocked dispatcher.
         Task.Run(() => DeviceService.DisposeAsync().AsTask()).Wait(TimeSpan.FromSeconds(5));
         base.OnExit(e);

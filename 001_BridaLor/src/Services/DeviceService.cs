@@ -7,7 +7,7 @@ using BridaLor.Wind;
 namespace BridaLor.Services;
 
 // Non-UI runtime facade over device discovery, telemetry ingestion, and Wind output.
-public sealed class DeviceService : IAsyncDisposable
+public sealed class DeviceService : IAsyncDisposable, IVisionTelemetryProvider
 {
     private readonly DeviceManager _deviceManager;
     private readonly TelemetryManager _telemetryManager;
