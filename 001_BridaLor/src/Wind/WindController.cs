@@ -1,4 +1,3 @@
-using System.Windows;
 using BridaLor.Models;
 using BridaLor.Services;
 using BridaLor.Settings;
