@@ -56,7 +56,7 @@ public partial class App : Application
         {
             await DeviceService.RefreshDevicesAsync();
         }
-        catch (Exception ex) when (ex is not ObjectDisposedException)
+        catch (Exception ex)
         {
             DebugLogger.Log($"Device refresh failed: {ex.Message}");
         }

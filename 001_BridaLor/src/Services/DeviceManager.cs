@@ -62,6 +62,12 @@ public sealed class DeviceManager : IDisposable
                 {
                     lock (_devices)
                     {
+                        if (_isDisposed)
+                        {
+                            ClosePort(port);
+                            return false;
+                        }
+
                         _devices.Add(new ConnectedDevice(info, port));
                     }
 
@@ -215,9 +221,9 @@ public sealed class DeviceManager : IDisposable
 
     public void Dispose()
     {
-        _isDisposed = true;
         lock (_devices)
         {
+            _isDisposed = true;
             foreach (var device in _devices)
             {
                 device.Dispose();
