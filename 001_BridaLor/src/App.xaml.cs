@@ -43,6 +43,13 @@ public partial class App : Application
 
         DebugLogger.Log("BridaLor starting.");
         UpdateService = new UpdateService(new Uri(settings.UpdateServerAddress));
+        // A firmware update flashes over the device's own port, so the hub lets go of it first.
+        FirmwareUpdateService.ReleasePortAsync = port =>
+        {
+            foreach (var device in DeviceService.GetDevicesSnapshot().Where(device => device.Info.PortName == port))
+                device.Dispose();
+            return Task.CompletedTask;
+        };
         VisionEngine = new VisionEngine(SettingsService, DeviceService);
         VisionHotkeyService = new VisionHotkeyService(DeviceService.Input, VisionEngine);
         var mainWindow = new MainWindow(SettingsService, DeviceService);

@@ -29,6 +29,9 @@ public partial class MainWindow : Window
         {
             [NavigationPage.Dashboard] = () => new DashboardView(0, Navigate),
             [NavigationPage.Account] = () => new AccountView(),
+            [NavigationPage.Settings] = () => new SettingsView(
+                ((App)Application.Current).UpdateService, deviceService,
+                ((App)Application.Current).VisionEngine, ((App)Application.Current).VisionHotkeyService),
             [NavigationPage.Telemetry] = () =>
             {
                 var view = new TelemetryView(deviceService.CurrentTelemetry);
