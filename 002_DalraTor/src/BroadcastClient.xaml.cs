@@ -365,6 +365,10 @@ public sealed class RoomMessage
     public int SnapshotCount { get; set; }
     public string OwnerToken { get; set; } = "";
     public string ParticipantToken { get; set; } = "";
+    public string? ClaimId { get; set; }
+    public bool CompareReviewRevision { get; set; }
+    public long ExpectedReviewRevision { get; set; }
+    public IncidentDecisionRecord? DecisionRecord { get; set; }
 }
 
 public sealed class RoomParticipant

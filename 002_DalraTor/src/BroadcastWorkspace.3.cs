@@ -367,7 +367,7 @@ public partial class BroadcastWorkspace
         _iracing.IncidentDetected += OnIncidentDetected;
         _iracing.StatusChanged += status =>
         {
-            if (_iracingStatusLogPolicy.ShouldLog(status, DateTimeOffset.UtcNow))
+            if (_iracingStatusLogPolicy.ShouldRecord(status, DateTime.UtcNow))
                 Dispatcher.Invoke(() => ChatList.Items.Add($"{DateTime.Now:HH:mm}  iRacing: {RaceControlTexts.Translate(status)}"));
         };
         _raceUiTimer.Tick += (_, _) => { _automation.Tick(); UpdateControlCenterStatus(); };

@@ -9,8 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Win32;
-using Calnevo.Collaboration;
-using Calnevo.Contracts;
 using Calnevo.Localization;
 
 namespace DalraTor;

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Calnevo.SharedModuleLink;
 using Calnevo.Localization;
 using Microsoft.Win32;
 using SVappsLAB.iRacingTelemetrySDK.Miscellaneous;

@@ -1,6 +1,4 @@
-using Calnevo.Contracts;
 using Calnevo.Localization;
-using DalraTor.Models;
 using System.Windows;
 using System.Windows.Controls;
 

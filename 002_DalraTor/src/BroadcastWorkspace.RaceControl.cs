@@ -6,25 +6,11 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using Calnevo.UI;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using Calnevo.Compliance;
-using Calnevo.Advertising;
-using Calnevo.Branding;
-using Calnevo.Sessions;
-using Calnevo.Telemetry;
-using Calnevo.Telemetry.Replay;
-using Calnevo.Cloud;
-using Calnevo.Diagnostics;
 using Calnevo.Localization;
-using Calnevo.Room;
-using Calnevo.RoomShares;
-using Calnevo.Setups;
-using Calnevo.Updates;
-using Calnevo.Verification;
 
 namespace DalraTor;
 

@@ -1,4 +1,3 @@
-using DalraTor.Modules;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Net.Sockets;

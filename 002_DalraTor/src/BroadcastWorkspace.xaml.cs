@@ -89,15 +89,6 @@ using DataObject = System.Windows.DataObject;
 using DragDrop = System.Windows.DragDrop;
 using DragDropEffects = System.Windows.DragDropEffects;
 using DragEventArgs = System.Windows.DragEventArgs;
-using ModuleApplication = Calnevo.Sdk.Contracts.Data.IRacingApplication;
-using ModuleBroadcastRunControl = Calnevo.Sdk.Contracts.Control.IBroadcastRunControl;
-using ModuleContentWidth = Calnevo.Sdk.Contracts.Control.ContentWidth;
-using ModuleDataSnapshot = Calnevo.Sdk.Contracts.Data.DataSnapshot;
-using ModuleIrisXApplication = Calnevo.Sdk.Contracts.Control.IIrisXBroadcastRunController;
-using ModuleProductId = Calnevo.Sdk.Contracts.Data.ProductId;
-using ModuleRectangle = Calnevo.Sdk.Contracts.Rendering.Rectangle;
-using ModuleRenderContext = Calnevo.Sdk.Contracts.Rendering.RenderContext;
-using ModuleRenderDescription = Calnevo.Sdk.Contracts.Rendering.RenderDescription;
 
 namespace DalraTor
 {

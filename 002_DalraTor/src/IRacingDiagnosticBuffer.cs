@@ -30,7 +30,7 @@ public sealed class IRacingDiagnosticBuffer {
             ? frame.CapturedAtUtc : frame.CapturedAtUtc.ToUniversalTime() };
         // The car list is copied into an array, so a caller changing its collection later does not
         // alter the stored frame.
-        normalized.Cars = normalized.Cars?.ToArray() ?? Array.Empty<IRacingDiagnosticCar>();
+        normalized = normalized with { Cars = normalized.Cars?.ToArray() ?? Array.Empty<IRacingDiagnosticCar>() };
         lock (_sync) {
             // Throttling applies only within one session: a new session key is stored at once,
             // even one millisecond after the previous frame.

@@ -754,7 +754,7 @@ internal static class RaceAdvancedWidgets
             status.Text = completionStatus;
         }
 
-        (string Json, string Csv) Export()
+        (string Pdf, string Json) Export()
         {
             var acceptance = workspaceState.LiveAcceptance ??
                              throw new InvalidOperationException("Zuerst einen Live-Abnahmelauf starten.");
@@ -812,7 +812,7 @@ internal static class RaceAdvancedWidgets
                 persist?.Invoke();
                 var files = Export();
                 RefreshAcceptance();
-                status.Text = "Live-Abnahme abgeschlossen:\n" + files.Json + "\n" + files.Csv;
+                status.Text = "Live-Abnahme abgeschlossen:\n" + files.Pdf + "\n" + files.Json;
             }
             catch (Exception ex)
             {
@@ -827,7 +827,7 @@ internal static class RaceAdvancedWidgets
                 // the grids show.
                 EvaluateCurrent();
                 var files = Export();
-                status.Text = "Abnahme-Zwischenstand erstellt:\n" + files.Json + "\n" + files.Csv;
+                status.Text = "Abnahme-Zwischenstand erstellt:\n" + files.Pdf + "\n" + files.Json;
             }
             catch (Exception ex)
             {

@@ -6,7 +6,7 @@ namespace DalraTor;
 
 public static class RaceReportService
 {
-    public static (string PdfPath, string CsvPath) Export(
+    public static (string Pdf, string Csv) Export(
         string directory,
         RaceControlWorkspaceContext context,
         IEnumerable<RaceControlLogEntry>? raceControlLog = null)

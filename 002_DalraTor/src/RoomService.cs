@@ -39,6 +39,8 @@ public sealed class RoomService : IAsyncDisposable
     public bool IsOwner { get; private set; }
     public bool IsIRacingHost { get; private set; }
     public bool IsDecisionAuthority { get; private set; }
+    /// <summary>Why the last id reservation or relayed message was refused; null after a success.</summary>
+    public string? LastDeliveryError { get; private set; }
     public event Action<RoomMessage>? MessageReceived;
     public event Action<string>? StatusChanged;
     public event Action<RoomCreated>? RoomCreated;
@@ -94,6 +96,7 @@ public sealed class RoomService : IAsyncDisposable
         _baseUri = baseUri;
         RoomCode = roomCode; AccessCode = accessCode; OwnerToken = ownerToken ?? "";
         _name = name; _role = role; _stopping = false;
+        RoomIdentityPolicy.Current = new("Raum " + roomCode);
         _sessionCts = new CancellationTokenSource();
         await OpenSocketAsync(_sessionCts.Token);
     }
@@ -163,6 +166,31 @@ public sealed class RoomService : IAsyncDisposable
         finally { _sendGate.Release(); }
     }
 
+    /// <summary>
+    /// Reserves the next room-wide id of a kind ("incident", or "cas" for an assignment claim) at
+    /// the relay. Null without an active room session or when the relay refuses or cannot be
+    /// reached; LastDeliveryError then says why.
+    /// </summary>
+    public async Task<string?> ReserveNextIdAsync(string kind)
+    {
+        if (!HasActiveRoomSession || _baseUri is null) return null;
+        try
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(_baseUri, "/api/rooms/" + Uri.EscapeDataString(RoomCode) + "/ids?kind=" + Uri.EscapeDataString(kind)));
+            request.Headers.Add("X-Calnevo-Room-Access", AccessCode);
+            using var response = await _http.SendAsync(request, _sessionCts!.Token);
+            response.EnsureSuccessStatusCode();
+            var reserved = await response.Content.ReadFromJsonAsync<Dictionary<string, string>>(JsonOptions);
+            LastDeliveryError = null;
+            return reserved?.GetValueOrDefault("id");
+        }
+        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or JsonException or ObjectDisposedException)
+        {
+            LastDeliveryError = ex.Message;
+            return null;
+        }
+    }
+
     async Task ReceiveLoopAsync(CancellationToken token)
     {
         // Each read fills at most 128 KiB. Larger messages are assembled across reads in
@@ -209,6 +237,8 @@ public sealed class RoomService : IAsyncDisposable
                     StatusChanged?.Invoke("RAUM " + RoomCode + " · HOST-VERANTWORTUNG ÜBERNOMMEN");
                     PublishResumeInfo();
                 }
+                else if (message.Type == "delivery-error")
+                    LastDeliveryError = message.Text;
                 else if (message.Type == "presence" && message.Members is not null && !string.IsNullOrWhiteSpace(LocalParticipantId))
                 {
                     var local = message.Members.FirstOrDefault(member => member.Id == LocalParticipantId);

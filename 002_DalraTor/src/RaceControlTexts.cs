@@ -1,0 +1,85 @@
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using BridaLor.Services;
+using Calnevo.Localization;
+
+namespace DalraTor;
+
+/// <summary>Fixed German texts of the race-control workspace.</summary>
+public static class RaceControlTexts
+{
+    public const string SceneRace = "Rennen";
+    public const string RoomPrefix = "Raum";
+    public const string RoomResumeUnavailable = "Raum konnte nicht wiederaufgenommen werden";
+    public const string WorkspaceOpenError = "Der Arbeitsbereich konnte nicht vollständig geöffnet werden:";
+
+    public static string Translate(string text) => ModuleLanguage.Text(text);
+}
+
+/// <summary>
+/// Maps a text shown in English back to the German text the module stores (decisions, statuses),
+/// using the module's English table. German or unknown text comes back trimmed.
+/// </summary>
+public static class EnglishGermanText
+{
+    static readonly Lazy<Dictionary<string, string>> German = new(() =>
+    {
+        using var stream = typeof(EnglishGermanText).Assembly.GetManifestResourceStream("Calnevo.ModuleEnglish.json");
+        var english = stream is null ? [] : JsonSerializer.Deserialize<Dictionary<string, string>>(stream) ?? [];
+        var german = new Dictionary<string, string>(StringComparer.Ordinal);
+        foreach (var pair in english) german.TryAdd(pair.Value, pair.Key);
+        return german;
+    });
+
+    public static string NormalizeVisibleText(string? text)
+    {
+        var value = text?.Trim() ?? "";
+        return German.Value.TryGetValue(value, out var german) ? german : value;
+    }
+}
+
+public static class AppIdentity
+{
+    /// <summary>Two displayed names match when they are equal after trimming, ignoring case.</summary>
+    public static bool AreDisplayedNamesMatching(string? first, string? second) =>
+        !string.IsNullOrWhiteSpace(first) && string.Equals(first.Trim(), second?.Trim(), StringComparison.OrdinalIgnoreCase);
+}
+
+/// <summary>The name this client gives as the source of room changes; RoomService sets it on connect.</summary>
+public sealed record RoomIdentityPolicy(string RoomName)
+{
+    public static RoomIdentityPolicy Current { get; set; } = new("Produktionsraum");
+}
+
+public static class AppLog
+{
+    public static void Warn(Exception ex) => DebugLogger.Log("WARN " + ex);
+}
+
+/// <summary>
+/// Keeps repeated status texts out of the logs: one status is recorded when it changes, and the
+/// same status again only after the repeat interval.
+/// </summary>
+public sealed class OperationalStatusLogPolicy
+{
+    static readonly TimeSpan RepeatInterval = TimeSpan.FromSeconds(30);
+    string _lastStatus = "";
+    DateTime _lastRecordedUtc;
+
+    /// <summary>One line, at most 240 characters.</summary>
+    public static string Normalize(string? status)
+    {
+        var text = Regex.Replace(status ?? "", @"\s+", " ").Trim();
+        return text.Length <= 240 ? text : text[..240];
+    }
+
+    public bool ShouldRecord(string? status, DateTime utcNow)
+    {
+        var normalized = Normalize(status);
+        if (normalized.Length == 0) return false;
+        if (normalized == _lastStatus && utcNow - _lastRecordedUtc < RepeatInterval) return false;
+        _lastStatus = normalized;
+        _lastRecordedUtc = utcNow;
+        return true;
+    }
+}
