@@ -5,7 +5,7 @@ namespace SVappsLAB.iRacingTelemetrySDK.SimControl;
 
 public enum ReplaySearchMode
 {
-    ToStart, ToEnd
+    ToStart, ToEnd, PrevLap, NextLap, PrevIncident, NextIncident
 }
 
 public interface ISimController
