@@ -45,12 +45,6 @@ public static class AppIdentity
         !string.IsNullOrWhiteSpace(first) && string.Equals(first.Trim(), second?.Trim(), StringComparison.OrdinalIgnoreCase);
 }
 
-/// <summary>The name this client gives as the source of room changes; RoomService sets it on connect.</summary>
-public sealed record RoomIdentityPolicy(string RoomName)
-{
-    public static RoomIdentityPolicy Current { get; set; } = new("Produktionsraum");
-}
-
 public static class AppLog
 {
     public static void Warn(Exception ex) => DebugLogger.Log("WARN " + ex);

@@ -372,6 +372,12 @@ public sealed class RoomService : IAsyncDisposable
     }
     public async ValueTask DisposeAsync() { await StopAsync(); _http.Dispose(); }
 }
+/// <summary>The name this client gives as the source of room changes; RoomService sets it on connect.</summary>
+public sealed record RoomIdentityPolicy(string RoomName)
+{
+    public static RoomIdentityPolicy Current { get; set; } = new("Produktionsraum");
+}
+
 public sealed class RoomCreated { public string RoomCode { get; set; } = ""; public string AccessCode { get; set; } = ""; public string OwnerToken { get; set; } = ""; }
 public static class RoomSnapshotChunker
 {
