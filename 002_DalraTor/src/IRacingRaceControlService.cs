@@ -107,6 +107,8 @@ public sealed class IRacingRaceControlService : IAsyncDisposable
             var trackMapKey = weekend is null ? "" : weekend.TrackName + "|" + weekend.TrackConfigName;
             var sessionKey = weekend is null ? "" : IncidentSessionIdentity.Build(weekend, trackMapKey, sessionNumber);
             var trackLengthKm = ParseTrackLengthKm(weekend?.TrackLength);
+            // A new session starts the per-car history afresh, so its first frame raises nothing.
+            if (sessionKey != _lastSnapshot?.SessionKey) _previous.Clear();
             var cars = new List<RaceCarItem>();
             foreach (var driver in _session?.DriverInfo?.Drivers ?? [])
             {

@@ -30,6 +30,8 @@ public class RoomServiceTests
         var ownerInbox = new Inbox(owner);
         var guestInbox = new Inbox(guest);
         Assert.Null(await owner.ReserveNextIdAsync("incident"));
+        // Access codes never travel unencrypted off this machine.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => owner.JoinRoomAsync("http://relay.example.org", "ABCDEF", "123456", "Anna", "Beobachter"));
 
         await owner.CreateRoomAsync(server.BaseAddress.ToString(), "Anna", "Testlauf", "Reko-Leiter");
         await guest.JoinRoomAsync(server.BaseAddress.ToString(), owner.RoomCode, owner.AccessCode, "Ben", "Rennkommission");
