@@ -34,7 +34,9 @@ public enum DashVoCoreLayout
 {
     None,
     PortraitController,
-    LandscapeController
+    LandscapeController,
+    BillboardMirror,
+    StandardWidescreen
 }
 
 public enum DashHotkeyAction

@@ -1,3 +1,4 @@
+using BridaLor.Dash;
 using BridaLor.Services;
 using BridaLor.Vision;
 
@@ -23,4 +24,6 @@ public sealed class ApplicationSettings
     public VisionSettings? Vision { get; set; }
 
     public WindSettings Wind { get; set; } = new();
+
+    public DashSettings Dash { get; set; } = new();
 }
