@@ -1,4 +1,5 @@
 using System.Windows;
+using BridaLor.Dash;
 using BridaLor.Services;
 using BridaLor.Settings;
 using Calnevo.Localization;
@@ -23,7 +24,9 @@ public partial class App : Application
         ModuleLanguage.Instance.SetLanguage(LocalizationService.CurrentLanguage);
 
         DebugLogger.Log("BridaLor starting.");
-        MainWindow = new MainWindow(SettingsService);
+        var dashEngine = new DashEngine(SettingsService);
+        dashEngine.Start();
+        MainWindow = new MainWindow(SettingsService, dashEngine);
         MainWindow.Show();
     }
 }

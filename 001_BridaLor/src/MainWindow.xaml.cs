@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using BridaLor.Dash;
 using BridaLor.Models;
 using BridaLor.Services;
 using BridaLor.Settings;
@@ -18,14 +19,16 @@ public partial class MainWindow : Window
     private readonly Dictionary<NavigationPage, FrameworkElement> _pageViews = new();
     private TeamShellView? _teamShell;
 
-    public MainWindow(SettingsService settingsService)
+    public MainWindow(SettingsService settingsService, DashEngine dashEngine)
     {
         InitializeComponent();
         _settingsService = settingsService;
         _pageFactories = new()
         {
             [NavigationPage.Dashboard] = () => new DashboardView(0, Navigate),
+            [NavigationPage.DashIdleScreen] = () => new DashIdleScreenView(dashEngine),
         };
+        dashEngine.OpenStudioRequested += () => Navigate(NavigationPage.Dash);
 
         foreach (var page in _pageFactories.Keys.OrderBy(page => page))
         {
