@@ -2,6 +2,7 @@ using System.Windows;
 using BridaLor.Dash;
 using BridaLor.Services;
 using BridaLor.Settings;
+using BridaLor.Telemetry;
 using Calnevo.Localization;
 
 namespace BridaLor;
@@ -14,6 +15,8 @@ public partial class App : Application
 {
     public SettingsService SettingsService { get; } = new();
 
+    public TelemetryManager TelemetryManager { get; } = new();
+
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
@@ -24,9 +27,10 @@ public partial class App : Application
         ModuleLanguage.Instance.SetLanguage(LocalizationService.CurrentLanguage);
 
         DebugLogger.Log("BridaLor starting.");
+        _ = TelemetryManager.StartAsync();
         var dashEngine = new DashEngine(SettingsService);
         dashEngine.Start();
-        MainWindow = new MainWindow(SettingsService, dashEngine);
+        MainWindow = new MainWindow(SettingsService, TelemetryManager, dashEngine);
         MainWindow.Show();
     }
 }

@@ -4,6 +4,7 @@ using BridaLor.Dash;
 using BridaLor.Models;
 using BridaLor.Services;
 using BridaLor.Settings;
+using BridaLor.Telemetry;
 using BridaLor.Views;
 
 namespace BridaLor;
@@ -19,13 +20,19 @@ public partial class MainWindow : Window
     private readonly Dictionary<NavigationPage, FrameworkElement> _pageViews = new();
     private TeamShellView? _teamShell;
 
-    public MainWindow(SettingsService settingsService, DashEngine dashEngine)
+    public MainWindow(SettingsService settingsService, TelemetryManager telemetryManager, DashEngine dashEngine)
     {
         InitializeComponent();
         _settingsService = settingsService;
         _pageFactories = new()
         {
             [NavigationPage.Dashboard] = () => new DashboardView(0, Navigate),
+            [NavigationPage.Telemetry] = () =>
+            {
+                var view = new TelemetryView(telemetryManager.CurrentData);
+                telemetryManager.TelemetryUpdated += view.UpdateTelemetry;
+                return view;
+            },
             [NavigationPage.DashIdleScreen] = () => new DashIdleScreenView(dashEngine),
         };
         dashEngine.OpenStudioRequested += () => Navigate(NavigationPage.Dash);
