@@ -1,4 +1,5 @@
 using BridaLor.Dash;
+using BridaLor.Models;
 using BridaLor.Services;
 using BridaLor.Vision;
 
@@ -26,4 +27,11 @@ public sealed class ApplicationSettings
     public WindSettings Wind { get; set; } = new();
 
     public DashSettings Dash { get; set; } = new();
+
+    /// <summary>
+    /// The Hydro pump's power in percent and the button that pumps while held.
+    /// </summary>
+    public int HydroPumpPower { get; set; } = 100;
+
+    public InputBinding HydroInputBinding { get; set; } = new();
 }
