@@ -1,6 +1,8 @@
 using BridaLor.Dash;
 using BridaLor.Models;
+using BridaLor.Services;
 using BridaLor.Settings;
+using BridaLor.Vision.Telemetry;
 using Xunit;
 
 namespace BridaLor.Tests.Dash;
@@ -11,7 +13,32 @@ public class DashEngineTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, recursive: true);
 
-    private DashEngine NewEngine(string file = "settings.json") => new(new SettingsService(Path.Combine(_folder, file)));
+    private DashEngine NewEngine(string file = "settings.json") => new(new SettingsService(Path.Combine(_folder, file)), new GlobalInputService());
+
+    [Fact]
+    public void SnapshotCarriesTheFrameAndSessionValuesInDashUnits()
+    {
+        var engine = NewEngine();
+        engine.UpdateSession(VisionSessionSnapshot.Empty with
+        {
+            SessionType = "Race", TrackName = "spa", ShiftRpm = 7200, InGameStart = new DateTime(2026, 5, 1, 14, 0, 0), EarthRotationSpeedup = 2
+        });
+        engine.UpdateTelemetry(VisionTelemetryFrame.Disconnected with
+        {
+            IsConnected = true, Gear = -1, EngineRpm = 6500, SpeedMetersPerSecond = 50, FuelLevel = 42.5f, FuelLevelPercent = 0.85f,
+            CurrentLapTime = 61.25f, LapBestLapTime = 120.5f, DeltaToSessionBest = -0.4f, DeltaToSessionBestOk = true,
+            SessionFlags = 0x10, PlayerCarIdx = 2, OverallPosition = [0, 1, 4], SessionTime = 90
+        });
+
+        var s = engine.Snapshot;
+        Assert.Equal((true, -1, 6500.0, 180.0, 42.5, 85.0), (s.IsConnected, s.Gear, s.Rpm, Math.Round(s.SpeedKmh, 3), s.FuelLiters, Math.Round(s.FuelPercent, 3)));
+        Assert.Equal((61.25, 120.5, -0.4, 0x10, 4), (s.CurrentLapSeconds, s.BestLapSeconds, Math.Round(s.DeltaSeconds, 3), s.SessionFlags, s.Position));
+        Assert.Equal(("Race", "spa", 7200.0, new DateTime(2026, 5, 1, 14, 3, 0)), (s.SessionType, s.TrackName, s.ShiftRpm, s.InGameDateTime));
+
+        // A delta the simulator marks as not valid shows as zero; a player outside the position array has none.
+        engine.UpdateTelemetry(VisionTelemetryFrame.Disconnected with { DeltaToSessionBest = -0.4f, PlayerCarIdx = 9, OverallPosition = [1] });
+        Assert.Equal((0.0, 0, false), (engine.Snapshot.DeltaSeconds, engine.Snapshot.Position, engine.Snapshot.IsConnected));
+    }
 
     [Fact]
     public void SavedDashboardComesBackWithItsWidgets()

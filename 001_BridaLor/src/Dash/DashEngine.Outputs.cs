@@ -14,12 +14,13 @@ public sealed partial class DashEngine
     private Dispatcher _dispatcher = Dispatcher.CurrentDispatcher;
 
     /// <summary>
-    /// Called once by App on the UI thread: finds the outputs and starts the output when auto-start
-    /// is on.
+    /// Called once by App on the UI thread: finds the outputs, lets the hotkeys act (on the UI
+    /// thread) and starts the output when auto-start is on.
     /// </summary>
     public void Start()
     {
         _dispatcher = Dispatcher.CurrentDispatcher;
+        _input.InputPressed += pressed => _dispatcher.BeginInvoke(() => HandleInput(pressed));
         RefreshOutputs();
         if (Settings.AutoStartOutput) SetOutputEnabled(true);
     }

@@ -1,6 +1,7 @@
 using BridaLor.Models;
 using BridaLor.Services;
 using BridaLor.Settings;
+using BridaLor.Vision.Telemetry;
 
 namespace BridaLor.Dash;
 
@@ -14,11 +15,14 @@ public sealed partial class DashEngine
 {
     private readonly SettingsService _settingsService;
     private readonly ApplicationSettings _settings;
+    private readonly GlobalInputService _input;
+    private VisionSessionSnapshot _session = VisionSessionSnapshot.Empty;
     private bool _hotkeysSuspended;
 
-    public DashEngine(SettingsService settingsService)
+    public DashEngine(SettingsService settingsService, GlobalInputService input)
     {
         _settingsService = settingsService;
+        _input = input;
         _settings = settingsService.Load();
         _settings.Dash ??= new DashSettings();
         if (Settings.Dashboards.Count == 0) Settings.Dashboards.Add(NewDashboard(1));
@@ -157,19 +161,37 @@ public sealed partial class DashEngine
         SaveSettings();
     }
 
+    public async Task<InputBinding?> CaptureBindingAsync(CancellationToken cancellationToken)
+    {
+        using InputBindingService capture = new(_input);
+        return await capture.WaitForButtonPressAsync(cancellationToken);
+    }
+
     /// <summary>
-    /// Held off while a binding is captured, so the pressed key is recorded instead of acting.
+    /// Held off while a binding is captured, so the pressed key is recorded instead of acting; the
+    /// shared input is suspended too, so no other hotkey acts on it either.
     /// </summary>
-    public void SuspendHotkeys() => _hotkeysSuspended = true;
+    public void SuspendHotkeys()
+    {
+        if (_hotkeysSuspended) return;
+        _hotkeysSuspended = true;
+        _input.Suspend();
+    }
 
-    public void ResumeHotkeys() => _hotkeysSuspended = false;
+    public void ResumeHotkeys()
+    {
+        if (!_hotkeysSuspended) return;
+        _hotkeysSuspended = false;
+        _input.Resume();
+    }
 
     /// <summary>
-    /// A key or button was pressed: every action bound to it runs.
+    /// A key or button was pressed (GlobalInputService.InputPressed, on the UI thread): every
+    /// action bound to it runs.
     /// </summary>
     public void HandleInput(InputBinding pressed)
     {
-        if (_hotkeysSuspended) return;
+        if (_input.IsSuspended) return;
         foreach (var (action, binding) in Settings.Hotkeys.ToArray())
             if (binding.Matches(pressed)) Execute(action);
     }
@@ -205,6 +227,50 @@ public sealed partial class DashEngine
         }
         StateChanged?.Invoke();
     }
+
+    public void UpdateSession(VisionSessionSnapshot session) => _session = session;
+
+    public void UpdateTelemetry(VisionTelemetryFrame frame) => Snapshot = BuildSnapshot(frame, _session);
+
+    /// <summary>
+    /// The widgets' values from one frame and its session: speed in km/h, fuel in litres and
+    /// percent, the player's position, and the in-game clock running from the session's start at
+    /// the session's time speed-up.
+    /// </summary>
+    public static DashTelemetrySnapshot BuildSnapshot(VisionTelemetryFrame frame, VisionSessionSnapshot session) => new()
+    {
+        IsConnected = frame.IsConnected,
+        Gear = frame.Gear ?? 0,
+        Rpm = frame.EngineRpm ?? 0,
+        SpeedKmh = frame.SpeedMetersPerSecond * 3.6,
+        DeltaSeconds = frame.DeltaToSessionBestOk ? frame.DeltaToSessionBest : 0,
+        FuelLiters = frame.FuelLevel,
+        FuelPercent = frame.FuelLevelPercent * 100,
+        CurrentLapSeconds = frame.CurrentLapTime,
+        BestLapSeconds = frame.LapBestLapTime,
+        Position = frame.OverallPosition is { } positions && frame.PlayerCarIdx >= 0 && frame.PlayerCarIdx < positions.Length
+            ? positions[frame.PlayerCarIdx]
+            : 0,
+        Lap = frame.Lap,
+        Incidents = frame.PlayerIncidentCount,
+        SessionFlags = frame.SessionFlags,
+        CarLeftRight = frame.CarLeftRight,
+        BrakeBias = frame.BrakeBias,
+        TractionControl = frame.TractionControl,
+        AbsSetting = frame.AbsSetting,
+        LeftFrontTireTemperature = frame.LeftFrontTireTemperature,
+        RightFrontTireTemperature = frame.RightFrontTireTemperature,
+        LeftRearTireTemperature = frame.LeftRearTireTemperature,
+        RightRearTireTemperature = frame.RightRearTireTemperature,
+        ShiftLightFirstRpm = session.ShiftLightFirstRpm,
+        ShiftRpm = session.ShiftRpm,
+        ShiftLightLastRpm = session.ShiftLightLastRpm,
+        ShiftBlinkRpm = session.ShiftLightBlinkRpm,
+        RedlineRpm = session.RedlineRpm,
+        SessionType = session.SessionType,
+        TrackName = session.TrackDisplayName.Length > 0 ? session.TrackDisplayName : session.TrackName,
+        InGameDateTime = session.InGameStart?.AddSeconds(frame.SessionTime * session.EarthRotationSpeedup)
+    };
 
     private void Changed()
     {
