@@ -39,6 +39,7 @@ public partial class MainWindow : Window
                 deviceService.Rumble.Device,
                 () => Navigate(NavigationPage.Rumble)),
             [NavigationPage.DashIdleScreen] = () => new DashIdleScreenView(dashEngine),
+            [NavigationPage.DashHotkeys] = () => new DashHotkeysView(dashEngine),
         };
         dashEngine.OpenStudioRequested += () => Navigate(NavigationPage.Dash);
 
