@@ -38,6 +38,7 @@ public partial class MainWindow : Window
                 device => Navigate(device.Info.Device == "HYDRO" ? NavigationPage.Hydro : NavigationPage.Wind),
                 deviceService.Rumble.Device,
                 () => Navigate(NavigationPage.Rumble)),
+            [NavigationPage.Dash] = () => new DashView(dashEngine),
             [NavigationPage.DashIdleScreen] = () => new DashIdleScreenView(dashEngine),
             [NavigationPage.DashHotkeys] = () => new DashHotkeysView(dashEngine),
         };

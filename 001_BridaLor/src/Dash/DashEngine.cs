@@ -230,7 +230,11 @@ public sealed partial class DashEngine
 
     public void UpdateSession(VisionSessionSnapshot session) => _session = session;
 
-    public void UpdateTelemetry(VisionTelemetryFrame frame) => Snapshot = BuildSnapshot(frame, _session);
+    public void UpdateTelemetry(VisionTelemetryFrame frame)
+    {
+        Snapshot = BuildSnapshot(frame, _session);
+        OnFrame(frame);
+    }
 
     /// <summary>
     /// The widgets' values from one frame and its session: speed in km/h, fuel in litres and
@@ -303,4 +307,6 @@ public sealed partial class DashEngine
     partial void StopOutput();
 
     partial void ShowActivePage();
+
+    partial void OnFrame(VisionTelemetryFrame frame);
 }
