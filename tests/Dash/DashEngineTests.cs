@@ -86,4 +86,21 @@ public class DashEngineTests : IDisposable
         engine.HandleInput(new InputBinding { Type = InputBindingType.KeyboardKey, KeyboardKey = "F6" });
         Assert.Equal(0, engine.Settings.ActivePageIndex);
     }
+
+    [Fact]
+    public void VoCoreFrameIsTheDrawHeaderAndRgb565PixelsMirroredForTheBillboardLayout()
+    {
+        var screen = Path.Combine(_folder, "screen");
+        File.WriteAllBytes(screen, []);
+        // Two BGRA pixels: pure red, then pure blue.
+        byte[] bgra = [0, 0, 255, 255, 255, 0, 0, 255];
+        using (var device = DashVoCoreDevice.Open(screen)!)
+        {
+            Assert.True(device.SendFrame(bgra, 2, 1, DashVoCoreLayout.StandardWidescreen));
+            Assert.True(device.SendFrame(bgra, 2, 1, DashVoCoreLayout.BillboardMirror));
+        }
+
+        byte[] header = [0x00, 0x2C, 4, 0, 0, 0];
+        Assert.Equal([.. header, 0x00, 0xF8, 0x1F, 0x00, .. header, 0x1F, 0x00, 0x00, 0xF8], File.ReadAllBytes(screen));
+    }
 }
