@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Threading;
+using BridaLor.Dash;
 using BridaLor.Services;
 using BridaLor.Settings;
 using BridaLor.Telemetry;
@@ -52,7 +53,11 @@ public partial class App : Application
         };
         VisionEngine = new VisionEngine(SettingsService, DeviceService);
         VisionHotkeyService = new VisionHotkeyService(DeviceService.Input, VisionEngine);
-        var mainWindow = new MainWindow(SettingsService, DeviceService);
+        var dashEngine = new DashEngine(SettingsService, DeviceService.Input);
+        DeviceService.VisionSessionUpdated += dashEngine.UpdateSession;
+        DeviceService.VisionTelemetryUpdated += dashEngine.UpdateTelemetry;
+        dashEngine.Start();
+        var mainWindow = new MainWindow(SettingsService, DeviceService, dashEngine);
         AccountSession.Current.OpenAccount = () => mainWindow.Navigate(NavigationPage.Account);
         MainWindow = mainWindow;
         MainWindow.Show();

@@ -1,3 +1,4 @@
+using BridaLor.Dash;
 using BridaLor.Models;
 using BridaLor.Services;
 using BridaLor.Vision;
@@ -24,6 +25,8 @@ public sealed class ApplicationSettings
     public VisionSettings? Vision { get; set; }
 
     public WindSettings Wind { get; set; } = new();
+
+    public DashSettings Dash { get; set; } = new();
 
     /// <summary>
     /// The account service that signs in and grants the entitlements.
