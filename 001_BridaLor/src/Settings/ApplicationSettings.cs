@@ -1,3 +1,4 @@
+using BridaLor.Models;
 using BridaLor.Services;
 using BridaLor.Vision;
 
@@ -33,4 +34,11 @@ public sealed class ApplicationSettings
     /// The update server: manifest.json for the app, firmware/{device}.json for device firmware.
     /// </summary>
     public string UpdateServerAddress { get; set; } = "https://pitwall.example/updates/";
+
+    /// <summary>
+    /// The Hydro pump's power in percent and the button that pumps while held.
+    /// </summary>
+    public int HydroPumpPower { get; set; } = 100;
+
+    public InputBinding HydroInputBinding { get; set; } = new();
 }
