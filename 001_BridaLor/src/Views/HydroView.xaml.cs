@@ -31,8 +31,6 @@ public partial class HydroView : UserControl
         Loaded += HydroView_Loaded;
         Unloaded += HydroView_Unloaded;
 
-        _hydroController.StateChanged += HydroController_StateChanged;
-
         UpdateView();
 
         _isInitializing = false;
@@ -40,6 +38,8 @@ public partial class HydroView : UserControl
 
     private void HydroView_Loaded(object sender, RoutedEventArgs e)
     {
+        _hydroController.StateChanged += HydroController_StateChanged;
+
         UpdateView();
     }
 
