@@ -1,5 +1,6 @@
 using BridaLor.Models;
 using BridaLor.Services;
+using BridaLor.Settings;
 using BridaLor.Telemetry;
 
 namespace BridaLor.Rumble;
@@ -8,8 +9,9 @@ namespace BridaLor.Rumble;
 /// Finds the Rumble pedal kit (IDENTITY=RUMBLE,...) on a serial port that no other device claimed
 /// and drives its brake and throttle motors from telemetry with SET_RUMBLE=B,T lines (percent;
 /// README, "Serial line protocol"). Each RumbleEffectType gives a strength from the latest two
-/// frames and drives its motor target; a motor runs at the strongest of its effects and fades
-/// after a short pulse. Values are sent on change and resent at least every 250 ms.
+/// frames, scaled and aimed as its saved RumbleEffectSettings say; a motor runs at the strongest
+/// of its effects and fades after a short pulse. Values are sent on change and resent at least
+/// every 250 ms.
 /// </summary>
 public sealed class RumbleController : IAsyncDisposable
 {
@@ -31,8 +33,26 @@ public sealed class RumbleController : IAsyncDisposable
     private long _nextScanTimestamp;
     private CancellationTokenSource? _cancellationTokenSource;
     private Task? _updateTask;
+    private readonly SettingsService _settingsService = new();
+    private readonly Dictionary<RumbleEffectType, RumbleEffectSettings> _effectSettings;
+
+    public RumbleController()
+    {
+        _effectSettings = _settingsService.Load().RumbleEffects;
+        foreach (var effect in Enum.GetValues<RumbleEffectType>())
+        {
+            _effectSettings.TryAdd(effect, new RumbleEffectSettings { Target = GetTarget(effect) });
+        }
+    }
 
     public RumbleDeviceInfo? Device { get; private set; }
+
+    /// <summary>
+    /// One saved setting per effect, shared with the Rumble page; each frame reads them.
+    /// </summary>
+    public IReadOnlyDictionary<RumbleEffectType, RumbleEffectSettings> EffectSettings => _effectSettings;
+
+    public void SaveSettings() => _settingsService.Save(_settingsService.Load());
 
     public Task StartAsync()
     {
@@ -122,10 +142,11 @@ public sealed class RumbleController : IAsyncDisposable
         {
             if (data.IsConnected && data.IsOnTrack)
             {
-                foreach (var effect in Enum.GetValues<RumbleEffectType>())
+                foreach (var (effect, setting) in _effectSettings)
                 {
-                    var strength = Math.Clamp(GetStrength(effect, data, _previous), 0, 1);
-                    var target = GetTarget(effect);
+                    if (!setting.Enabled) continue;
+                    var strength = Math.Clamp(GetStrength(effect, data, _previous) * setting.StrengthPercent / 100, 0, 1);
+                    var target = setting.Target;
                     if (target != RumbleMotorTarget.Throttle) brake = Math.Max(brake, strength);
                     if (target != RumbleMotorTarget.Brake) throttle = Math.Max(throttle, strength);
                 }

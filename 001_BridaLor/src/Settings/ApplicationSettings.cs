@@ -1,4 +1,5 @@
 using BridaLor.Models;
+using BridaLor.Rumble;
 using BridaLor.Services;
 using BridaLor.Vision;
 
@@ -41,4 +42,6 @@ public sealed class ApplicationSettings
     public int HydroPumpPower { get; set; } = 100;
 
     public InputBinding HydroInputBinding { get; set; } = new();
+
+    public Dictionary<RumbleEffectType, RumbleEffectSettings> RumbleEffects { get; set; } = new();
 }
