@@ -40,6 +40,20 @@ public partial class MainWindow : Window
                 device => Navigate(device.Info.Device == "HYDRO" ? NavigationPage.Hydro : NavigationPage.Wind),
                 deviceService.Rumble.Device,
                 () => Navigate(NavigationPage.Rumble)),
+            [NavigationPage.Wind] = () =>
+            {
+                var view = new WindView(deviceService.Wind, deviceService.Input, deviceService.WindHotkeys, deviceService.GetWindDevice(), deviceService.CurrentTelemetry);
+                deviceService.TelemetryUpdated += view.UpdateTelemetry;
+                deviceService.DevicesChanged += () => Dispatcher.BeginInvoke(() => view.SetDevice(deviceService.GetWindDevice()));
+                return view;
+            },
+            [NavigationPage.Hydro] = () => new HydroView(deviceService.Hydro),
+            [NavigationPage.Rumble] = () =>
+            {
+                var view = new RumbleView(deviceService.Rumble);
+                deviceService.DevicesChanged += () => Dispatcher.BeginInvoke(view.UpdateDevice);
+                return view;
+            },
         };
 
         // The scan runs on App's timer; the Devices page is built anew from each change it finds.
@@ -130,6 +144,7 @@ public partial class MainWindow : Window
 
     protected override void OnClosed(EventArgs e)
     {
+        (_pageViews.GetValueOrDefault(NavigationPage.Wind) as WindView)?.CommitSettings();
         _trayIcon?.Dispose();
         base.OnClosed(e);
     }
