@@ -12,6 +12,7 @@ namespace BridaLor.Tests.Devices;
 /// test plays as WIND, HYDRO and the rumble kit. DeviceManager.PortNames and the settings path are
 /// set per process, so these tests stay in one class and run one after another.
 /// </summary>
+[Collection("Devices")]
 public sealed class DeviceTests : IDisposable
 {
     private readonly List<PseudoTerminalDevice> _devices = new();
