@@ -47,6 +47,20 @@ public partial class MainWindow : Window
             [NavigationPage.Dash] = () => new DashView(dashEngine),
             [NavigationPage.DashIdleScreen] = () => new DashIdleScreenView(dashEngine),
             [NavigationPage.DashHotkeys] = () => new DashHotkeysView(dashEngine),
+            [NavigationPage.Wind] = () =>
+            {
+                var view = new WindView(deviceService.Wind, deviceService.Input, deviceService.WindHotkeys, deviceService.GetWindDevice(), deviceService.CurrentTelemetry);
+                deviceService.TelemetryUpdated += view.UpdateTelemetry;
+                deviceService.DevicesChanged += () => Dispatcher.BeginInvoke(() => view.SetDevice(deviceService.GetWindDevice()));
+                return view;
+            },
+            [NavigationPage.Hydro] = () => new HydroView(deviceService.Hydro),
+            [NavigationPage.Rumble] = () =>
+            {
+                var view = new RumbleView(deviceService.Rumble);
+                deviceService.DevicesChanged += () => Dispatcher.BeginInvoke(view.UpdateDevice);
+                return view;
+            },
         };
         dashEngine.OpenStudioRequested += () => Navigate(NavigationPage.Dash);
 
@@ -138,6 +152,7 @@ public partial class MainWindow : Window
 
     protected override void OnClosed(EventArgs e)
     {
+        (_pageViews.GetValueOrDefault(NavigationPage.Wind) as WindView)?.CommitSettings();
         _trayIcon?.Dispose();
         base.OnClosed(e);
     }

@@ -1,5 +1,6 @@
 using BridaLor.Dash;
 using BridaLor.Models;
+using BridaLor.Rumble;
 using BridaLor.Services;
 using BridaLor.Vision;
 
@@ -37,9 +38,13 @@ public sealed class ApplicationSettings
     /// The update server: manifest.json for the app, firmware/{device}.json for device firmware.
     /// </summary>
     public string UpdateServerAddress { get; set; } = "https://pitwall.example/updates/";
+
+    /// <summary>
     /// The Hydro pump's power in percent and the button that pumps while held.
     /// </summary>
     public int HydroPumpPower { get; set; } = 100;
 
     public InputBinding HydroInputBinding { get; set; } = new();
+
+    public Dictionary<RumbleEffectType, RumbleEffectSettings> RumbleEffects { get; set; } = new();
 }
