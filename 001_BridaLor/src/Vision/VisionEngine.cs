@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
 using BridaLor.Services;
@@ -37,6 +38,8 @@ public sealed class VisionEngine : IDisposable
     private readonly DriverTelemetryModel _driver = new();
     private FuelWarningOverlayWindow? _fuelWarning;
     private VisionBrowserServer? _browserServer;
+    private readonly DispatcherTimer _browserTimer = new() { Interval = TimeSpan.FromMilliseconds(100) };
+    private readonly Dictionary<VisionWidgetKind, VisionSvgWriter> _svgWriters = [];
     private VisionSettings _settings;
     private VisionSessionSnapshot _session = VisionSessionSnapshot.Empty;
     private VisionTelemetryFrame? _pendingFrame;
@@ -51,6 +54,7 @@ public sealed class VisionEngine : IDisposable
         _settings = settingsService.Load().Vision ??= new VisionSettings();
         _telemetry.VisionTelemetryUpdated += Telemetry_FrameUpdated;
         _telemetry.VisionSessionUpdated += Telemetry_SessionUpdated;
+        _browserTimer.Tick += (_, _) => PublishBrowserScene();
     }
 
     public event Action? StateChanged;
@@ -76,6 +80,7 @@ public sealed class VisionEngine : IDisposable
     public void StartEnabledOverlays()
     {
         _settings = _settingsService.Load().Vision ??= new VisionSettings();
+        if (_settings.BrowserSourceEnabled != IsBrowserSourceEnabled) SetBrowserSourceEnabled(_settings.BrowserSourceEnabled);
         foreach (var kind in Enum.GetValues<VisionWidgetKind>())
         {
             bool enabled = _settings.IsEnabled && _settings.GetWidget(kind).IsEnabled;
@@ -160,11 +165,13 @@ public sealed class VisionEngine : IDisposable
         _settings.BrowserSourceEnabled = enabled;
         _browserServer?.Dispose();
         _browserServer = null;
+        _browserTimer.Stop();
         if (enabled)
         {
             try
             {
                 _browserServer = new VisionBrowserServer(_settings.BrowserSourceKey);
+                _browserTimer.Start();
             }
             catch (Exception ex)
             {
@@ -199,8 +206,38 @@ public sealed class VisionEngine : IDisposable
         _telemetry.VisionTelemetryUpdated -= Telemetry_FrameUpdated;
         _telemetry.VisionSessionUpdated -= Telemetry_SessionUpdated;
         StopAllOverlays();
+        _browserTimer.Stop();
         _browserServer?.Dispose();
         StreamChatOverlayWindow.ApplyControlExitPolicy(_settings.GetWidget(VisionWidgetKind.StreamChat).ChatClearOnControlExit);
+    }
+
+    /// <summary>
+    /// While a browser polls the source, each visible overlay is drawn into the scene as SVG at its
+    /// screen position; the chat overlay is handed on as its message history, drawn by the page.
+    /// </summary>
+    private void PublishBrowserScene()
+    {
+        if (_browserServer is not { HasViewer: true } server) return;
+        var widgets = new List<object>();
+        foreach (var (kind, window) in _windows)
+        {
+            if (!window.IsVisible || window.ActualWidth <= 0 || window.ActualHeight <= 0) continue;
+            if (window is StreamChatOverlayWindow)
+            {
+                widgets.Add(new
+                {
+                    id = kind.ToString(), left = window.Left, top = window.Top, width = window.ActualWidth, height = window.ActualHeight,
+                    chat = StreamChatOverlayWindow.BrowserHistory().Select(message => new { platform = message.Platform, author = message.Author, text = message.Text, color = message.Color })
+                });
+                continue;
+            }
+
+            var writer = _svgWriters.TryGetValue(kind, out var existing) ? existing : _svgWriters[kind] = new VisionSvgWriter();
+            var svg = writer.Write(VisionSharedDrawing.Capture(window), kind + "-", window.ActualWidth, window.ActualHeight);
+            widgets.Add(new { id = kind.ToString(), left = window.Left, top = window.Top, width = window.ActualWidth, height = window.ActualHeight, svg });
+        }
+
+        server.Publish(JsonSerializer.SerializeToUtf8Bytes(new { enabled = _settings.IsEnabled, widgets }));
     }
 
     private Window? CreateWindow(VisionWidgetKind kind)

@@ -1,6 +1,7 @@
-// Polls api/state (relative to the page, so under the same secret key) and draws each widget's SVG
-// at its position. The state is {"enabled": bool, "widgets": [{"id", "left", "top", "width",
-// "height", "svg"}]}; a 304 answer keeps what is drawn.
+// Polls api/state (relative to the page, so under the same secret key) and draws each widget at its
+// position. The state is {"enabled": bool, "widgets": [{"id", "left", "top", "width", "height",
+// "svg"} or, for the stream chat, {..., "chat": [{"platform", "author", "text", "color"}]}]}; a 304
+// answer keeps what is drawn.
 (function () {
   "use strict";
   var scene = document.getElementById("scene");
@@ -23,13 +24,31 @@
       element.style.top = (widget.top || 0) + "px";
       element.style.width = (widget.width || 0) + "px";
       element.style.height = (widget.height || 0) + "px";
-      if (element.getAttribute("data-svg") !== widget.svg) {
+      if (Array.isArray(widget.chat)) {
+        drawChat(element, widget.chat);
+      } else if (element.getAttribute("data-svg") !== widget.svg) {
         element.setAttribute("data-svg", widget.svg || "");
         element.innerHTML = widget.svg || "";
       }
     });
     Array.prototype.slice.call(scene.children).forEach(function (element) {
       if (!seen[element.id]) scene.removeChild(element);
+    });
+  }
+
+  function drawChat(element, messages) {
+    element.className = "widget chat";
+    element.removeAttribute("data-svg");
+    element.textContent = "";
+    messages.slice().reverse().forEach(function (message) {
+      var line = document.createElement("div");
+      var author = document.createElement("span");
+      author.className = "author";
+      author.textContent = (message.author || "") + ": ";
+      if (message.color) author.style.color = message.color;
+      line.appendChild(author);
+      line.appendChild(document.createTextNode(message.text || ""));
+      element.appendChild(line);
     });
   }
 
