@@ -47,6 +47,9 @@ public static class PitwallReplaySpeed
 
 public static class PitwallPlayback
 {
+    /// <summary>True while the sim plays a replay, so the frame shows the past and not live play.</summary>
+    public static bool IsDelayed(VisionTelemetryFrame frame) => frame.IsReplay;
+
     /// <summary>The session time on screen: the replay's while a replay plays, else the live one.</summary>
     public static double Clock(VisionTelemetryFrame frame)
         => frame.IsReplay && frame.ReplaySessionTime is { } replay ? replay : frame.SessionTime;

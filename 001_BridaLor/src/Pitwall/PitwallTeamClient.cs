@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Net.Http.Json;
 using System.Net.WebSockets;
 using System.Text;
@@ -90,7 +91,7 @@ public sealed partial class PitwallTeamClient : IAsyncDisposable
     {
         await StopAsync();
         if (_disposed) return;
-        await Connect(ServerUri("https://teamserver.example"), name, code, access, owner);
+        await Connect(ServerUri(ServerAddress), name, code, access, owner);
     }
 
     async Task Connect(Uri uri, string name, string code, string access, string owner)

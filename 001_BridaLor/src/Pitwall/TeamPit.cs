@@ -12,6 +12,14 @@ public sealed record TeamPitSettings(int? Flags, float? FuelLitres, bool? AutoFu
             ? null
             : new(flags, fuelLitres, autoFuelEnabled, autoFuelActive);
 
+    /// <summary>True when the settings hold the flags or the fuel amount, and that amount is a real one.</summary>
+    public static bool Valid(TeamPitSettings? settings)
+        => settings is { Flags: not null } or { FuelLitres: not null } &&
+           (settings.FuelLitres is not { } fuel || float.IsFinite(fuel) && fuel >= 0);
+
+    /// <summary>Whether the service with this flag bit is selected; null when the flags are unknown.</summary>
+    public bool? Flag(int bit) => Flags is { } flags ? (flags & bit) != 0 : null;
+
     /// <summary>A switch the sim sends as a float: non-zero is on; missing or not finite is unknown.</summary>
     public static bool? Switch(float? value) => value is { } v && float.IsFinite(v) ? v != 0 : null;
 }
