@@ -150,9 +150,9 @@ public class TelemetryTests
         await using var sim = await Sim.ConnectedAsync();
 
         Assert.Equal("Für dieses Ereignis gibt es keine Replay-Zeit.", sim.Manager.ReplayPitwallEvent(
-            new PitwallEvent { Number = "21", SessionIdentity = Session, SessionNumber = 2, SessionTime = 130 }));
+            new PitwallEvent("", "#21", "", "", "") { Number = "21", SessionIdentity = Session, SessionNumber = 2, SessionTime = 130 }));
         Assert.StartsWith("Replay angefordert", sim.Manager.ReplayPitwallEvent(
-            new PitwallEvent { Number = "21", SessionIdentity = Session, SessionNumber = 2, SessionTime = 100.5 }));
+            new PitwallEvent("", "#21", "", "", "") { Number = "21", SessionIdentity = Session, SessionNumber = 2, SessionTime = 100.5 }));
         Assert.Equal("Zurück zu Live angefordert.", sim.Manager.ReturnPitwallLive(Session));
         Assert.Equal(["Camera.SwitchToCar(21,4,1)", "Replay.SearchSessionTime(2,96500)", "Replay.SetPlaySpeed(1,False)",
             "Replay.Search(ToEnd)", "Replay.SetPlaySpeed(1,False)", "Camera.SwitchToCar(12,4,1)"], sim.Calls);
