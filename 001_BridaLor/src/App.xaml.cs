@@ -26,6 +26,7 @@ public partial class App : Application
         ModuleLanguage.Instance.SetLanguage(LocalizationService.CurrentLanguage);
 
         DebugLogger.Log("BridaLor starting.");
+        Pitwall.PitwallTeamClient.ServerAddress = settings.TeamServerAddress;
         _ = TelemetryManager.StartAsync();
         MainWindow = new MainWindow(SettingsService, TelemetryManager);
         MainWindow.Show();

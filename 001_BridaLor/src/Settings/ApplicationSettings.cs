@@ -23,4 +23,9 @@ public sealed class ApplicationSettings
     public VisionSettings? Vision { get; set; }
 
     public WindSettings Wind { get; set; } = new();
+
+    /// <summary>
+    /// The team room server the Pitwall joins planned rooms on.
+    /// </summary>
+    public string TeamServerAddress { get; set; } = "https://teamserver.example";
 }
