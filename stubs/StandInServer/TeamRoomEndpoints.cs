@@ -5,7 +5,8 @@
 // times a second. A pit order goes to its target member as "pitDelivery" in that member's state
 // until the target answers with "pit-result"; the answer comes back to the sender as "pitResult".
 // It answers unpaid: a member can view the Pitwall (canViewPitwall) only when its Bearer token was
-// granted through POST /team/test/pitwall-grants, which only a test's own call uses.
+// granted through POST /team/test/pitwall-grants, which only a test's own call uses; the operations
+// leave (POST /team/operations/unlock) is always refused.
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
@@ -51,6 +52,9 @@ public static class TeamRoomEndpoints
             PitwallTokens[grant.Token] = true;
             return Results.NoContent();
         });
+
+        // The operations leave is a paid access check: the stand-in always refuses it.
+        app.MapPost("/team/operations/unlock", (HttpContext context) => Refuse(context, 403, "operations-locked"));
 
         app.MapPost("/team/rooms", (CreateRequest body, HttpContext context) =>
         {
