@@ -5,6 +5,7 @@ using BridaLor.Services;
 using BridaLor.Settings;
 using BridaLor.Telemetry;
 using BridaLor.Views;
+using Forms = System.Windows.Forms;
 
 namespace BridaLor;
 
@@ -18,21 +19,35 @@ public partial class MainWindow : Window
     private readonly Dictionary<NavigationPage, Func<FrameworkElement>> _pageFactories;
     private readonly Dictionary<NavigationPage, FrameworkElement> _pageViews = new();
     private TeamShellView? _teamShell;
+    private Forms.NotifyIcon? _trayIcon;
 
-    public MainWindow(SettingsService settingsService, TelemetryManager telemetryManager)
+    public MainWindow(SettingsService settingsService, DeviceService deviceService)
     {
         InitializeComponent();
         _settingsService = settingsService;
         _pageFactories = new()
         {
             [NavigationPage.Dashboard] = () => new DashboardView(0, Navigate),
+            [NavigationPage.Account] = () => new AccountView(),
             [NavigationPage.Telemetry] = () =>
             {
-                var view = new TelemetryView(telemetryManager.CurrentData);
-                telemetryManager.TelemetryUpdated += view.UpdateTelemetry;
+                var view = new TelemetryView(deviceService.CurrentTelemetry);
+                deviceService.TelemetryUpdated += view.UpdateTelemetry;
                 return view;
             },
+            [NavigationPage.Devices] = () => new HomeView(
+                deviceService.GetDevicesSnapshot(),
+                device => Navigate(device.Info.Device == "HYDRO" ? NavigationPage.Hydro : NavigationPage.Wind),
+                deviceService.Rumble.Device,
+                () => Navigate(NavigationPage.Rumble)),
         };
+
+        // The scan runs on App's timer; the Devices page is built anew from each change it finds.
+        deviceService.DevicesChanged += () => Dispatcher.BeginInvoke(() =>
+        {
+            _pageViews.Remove(NavigationPage.Devices);
+            if (CurrentSection == AppSection.Calnevo && CurrentPage == NavigationPage.Devices) Navigate(NavigationPage.Devices);
+        });
 
         foreach (var page in _pageFactories.Keys.OrderBy(page => page))
         {
@@ -88,5 +103,34 @@ public partial class MainWindow : Window
     {
         if (sender is Button { Tag: string tag } && Enum.TryParse<AppSection>(tag, out var section))
             ShowSection(section);
+    }
+
+    /// <summary>
+    /// With MinimizeToTray set, minimising hides the window behind a tray icon; a double click on
+    /// the icon brings it back.
+    /// </summary>
+    protected override void OnStateChanged(EventArgs e)
+    {
+        base.OnStateChanged(e);
+        if (WindowState != WindowState.Minimized || !_settingsService.Load().MinimizeToTray) return;
+        if (_trayIcon is null)
+        {
+            _trayIcon = new Forms.NotifyIcon { Icon = System.Drawing.SystemIcons.Application, Text = Title };
+            _trayIcon.DoubleClick += (_, _) =>
+            {
+                Show();
+                WindowState = WindowState.Normal;
+                Activate();
+                _trayIcon.Visible = false;
+            };
+        }
+        _trayIcon.Visible = true;
+        Hide();
+    }
+
+    protected override void OnClosed(EventArgs e)
+    {
+        _trayIcon?.Dispose();
+        base.OnClosed(e);
     }
 }

@@ -1,3 +1,4 @@
+using BridaLor.Models;
 using BridaLor.Services;
 using BridaLor.Vision;
 
@@ -28,4 +29,19 @@ public sealed class ApplicationSettings
     /// The team room server the Pitwall joins planned rooms on.
     /// </summary>
     public string TeamServerAddress { get; set; } = "https://teamserver.example";
+
+    /// <summary>
+    /// The account service that signs in and grants the entitlements.
+    /// </summary>
+    public string AccountServiceAddress { get; set; } = "https://pitwall.example/account/";
+
+    /// <summary>
+    /// The update server: manifest.json for the app, firmware/{device}.json for device firmware.
+    /// </summary>
+    public string UpdateServerAddress { get; set; } = "https://pitwall.example/updates/";
+    /// The Hydro pump's power in percent and the button that pumps while held.
+    /// </summary>
+    public int HydroPumpPower { get; set; } = 100;
+
+    public InputBinding HydroInputBinding { get; set; } = new();
 }
