@@ -43,6 +43,7 @@ public partial class App : Application
 
         DebugLogger.Log("BridaLor starting.");
         Pitwall.PitwallTeamClient.ServerAddress = settings.TeamServerAddress;
+        Pitwall.PitwallTeamClient.AccountTokenProvider = AccountSession.Current.RelayToken;
         UpdateService = new UpdateService(new Uri(settings.UpdateServerAddress));
         VisionEngine = new VisionEngine(SettingsService, DeviceService);
         VisionHotkeyService = new VisionHotkeyService(DeviceService.Input, VisionEngine);
