@@ -48,6 +48,22 @@ public class PitwallModelTests
     }
 
     [Fact]
+    public void TheDemoFillsTheOverviewWithTwoClassesAndAStoppingCar()
+    {
+        var model = new PitwallModel();
+        for (double t = 590; t <= 700; t += 0.5)
+        {
+            var (session, frame) = PitwallExample.Capture(t);
+            model.Update(session, frame, frame.TimestampUtc);
+        }
+
+        Assert.True(model.IsLive);
+        Assert.Equal(10, model.Rows.Count);
+        Assert.Equal(["GT3 · 6", "GT4 · 4"], model.Classes.Select(c => c.Label));
+        Assert.Contains(model.Events, e => e.Message == "Boxeneinfahrt");
+    }
+
+    [Fact]
     public void StaleFramesBlankTheOverview()
     {
         var model = new PitwallModel();
