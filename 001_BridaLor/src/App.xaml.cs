@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Threading;
+using BridaLor.Dash;
 using BridaLor.Services;
 using BridaLor.Settings;
 using BridaLor.Telemetry;
@@ -45,9 +46,20 @@ public partial class App : Application
         Pitwall.PitwallTeamClient.ServerAddress = settings.TeamServerAddress;
         Pitwall.PitwallTeamClient.AccountTokenProvider = AccountSession.Current.RelayToken;
         UpdateService = new UpdateService(new Uri(settings.UpdateServerAddress));
+        // A firmware update flashes over the device's own port, so the hub lets go of it first.
+        FirmwareUpdateService.ReleasePortAsync = port =>
+        {
+            foreach (var device in DeviceService.GetDevicesSnapshot().Where(device => device.Info.PortName == port))
+                device.Dispose();
+            return Task.CompletedTask;
+        };
         VisionEngine = new VisionEngine(SettingsService, DeviceService);
         VisionHotkeyService = new VisionHotkeyService(DeviceService.Input, VisionEngine);
-        var mainWindow = new MainWindow(SettingsService, DeviceService);
+        var dashEngine = new DashEngine(SettingsService, DeviceService.Input);
+        DeviceService.VisionSessionUpdated += dashEngine.UpdateSession;
+        DeviceService.VisionTelemetryUpdated += dashEngine.UpdateTelemetry;
+        dashEngine.Start();
+        var mainWindow = new MainWindow(SettingsService, DeviceService, dashEngine);
         AccountSession.Current.OpenAccount = () => mainWindow.Navigate(NavigationPage.Account);
         MainWindow = mainWindow;
         MainWindow.Show();

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using BridaLor.Dash;
 using BridaLor.Models;
 using BridaLor.Services;
 using BridaLor.Settings;
@@ -21,7 +22,7 @@ public partial class MainWindow : Window
     private TeamShellView? _teamShell;
     private Forms.NotifyIcon? _trayIcon;
 
-    public MainWindow(SettingsService settingsService, DeviceService deviceService)
+    public MainWindow(SettingsService settingsService, DeviceService deviceService, DashEngine dashEngine)
     {
         InitializeComponent();
         _settingsService = settingsService;
@@ -29,6 +30,9 @@ public partial class MainWindow : Window
         {
             [NavigationPage.Dashboard] = () => new DashboardView(0, Navigate),
             [NavigationPage.Account] = () => new AccountView(),
+            [NavigationPage.Settings] = () => new SettingsView(
+                ((App)Application.Current).UpdateService, deviceService,
+                ((App)Application.Current).VisionEngine, ((App)Application.Current).VisionHotkeyService),
             [NavigationPage.Telemetry] = () =>
             {
                 var view = new TelemetryView(deviceService.CurrentTelemetry);
@@ -40,7 +44,11 @@ public partial class MainWindow : Window
                 device => Navigate(device.Info.Device == "HYDRO" ? NavigationPage.Hydro : NavigationPage.Wind),
                 deviceService.Rumble.Device,
                 () => Navigate(NavigationPage.Rumble)),
+            [NavigationPage.Dash] = () => new DashView(dashEngine),
+            [NavigationPage.DashIdleScreen] = () => new DashIdleScreenView(dashEngine),
+            [NavigationPage.DashHotkeys] = () => new DashHotkeysView(dashEngine),
         };
+        dashEngine.OpenStudioRequested += () => Navigate(NavigationPage.Dash);
 
         // The scan runs on App's timer; the Devices page is built anew from each change it finds.
         deviceService.DevicesChanged += () => Dispatcher.BeginInvoke(() =>
