@@ -30,6 +30,11 @@ public sealed class ApplicationSettings
     public DashSettings Dash { get; set; } = new();
 
     /// <summary>
+    /// The team room server the Pitwall joins planned rooms on.
+    /// </summary>
+    public string TeamServerAddress { get; set; } = "https://teamserver.example";
+
+    /// <summary>
     /// The account service that signs in and grants the entitlements.
     /// </summary>
     public string AccountServiceAddress { get; set; } = "https://pitwall.example/account/";
