@@ -28,6 +28,7 @@ public partial class App : Application
 
         DebugLogger.Log("BridaLor starting.");
         UpdateService = new UpdateService(new Uri(settings.UpdateServerAddress));
+        Pitwall.PitwallTeamClient.ServerAddress = settings.TeamServerAddress;
         _ = TelemetryManager.StartAsync();
         var mainWindow = new MainWindow(SettingsService, TelemetryManager);
         AccountSession.Current.OpenAccount = () => mainWindow.Navigate(NavigationPage.Account);

@@ -33,4 +33,9 @@ public sealed class ApplicationSettings
     /// The update server: manifest.json for the app, firmware/{device}.json for device firmware.
     /// </summary>
     public string UpdateServerAddress { get; set; } = "https://pitwall.example/updates/";
+
+    /// <summary>
+    /// The team room server the Pitwall joins planned rooms on.
+    /// </summary>
+    public string TeamServerAddress { get; set; } = "https://teamserver.example";
 }
