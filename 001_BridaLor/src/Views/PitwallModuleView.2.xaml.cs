@@ -1,8 +1,6 @@
 using Calnevo.Localization;
 using DalraTor.Module;
-using BridaLor.iRacing;
 using BridaLor.Pitwall;
-using BridaLor.PitwallDashboard;
 using BridaLor.Vision.Telemetry;
 using System;
 using System.Collections.Concurrent;

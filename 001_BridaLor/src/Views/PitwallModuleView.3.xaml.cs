@@ -247,8 +247,8 @@ public partial class PitwallModuleView
         {
             var row=_model.Rows.FirstOrDefault(r=>r.CarIdx==_focus);
             if(row is null)return;
-            if(_strategySession.ConfirmTireChange(row.CarIdx,row.Driver,_strategyFrame.Lap))
-                PaintStrategyReadouts(_strategySession,_strategyFrame);
+            if(PitwallPitstop.TryProgress(_strategyFrame,row.CarIdx,out var progress) && _model.ConfirmTires(row.CarIdx,progress))
+                PaintFocusStrategy(row);
         };
         ((StackPanel)_focusFields["Tires"]).Children.Add(_confirmTires);
         var serviceHistory=new LocalButton

@@ -9,7 +9,7 @@ namespace BridaLor.Views;
 public partial class PitwallModuleView : System.Windows.Controls.UserControl
 {
     public event Action<int, string, bool>? RaceOverviewFocusChanged;
-    internal Func<Task<(bool, string)>>? RaceReturnLive { get; set; }
+    internal Func<Task<(bool Success, string Message)>>? RaceReturnLive { get; set; }
 
     private void InitializeFreeWidgets()
     {

@@ -1,6 +1,7 @@
 namespace BridaLor.Views;
 
 using System.Linq;
+using BridaLor.Pitwall;
 
 public partial class PitwallModuleView : System.Windows.Controls.UserControl {
     private readonly System.Collections.Generic.Dictionary<int, System.Windows.Controls.TextBox> _classColorInputs = new();
@@ -10,7 +11,7 @@ public partial class PitwallModuleView : System.Windows.Controls.UserControl {
     private readonly System.Windows.Controls.TextBlock _cameraCommandStatus;
     private bool _paintingCamera;
     private System.DateTime _lastCameraPaint;
-    private readonly System.Collections.Generic.Dictionary<string, (System.Windows.Controls.Button, System.Windows.Controls.Button, System.Windows.Controls.TextBlock)> _adjustmentRows;
+    private readonly System.Collections.Generic.Dictionary<string, (System.Windows.Controls.Button Minus, System.Windows.Controls.Button Plus, System.Windows.Controls.TextBlock Text)> _adjustmentRows;
     private readonly System.Windows.Controls.TextBlock _adjustmentStatus;
     private string _adjustmentId;
     private string _adjustmentTarget;
@@ -52,7 +53,7 @@ public partial class PitwallModuleView : System.Windows.Controls.UserControl {
     private System.Windows.Controls.TextBlock _positionMessage;
     private readonly BridaLor.Pitwall.PitwallRelative _relative;
     private readonly System.Windows.Controls.TextBlock _relativeHeader;
-    private readonly (System.Windows.Controls.Border, System.Windows.Controls.TextBlock, System.Windows.Controls.TextBlock, System.Windows.Controls.TextBlock)[] _relativeRows;
+    private readonly (System.Windows.Controls.Border border, System.Windows.Controls.TextBlock number, System.Windows.Controls.TextBlock name, System.Windows.Controls.TextBlock gap)[] _relativeRows;
     private readonly System.Windows.Controls.TextBlock[] _relativeClasses;
     private System.Windows.Controls.Button _sendRemotePit;
     private System.Windows.Controls.TextBlock _remotePitStatus;

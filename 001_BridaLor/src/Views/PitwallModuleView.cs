@@ -11,11 +11,8 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using BridaLor.Pitwall;
-using BridaLor.Views.GfxOverlayHelpers;
 using Calnevo.Localization;
 using DalraTor.Module;
-using BridaLor.Broadcast;
-using BridaLor.Browser;
 using BridaLor.Vision.Telemetry;
 
 namespace BridaLor.Views

@@ -1,7 +1,6 @@
 using Calnevo.Localization;
 using BridaLor.Pitwall;
 using BridaLor.Vision.Telemetry;
-using BridaLor.Vision.Views;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
