@@ -199,7 +199,7 @@ public partial class PitwallModuleView : ModuleLaptimesWindow.IOwner
         return new Border { Style = (Style)Resources["Card"], Child = _videoHost };
     }
 
-    /// <summary>Starts no player: no video source is known (see README), so _video stays empty.</summary>
+    /// <summary>Starts no player: no video source is known for the page, so _video stays empty.</summary>
     private void EnsureVideoView() { }
 
     /// <summary>Publishing to a phone needs paired keys; no pairing exists in this build, so nothing is sent.</summary>
