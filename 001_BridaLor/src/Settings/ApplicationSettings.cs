@@ -1,3 +1,4 @@
+using BridaLor.Models;
 using BridaLor.Services;
 using BridaLor.Vision;
 
@@ -25,6 +26,11 @@ public sealed class ApplicationSettings
     public WindSettings Wind { get; set; } = new();
 
     /// <summary>
+    /// The team room server the Pitwall joins planned rooms on.
+    /// </summary>
+    public string TeamServerAddress { get; set; } = "https://teamserver.example";
+
+    /// <summary>
     /// The account service that signs in and grants the entitlements.
     /// </summary>
     public string AccountServiceAddress { get; set; } = "https://pitwall.example/account/";
@@ -33,9 +39,9 @@ public sealed class ApplicationSettings
     /// The update server: manifest.json for the app, firmware/{device}.json for device firmware.
     /// </summary>
     public string UpdateServerAddress { get; set; } = "https://pitwall.example/updates/";
-
-    /// <summary>
-    /// The team room server the Pitwall joins planned rooms on.
+    /// The Hydro pump's power in percent and the button that pumps while held.
     /// </summary>
-    public string TeamServerAddress { get; set; } = "https://teamserver.example";
+    public int HydroPumpPower { get; set; } = 100;
+
+    public InputBinding HydroInputBinding { get; set; } = new();
 }
