@@ -40,6 +40,7 @@ public partial class MainWindow : Window
                 device => Navigate(device.Info.Device == "HYDRO" ? NavigationPage.Hydro : NavigationPage.Wind),
                 deviceService.Rumble.Device,
                 () => Navigate(NavigationPage.Rumble)),
+            [NavigationPage.Pitwall] = () => new PitwallModuleView(deviceService.Telemetry),
         };
 
         // The scan runs on App's timer; the Devices page is built anew from each change it finds.
@@ -130,6 +131,7 @@ public partial class MainWindow : Window
 
     protected override void OnClosed(EventArgs e)
     {
+        (_pageViews.GetValueOrDefault(NavigationPage.Pitwall) as PitwallModuleView)?.Shutdown();
         _trayIcon?.Dispose();
         base.OnClosed(e);
     }
