@@ -61,6 +61,7 @@ public partial class MainWindow : Window
                 deviceService.DevicesChanged += () => Dispatcher.BeginInvoke(view.UpdateDevice);
                 return view;
             },
+            [NavigationPage.Pitwall] = () => new PitwallModuleView(deviceService.Telemetry),
         };
         dashEngine.OpenStudioRequested += () => Navigate(NavigationPage.Dash);
 
@@ -153,6 +154,7 @@ public partial class MainWindow : Window
     protected override void OnClosed(EventArgs e)
     {
         (_pageViews.GetValueOrDefault(NavigationPage.Wind) as WindView)?.CommitSettings();
+        (_pageViews.GetValueOrDefault(NavigationPage.Pitwall) as PitwallModuleView)?.Shutdown();
         _trayIcon?.Dispose();
         base.OnClosed(e);
     }

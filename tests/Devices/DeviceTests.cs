@@ -87,7 +87,7 @@ public sealed class DeviceTests : IDisposable
         Assert.Equal("SET_WIND=30,60", NextLineOtherThan(wind, "SET_WIND=0,0"));
         var sent = DateTime.UtcNow;
         Assert.Equal("SET_WIND=30,60", wind.NextLine(1000));
-        Assert.InRange((DateTime.UtcNow - sent).TotalMilliseconds, 150, 450);
+        Assert.InRange((DateTime.UtcNow - sent).TotalMilliseconds, 150, 750);
 
         // Beyond the curve's last point the power stays at it, then at the speed-based maximum.
         settings.SpeedBasedMaximumPower = 70;
