@@ -8,13 +8,15 @@ namespace BridaLor.Tests.Pitwall;
 public class PitwallPageTests
 {
     [Fact]
-    public void ResizeSnapsToANeighbourEdgeAndPlacementsStayOnTheCanvas()
+    public void MoveAndResizeSnapToANeighbourEdgeAndPlacementsStayOnTheCanvas()
     {
         var others = new[] { new PitwallWidgetPlacement(200, 0, 300, 100) };
         var resized = PitwallLayoutTools.Snap(new PitwallWidgetPlacement(0, 0, 195, 94), others, resize: true);
         Assert.Equal(new PitwallWidgetPlacement(0, 0, 200, 100), resized);
         var far = PitwallLayoutTools.Snap(new PitwallWidgetPlacement(0, 300, 150, 94), others, resize: true);
         Assert.Equal(new PitwallWidgetPlacement(0, 300, 150, 94), far);
+        // A move snaps the edge that has a neighbour within reach, even when the other edge has none.
+        Assert.Equal(new PitwallWidgetPlacement(0, 300, 150, 94), PitwallLayoutTools.Snap(new PitwallWidgetPlacement(7, 300, 150, 94), others, resize: false));
         Assert.Equal(new PitwallWidgetPlacement(0, 0, 240, 6000), new PitwallWidgetPlacement(-5, double.NaN, 50, 9000).Normalize("Map"));
         Assert.Equal(new PitwallWidgetPlacement(0, 0, 120, 40), new PitwallWidgetPlacement(0, 0, 50, 10).Normalize("Time"));
     }

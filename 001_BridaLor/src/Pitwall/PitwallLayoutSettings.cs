@@ -117,21 +117,26 @@ public static class PitwallLayoutTools
         if (resize)
             return placement with
             {
-                Width = Nearest(placement.X + placement.Width, xs) - placement.X,
-                Height = Nearest(placement.Y + placement.Height, ys) - placement.Y
+                Width = (Nearest(placement.X + placement.Width, xs) ?? placement.X + placement.Width) - placement.X,
+                Height = (Nearest(placement.Y + placement.Height, ys) ?? placement.Y + placement.Height) - placement.Y
             };
-        double left = Nearest(placement.X, xs), right = Nearest(placement.X + placement.Width, xs) - placement.Width;
-        double top = Nearest(placement.Y, ys), bottom = Nearest(placement.Y + placement.Height, ys) - placement.Height;
+        // Of the two edges, the one that snaps with the shorter move wins; an edge that finds
+        // nothing within reach does not count.
         return placement with
         {
-            X = Math.Abs(left - placement.X) <= Math.Abs(right - placement.X) ? left : right,
-            Y = Math.Abs(top - placement.Y) <= Math.Abs(bottom - placement.Y) ? top : bottom
+            X = Closer(placement.X, Nearest(placement.X, xs), Nearest(placement.X + placement.Width, xs) - placement.Width),
+            Y = Closer(placement.Y, Nearest(placement.Y, ys), Nearest(placement.Y + placement.Height, ys) - placement.Height)
         };
     }
 
-    private static double Nearest(double value, double[] candidates)
+    private static double Closer(double current, double? first, double? second) =>
+        first is not { } a ? second ?? current
+        : second is not { } b || Math.Abs(a - current) <= Math.Abs(b - current) ? a : b;
+
+    private static double? Nearest(double value, double[] candidates)
     {
-        double best = value, distance = Reach;
+        double? best = null;
+        double distance = Reach;
         foreach (double candidate in candidates)
             if (Math.Abs(candidate - value) <= distance) { best = candidate; distance = Math.Abs(candidate - value); }
         return best;
