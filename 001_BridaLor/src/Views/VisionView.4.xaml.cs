@@ -583,8 +583,8 @@ public partial class VisionView : UserControl
 
     private static void LoadInfoEditorItems(
         ObservableCollection<VisionInfoEditorItem> target,
-        VisionInfoFields enabled,
-        VisionInfoFields icons,
+        VisionInfoFields? enabled,
+        VisionInfoFields? icons,
         string order)
     {
         target.Clear();
@@ -594,8 +594,8 @@ public partial class VisionView : UserControl
             {
                 Field = field,
                 Label = GetInfoFieldLabel(field),
-                IsEnabled = enabled.HasFlag(field),
-                UseIcon = icons.HasFlag(field)
+                IsEnabled = enabled?.HasFlag(field) == true,
+                UseIcon = icons?.HasFlag(field) == true
             });
         }
     }

@@ -89,21 +89,21 @@ public partial class VisionView
     /// flags, joined by " · ". Example: Clock and LapCount, Clock with its icon, in English gives
     /// "◷ 14:32 · Lap 18".
     /// </summary>
-    private static string FormatPreviewInfo(VisionInfoFields fields, VisionInfoFields iconFields, string order, string fallback)
+    private static string FormatPreviewInfo(VisionInfoFields? fields, VisionInfoFields? iconFields, string order, string fallback)
     {
         var parts = new List<string>();
         // The order string decides the sequence; a field set in the flags but absent from the
         // order is not shown.
         foreach (var field in VisionOverlayInfoFormatter.GetOrderedFields(order))
         {
-            if (!fields.HasFlag(field))
+            if (fields?.HasFlag(field) != true)
             {
                 continue;
             }
 
             // The icon flag only swaps the label for a symbol; the sample value is the same either
             // way.
-            var showIcon = iconFields.HasFlag(field);
+            var showIcon = iconFields?.HasFlag(field) == true;
             parts.Add(field switch
             {
                 VisionInfoFields.StrengthOfField => $"{(showIcon ? "◆" : "SOF")} 2.1k",

@@ -12,7 +12,6 @@ using BridaLor.Settings;
 using BridaLor.Vision;
 using BridaLor.Vision.Driver;
 using BridaLor.Vision.Overlay;
-using BridaLor.Vision.YouTube;
 using ModuleLogger = BridaLor.Services.ModuleLogger;
 using TextBox = System.Windows.Controls.TextBox;
 using UserControl = System.Windows.Controls.UserControl;

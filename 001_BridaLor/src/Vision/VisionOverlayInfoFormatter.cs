@@ -137,3 +137,21 @@ public enum DesignColorTarget
     Positive,
     Negative
 }
+
+/// <summary>One header or footer info field in the Vision page's list: shown, and as an icon.</summary>
+public sealed class VisionInfoEditorItem
+{
+    public VisionInfoFields Field { get; set; }
+    public string Label { get; set; } = string.Empty;
+    public bool IsEnabled { get; set; }
+    public bool UseIcon { get; set; }
+}
+
+/// <summary>One metric row or table column in the Vision page's list: shown, and as an icon.</summary>
+public sealed class VisionMetricEditorItem
+{
+    public string Key { get; set; } = string.Empty;
+    public string Label { get; set; } = string.Empty;
+    public bool IsEnabled { get; set; }
+    public bool UseIcon { get; set; }
+}
