@@ -326,6 +326,7 @@ namespace BridaLor.Views
             this.contentLoaded = true;
 
             this.ConnectLayoutEvents();
+            this.ConfigureLayoutControls();
             this.Content = this.BuildLayoutRoot();
         }
 
@@ -582,9 +583,9 @@ namespace BridaLor.Views
 
             // The reset and save buttons are locals rather than fields. They can only be reached
             // through their click handlers, never from other code in this class.
-            var resetButton = new Button();
+            var resetButton = new Button { Content = "Zurücksetzen" };
             resetButton.Click += this.ResetButton_Click;
-            var saveButton = new Button();
+            var saveButton = new Button { Content = "Speichern" };
             saveButton.Click += this.SaveButton_Click;
             var bottomBar = CreateRow(this.ProfileNameTextBox, this.SaveStatusText, resetButton, saveButton);
 
@@ -787,7 +788,7 @@ namespace BridaLor.Views
             // handler can only tell which colour was picked from the sender.
             for (var index = 0; index < 23; index++)
             {
-                var paletteButton = new Button();
+                var paletteButton = new Button { Tag = PaletteColors[index], Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(PaletteColors[index])), Width = 22, Height = 22 };
                 paletteButton.Click += this.AccentPaletteColor_Click;
                 accentPalette.Children.Add(paletteButton);
             }
@@ -797,37 +798,11 @@ namespace BridaLor.Views
             this.AccentColorPopup.Child = accentPalette;
 
             // A local button, so it is reachable only through its click handler.
-            var applyDesignToAllWidgetsButton = new Button();
+            var applyDesignToAllWidgetsButton = new Button { Content = "Design auf alle Widgets anwenden" };
             applyDesignToAllWidgetsButton.Click += this.ApplyDesignToAllWidgets_Click;
 
-            AddChildren(
-                this.DriverWidgetOptions,
-                CreateColorEditor(this.AccentColorButton, this.AccentColorSwatch, this.AccentColorTextBox),
-                this.AccentColorPopup,
-                CreateColorEditor(this.TextColorButton, this.TextColorSwatch, this.TextColorTextBox),
-                CreateColorEditor(this.MutedTextColorButton, this.MutedTextColorSwatch, this.MutedTextColorTextBox),
-                CreateColorEditor(this.BackgroundColorButton, this.BackgroundColorSwatch, this.BackgroundColorTextBox),
-                CreateColorEditor(this.HeaderBackgroundColorButton, this.HeaderBackgroundColorSwatch, this.HeaderBackgroundColorTextBox),
-                CreateColorEditor(this.FooterBackgroundColorButton, this.FooterBackgroundColorSwatch, this.FooterBackgroundColorTextBox),
-                this.FontFamilyComboBox,
-                this.FontScaleValueText,
-                this.FontScaleSlider,
-                this.OpacityValueText,
-                this.OpacitySlider,
-                this.CornerRadiusValueText,
-                this.CornerRadiusSlider,
-                this.SecondaryFontScaleValueText,
-                this.SecondaryFontScaleSlider,
-                this.RowHeightValueText,
-                this.RowHeightSlider,
-                applyDesignToAllWidgetsButton,
-                this.ShowHeaderCheckBox,
-                this.ShowCarNumberCheckBox,
-                this.ShowLicenseCheckBox,
-                this.AnimationsCheckBox);
-
             // Header and footer info lists are grouped so the panel can be hidden as a unit.
-            AddChildren(this.SessionInfoOptionsPanel, this.HeaderInfoItemsControl, this.FooterInfoItemsControl);
+            AddChildren(this.SessionInfoOptionsPanel, Caption("Kopfzeile"), this.HeaderInfoItemsControl, Caption("Fußzeile"), this.FooterInfoItemsControl);
 
             // The lap-time column toggles are nested in their own WrapPanel. That panel is then
             // added to DriverTableOptionsPanel, so they can be hidden apart from the shared
@@ -842,14 +817,14 @@ namespace BridaLor.Views
                 this.ShowFullIRatingCheckBox,
                 this.WhiteIRatingBackgroundCheckBox,
                 this.ShowIRatingGainCheckBox);
-            this.StandingsNameSourcePanel.Children.Add(this.StandingsNameSourceComboBox);
+            AddChildren(this.StandingsNameSourcePanel, Caption("Namen aus"), this.StandingsNameSourceComboBox);
             // The lap-column width sliders get their own panel for the same reason. The gap width
             // slider stays outside this panel.
             AddChildren(
                 this.StandingsLapColumnWidthOptionsPanel,
-                this.StandingsFastestWidthSlider,
-                this.StandingsLastWidthSlider,
-                this.StandingsAverageLapWidthSlider);
+                Caption("Breite schnellste Runde"), this.StandingsFastestWidthSlider,
+                Caption("Breite letzte Runde"), this.StandingsLastWidthSlider,
+                Caption("Breite Ø Runde"), this.StandingsAverageLapWidthSlider);
             // Nested panels are filled before this call. Each one is added here only once, as a
             // single child.
             AddChildren(
@@ -863,25 +838,25 @@ namespace BridaLor.Views
                 this.ShowPenaltyStatusCheckBox,
                 this.ShowIRatingColumnCheckBox,
                 this.StandingsColumnOptionsPanel,
-                this.TableColumnOrderItemsControl,
+                Caption("Spaltenreihenfolge"), this.TableColumnOrderItemsControl,
                 this.IRatingOptionsPanel,
                 this.StandingsNameSourcePanel,
                 this.ShowFullDriverNamesCheckBox,
                 this.AlternatingRowsCheckBox,
-                this.AlternatingRowColorComboBox,
-                this.AlternatingRowOpacitySlider,
-                this.StandingsPositionWidthSlider,
-                this.StandingsCarWidthSlider,
-                this.StandingsDriverWidthSlider,
-                this.TableCountryWidthSlider,
-                this.TableCarLogoWidthSlider,
-                this.TableCarLogoSizeSlider,
-                this.TableSafetyRatingWidthSlider,
-                this.TablePenaltyWidthSlider,
-                this.StandingsIRatingWidthSlider,
-                this.IRatingGainWidthSlider,
+                Caption("Farbe der Wechselzeilen"), this.AlternatingRowColorComboBox,
+                Caption("Deckkraft der Wechselzeilen"), this.AlternatingRowOpacitySlider,
+                Caption("Breite Position"), this.StandingsPositionWidthSlider,
+                Caption("Breite Startnummer"), this.StandingsCarWidthSlider,
+                Caption("Breite Fahrer"), this.StandingsDriverWidthSlider,
+                Caption("Breite Land"), this.TableCountryWidthSlider,
+                Caption("Breite Fahrzeuglogo"), this.TableCarLogoWidthSlider,
+                Caption("Größe Fahrzeuglogo"), this.TableCarLogoSizeSlider,
+                Caption("Breite Safety Rating"), this.TableSafetyRatingWidthSlider,
+                Caption("Breite Strafe"), this.TablePenaltyWidthSlider,
+                Caption("Breite iRating"), this.StandingsIRatingWidthSlider,
+                Caption("Breite iRating-Gewinn"), this.IRatingGainWidthSlider,
                 this.StandingsLapColumnWidthOptionsPanel,
-                this.StandingsGapWidthSlider);
+                Caption("Breite Abstand"), this.StandingsGapWidthSlider);
 
             AddChildren(
                 this.DeltaOptionsPanel,
@@ -893,15 +868,15 @@ namespace BridaLor.Views
             AddChildren(
                 this.TrackMapOptionsPanel,
                 this.MapTransparentCheckBox,
-                this.MapRotationSlider,
-                this.MapPlayerColorComboBox,
-                this.MapPlayerSizeSlider,
-                this.MapOtherColorComboBox,
-                this.MapOtherSizeSlider,
-                this.MapTrackWidthSlider,
+                Caption("Drehung"), this.MapRotationSlider,
+                Caption("Farbe eigenes Fahrzeug"), this.MapPlayerColorComboBox,
+                Caption("Größe eigenes Fahrzeug"), this.MapPlayerSizeSlider,
+                Caption("Farbe andere Fahrzeuge"), this.MapOtherColorComboBox,
+                Caption("Größe andere Fahrzeuge"), this.MapOtherSizeSlider,
+                Caption("Streckenbreite"), this.MapTrackWidthSlider,
                 this.MapShowTurnNumbersCheckBox,
                 this.MapTurnNumberBackgroundCheckBox,
-                this.MapTurnLabelSizeSlider,
+                Caption("Größe der Kurvennummern"), this.MapTurnLabelSizeSlider,
                 this.MapShowPitLaneCheckBox,
                 this.MapShowStartFinishCheckBox);
 
@@ -909,49 +884,49 @@ namespace BridaLor.Views
             // therefore hides the lap selectors too.
             AddChildren(
                 this.StandingsLapPrecisionPanel,
-                this.FastestLapDecimalPlacesComboBox,
-                this.LastLapDecimalPlacesComboBox,
-                this.AverageLapDecimalPlacesComboBox);
+                Caption("Nachkommastellen schnellste Runde"), this.FastestLapDecimalPlacesComboBox,
+                Caption("Nachkommastellen letzte Runde"), this.LastLapDecimalPlacesComboBox,
+                Caption("Nachkommastellen Ø Runde"), this.AverageLapDecimalPlacesComboBox);
             AddChildren(
                 this.TimingPrecisionOptionsPanel,
-                this.TimingDecimalPlacesComboBox,
+                Caption("Nachkommastellen"), this.TimingDecimalPlacesComboBox,
                 this.StandingsLapPrecisionPanel);
 
             AddChildren(
                 this.RelativeClassOptionsPanel,
                 this.RelativeOtherClassColorCheckBox,
-                this.RelativeOtherClassColorComboBox,
-                this.RelativeOtherClass2ColorComboBox);
+                Caption("Farbe andere Klasse"), this.RelativeOtherClassColorComboBox,
+                Caption("Farbe dritte Klasse"), this.RelativeOtherClass2ColorComboBox);
 
             // The six class colour selectors and the focused-layout counts sit in one panel. Every
             // selector in it also raises StandingsLayout_Changed.
             AddChildren(
                 this.StandingsLayoutOptionsPanel,
                 this.StandingsTransparentCheckBox,
-                this.StandingsVisibleRowsComboBox,
+                Caption("Sichtbare Zeilen"), this.StandingsVisibleRowsComboBox,
                 this.StandingsMulticlassCheckBox,
-                this.StandingsClassColor1ComboBox,
+                Caption("Klassenfarben"), this.StandingsClassColor1ComboBox,
                 this.StandingsClassColor2ComboBox,
                 this.StandingsClassColor3ComboBox,
                 this.StandingsClassColor4ComboBox,
                 this.StandingsClassColor5ComboBox,
                 this.StandingsClassColor6ComboBox,
                 this.StandingsFocusedLayoutCheckBox,
-                this.StandingsTopCountComboBox,
-                this.StandingsAheadComboBox,
-                this.StandingsBehindComboBox,
-                this.StandingsAverageLapWindowComboBox);
+                Caption("Führende"), this.StandingsTopCountComboBox,
+                Caption("Fahrzeuge davor"), this.StandingsAheadComboBox,
+                Caption("Fahrzeuge dahinter"), this.StandingsBehindComboBox,
+                Caption("Ø Runde über"), this.StandingsAverageLapWindowComboBox);
 
             // Test and demo buttons are locals that only raise their click handlers.
-            var testFuelWarningButton = new Button();
+            var testFuelWarningButton = new Button { Content = "Spritwarnung testen" };
             testFuelWarningButton.Click += this.TestFuelWarningButton_Click;
             AddChildren(
                 this.FuelOptionsPanel,
                 this.FuelVerticalLayoutCheckBox,
                 this.FuelMetricItemsControl,
                 this.ShowFuelLevelBarCheckBox,
-                this.FuelLevelBarColorTextBox,
-                this.FuelLevelBarHeightSlider,
+                Caption("Farbe des Füllstandsbalkens"), this.FuelLevelBarColorTextBox,
+                Caption("Höhe des Füllstandsbalkens"), this.FuelLevelBarHeightSlider,
                 this.FuelLevelBarHeightValueText,
                 this.FuelWarningByPercentCheckBox,
                 this.FuelWarningPercentSlider,
@@ -959,8 +934,8 @@ namespace BridaLor.Views
                 this.FuelWarningByLapsCheckBox,
                 this.FuelWarningLapsSlider,
                 this.FuelWarningLapsValueText,
-                this.FuelWarningColorTextBox,
-                this.FuelWarningMessageTextBox,
+                Caption("Farbe der Warnung"), this.FuelWarningColorTextBox,
+                Caption("Warntext"), this.FuelWarningMessageTextBox,
                 testFuelWarningButton);
 
             AddChildren(
@@ -969,24 +944,27 @@ namespace BridaLor.Views
                 this.WeatherMetricItemsControl,
                 this.WeatherWindArrowCheckBox);
 
-            var twitchChatDemoButton = new Button();
+            var twitchChatDemoButton = new Button { Content = "Twitch-Demonachricht" };
             twitchChatDemoButton.Click += this.TwitchChatDemoButton_Click;
-            var youTubeChatDemoButton = new Button();
+            var youTubeChatDemoButton = new Button { Content = "YouTube-Demonachricht" };
             youTubeChatDemoButton.Click += this.YouTubeChatDemoButton_Click;
-            var clearStreamChatButton = new Button();
+            var clearStreamChatButton = new Button { Content = "Chat leeren" };
+            var youTubeHelpButton = new Button { Content = "Hilfe zum YouTube-API-Schlüssel", Tag = "https://developers.google.com/youtube/v3/getting-started" };
+            youTubeHelpButton.Click += this.OpenYouTubeHelpLink_Click;
             clearStreamChatButton.Click += this.ClearStreamChatButton_Click;
             AddChildren(
                 this.StreamChatOptionsPanel,
-                this.ChatPlatformComboBox,
+                Caption("Plattform"), this.ChatPlatformComboBox,
                 this.StreamChatConnectionStatusText,
-                this.TwitchChannelTextBox,
-                this.YouTubeChannelTextBox,
-                this.YouTubeVideoTextBox,
-                this.YouTubeApiKeyTextBox,
+                Caption("Twitch-Kanal"), this.TwitchChannelTextBox,
+                Caption("YouTube-Kanal"), this.YouTubeChannelTextBox,
+                Caption("YouTube-Video-ID"), this.YouTubeVideoTextBox,
+                Caption("YouTube-API-Schlüssel"), this.YouTubeApiKeyTextBox,
                 this.YouTubeApiKeyTestButton,
+                youTubeHelpButton,
                 this.YouTubeApiStatusText,
-                this.ChatMaximumMessagesSlider,
-                this.ChatMessageSpacingSlider,
+                Caption("Maximale Nachrichten"), this.ChatMaximumMessagesSlider,
+                Caption("Nachrichtenabstand"), this.ChatMessageSpacingSlider,
                 this.ChatShowTimestampCheckBox,
                 this.ChatShowPlatformCheckBox,
                 this.ChatShowBadgesCheckBox,
@@ -997,13 +975,35 @@ namespace BridaLor.Views
                 youTubeChatDemoButton,
                 clearStreamChatButton);
 
-            // The order here is the order shown in the settings column. The selected widget's
-            // title and enable toggle come first.
+            // The order here is the order InitializeGroupedSettings reads by index: [0] the title,
+            // [1] the enable toggle with the driver widget's options, [2-25] label and control
+            // pairs (six colours, font, font size, opacity, corner radius, secondary font size, row
+            // height), [26] the apply button, [27] a separator, [28-31] the content checks and
+            // [32-41] the ten option panels.
+            var accentEditor = CreateColorEditor(this.AccentColorButton, this.AccentColorSwatch, this.AccentColorTextBox);
+            accentEditor.Children.Add(this.AccentColorPopup);
             AddChildren(
                 this.WidgetSettingsRoot,
                 this.SelectedDesignWidgetText,
-                this.SelectedWidgetEnabledToggle,
-                this.DriverWidgetOptions,
+                CreateStack(this.SelectedWidgetEnabledToggle, this.DriverWidgetOptions),
+                Caption("Akzentfarbe"), accentEditor,
+                Caption("Textfarbe"), CreateColorEditor(this.TextColorButton, this.TextColorSwatch, this.TextColorTextBox),
+                Caption("Gedämpfte Textfarbe"), CreateColorEditor(this.MutedTextColorButton, this.MutedTextColorSwatch, this.MutedTextColorTextBox),
+                Caption("Hintergrund"), CreateColorEditor(this.BackgroundColorButton, this.BackgroundColorSwatch, this.BackgroundColorTextBox),
+                Caption("Kopfzeilenhintergrund"), CreateColorEditor(this.HeaderBackgroundColorButton, this.HeaderBackgroundColorSwatch, this.HeaderBackgroundColorTextBox),
+                Caption("Fußzeilenhintergrund"), CreateColorEditor(this.FooterBackgroundColorButton, this.FooterBackgroundColorSwatch, this.FooterBackgroundColorTextBox),
+                Caption("Schriftart"), this.FontFamilyComboBox,
+                CreateRow(Caption("Schriftgröße"), this.FontScaleValueText), this.FontScaleSlider,
+                CreateRow(Caption("Deckkraft"), this.OpacityValueText), this.OpacitySlider,
+                CreateRow(Caption("Eckenradius"), this.CornerRadiusValueText), this.CornerRadiusSlider,
+                CreateRow(Caption("Sekundäre Schriftgröße"), this.SecondaryFontScaleValueText), this.SecondaryFontScaleSlider,
+                CreateRow(Caption("Zeilenhöhe"), this.RowHeightValueText), this.RowHeightSlider,
+                applyDesignToAllWidgetsButton,
+                new Separator(),
+                this.ShowHeaderCheckBox,
+                this.ShowCarNumberCheckBox,
+                this.ShowLicenseCheckBox,
+                this.AnimationsCheckBox,
                 this.SessionInfoOptionsPanel,
                 this.DriverTableOptionsPanel,
                 this.DeltaOptionsPanel,
@@ -1017,6 +1017,168 @@ namespace BridaLor.Views
 
             return this.WidgetSettingsRoot;
         }
+
+        /// <summary>Colours offered by the design colour popup, one per palette button.</summary>
+        private static readonly string[] PaletteColors =
+        [
+            "#FFFF3D2E", "#FFFF6A00", "#FFFFC400", "#FFFFE45C", "#FF00D084", "#FF4ED69C", "#FF00CDEB", "#FF1E88FF",
+            "#FF3F51B5", "#FFB15CFF", "#FFFF4FA3", "#FFFF5C68", "#FFFFFFFF", "#FFF7F8FA", "#FFA2AAB8", "#FF6B7280",
+            "#FF3A3F4B", "#FF20262E", "#FF1D222B", "#FF12151B", "#FF000000", "#E612151B", "#00000000",
+        ];
+
+        /// <summary>Colours offered by the class, marker and row colour selectors.</summary>
+        private static readonly (string Name, string Color)[] SelectableColors =
+        [
+            ("Rot", "#FFFF3D2E"), ("Grün", "#FF00D084"), ("Blau", "#FF1E88FF"), ("Gelb", "#FFFFC400"), ("Violett", "#FFB15CFF"),
+            ("Türkis", "#FF00CDEB"), ("Reines Rot", "#FFFF0000"), ("Dunkelgrau", "#FF20262E"), ("Weiß", "#FFFFFFFF"), ("Schwarz", "#FF000000"),
+        ];
+
+        /// <summary>
+        /// Gives the controls what a markup page would: the widget and button texts, the items of
+        /// the fixed selectors (Tag holds the stored value), the slider ranges in the units the
+        /// settings keep, the switch style of the widget toggles and the editor lists' templates.
+        /// </summary>
+        private void ConfigureLayoutControls()
+        {
+            foreach (var (control, text) in new (ContentControl, string)[]
+            {
+                (this.VisionEnabledCheckBox, "Vision aktiv"), (this.RelativeCheckBox, "Relative"), (this.StandingsCheckBox, "Standings"),
+                (this.TrackMapCheckBox, ""), (this.FuelCheckBox, ""), (this.DeltaBarCheckBox, "Delta"), (this.WeatherCheckBox, ""),
+                (this.IncidentBarCheckBox, "Incidents"), (this.RejoinHelperCheckBox, "Rejoin-Helfer"), (this.StreamChatCheckBox, "Stream-Chat"),
+                (this.SnapToGridCheckBox, "Am Raster ausrichten"), (this.EditPositionsButton, "Positionen bearbeiten"),
+                (this.ShowHeaderCheckBox, "Kopfzeile anzeigen"), (this.ShowCarNumberCheckBox, "Startnummer anzeigen"),
+                (this.ShowLicenseCheckBox, "Lizenz anzeigen"), (this.AnimationsCheckBox, "Animationen"),
+                (this.ShowPositionColumnCheckBox, "Position"), (this.ShowTableCarNumberColumnCheckBox, "Startnummer"),
+                (this.ShowGapColumnCheckBox, "Abstand"), (this.ShowCountryFlagCheckBox, "Landesflagge"), (this.ShowCarModelCheckBox, "Fahrzeuglogo"),
+                (this.ShowSafetyRatingCheckBox, "Safety Rating"), (this.ShowPenaltyStatusCheckBox, "Strafen"), (this.ShowIRatingColumnCheckBox, "iRating"),
+                (this.ShowFastestColumnCheckBox, "Schnellste Runde"), (this.ShowLastColumnCheckBox, "Letzte Runde"), (this.ShowAverageLapColumnCheckBox, "Ø Runde"),
+                (this.ShowFullIRatingCheckBox, "Volles iRating"), (this.WhiteIRatingBackgroundCheckBox, "Weißer iRating-Hintergrund"),
+                (this.ShowIRatingGainCheckBox, "iRating-Gewinn"), (this.ShowFullDriverNamesCheckBox, "Volle Fahrernamen"),
+                (this.AlternatingRowsCheckBox, "Wechselnde Zeilenfarbe"), (this.DeltaTransparentCheckBox, "Transparenter Hintergrund"),
+                (this.DeltaShowLapTimesCheckBox, "Rundenzeiten anzeigen"), (this.MapTransparentCheckBox, "Transparenter Hintergrund"),
+                (this.MapShowTurnNumbersCheckBox, "Kurvennummern"), (this.MapTurnNumberBackgroundCheckBox, "Hintergrund der Kurvennummern"),
+                (this.MapShowPitLaneCheckBox, "Boxengasse"), (this.MapShowStartFinishCheckBox, "Start/Ziel-Linie"),
+                (this.RelativeOtherClassColorCheckBox, "Andere Klassen einfärben"), (this.StandingsTransparentCheckBox, "Transparenter Hintergrund"),
+                (this.StandingsMulticlassCheckBox, "Multiclass"), (this.StandingsFocusedLayoutCheckBox, "Fokus-Ansicht"),
+                (this.FuelVerticalLayoutCheckBox, "Senkrechte Anordnung"), (this.ShowFuelLevelBarCheckBox, "Füllstandsbalken"),
+                (this.FuelWarningByPercentCheckBox, "Warnung nach Prozent"), (this.FuelWarningByLapsCheckBox, "Warnung nach Runden"),
+                (this.WeatherVerticalLayoutCheckBox, "Senkrechte Anordnung"), (this.WeatherWindArrowCheckBox, "Windpfeil"),
+                (this.YouTubeApiKeyTestButton, "Schlüssel testen"), (this.ChatShowTimestampCheckBox, "Uhrzeit"),
+                (this.ChatShowPlatformCheckBox, "Plattform"), (this.ChatShowBadgesCheckBox, "Abzeichen"), (this.ChatAuthorColorsCheckBox, "Autorenfarben"),
+                (this.ChatHideCommandsCheckBox, "Befehle ausblenden"), (this.ChatClearOnControlExitCheckBox, "Beim Beenden leeren"),
+            })
+            {
+                control.Content = text;
+            }
+
+            foreach (var value in new[] { this.FontScaleValueText, this.OpacityValueText, this.CornerRadiusValueText, this.SecondaryFontScaleValueText, this.RowHeightValueText })
+            {
+                value.Margin = new Thickness(8, 6, 0, 2);
+            }
+
+            foreach (var toggle in new[] { this.RelativeCheckBox, this.StandingsCheckBox, this.TrackMapCheckBox, this.FuelCheckBox, this.DeltaBarCheckBox, this.WeatherCheckBox, this.IncidentBarCheckBox, this.RejoinHelperCheckBox, this.StreamChatCheckBox })
+            {
+                toggle.SetResourceReference(StyleProperty, "VisionWidgetSwitchStyle");
+            }
+
+            AddItems(this.PerformanceModeComboBox, ("Eco", "Eco"), ("Ausgewogen", "Balanced"), ("Flüssig", "Smooth"));
+            AddItems(this.ChatPlatformComboBox, ("Twitch", "Twitch"), ("YouTube", "YouTube"), ("Twitch und YouTube", "Both"));
+            AddItems(this.StandingsNameSourceComboBox, ("Fahrer", "Driver"), ("Team", "Team"));
+            foreach (var decimals in new[] { this.TimingDecimalPlacesComboBox, this.FastestLapDecimalPlacesComboBox, this.LastLapDecimalPlacesComboBox, this.AverageLapDecimalPlacesComboBox })
+            {
+                AddItems(decimals, ("0", "0"), ("1", "1"), ("2", "2"), ("3", "3"));
+            }
+            AddItems(this.StandingsTopCountComboBox, ("1", "1"), ("2", "2"), ("3", "3"));
+            AddItems(this.StandingsAverageLapWindowComboBox, ("3 Runden", "3"), ("5 Runden", "5"), ("10 Runden", "10"));
+            foreach (var colors in new[]
+            {
+                this.AlternatingRowColorComboBox, this.MapPlayerColorComboBox, this.MapOtherColorComboBox, this.RelativeOtherClassColorComboBox,
+                this.RelativeOtherClass2ColorComboBox, this.StandingsClassColor1ComboBox, this.StandingsClassColor2ComboBox, this.StandingsClassColor3ComboBox,
+                this.StandingsClassColor4ComboBox, this.StandingsClassColor5ComboBox, this.StandingsClassColor6ComboBox,
+            })
+            {
+                foreach (var (name, color) in SelectableColors)
+                {
+                    colors.Items.Add(new ComboBoxItem { Content = name, Tag = color, Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(color)) });
+                }
+            }
+
+            // Percent sliders hold the scale times 100; the rest hold pixels, degrees, laps or counts.
+            foreach (var (slider, minimum, maximum) in new (Slider, double, double)[]
+            {
+                (this.FontScaleSlider, 50, 200), (this.OpacitySlider, 10, 100), (this.CornerRadiusSlider, 0, 30),
+                (this.SecondaryFontScaleSlider, 50, 200), (this.RowHeightSlider, 20, 80), (this.AlternatingRowOpacitySlider, 0, 100),
+                (this.StandingsPositionWidthSlider, 20, 120), (this.StandingsCarWidthSlider, 20, 120), (this.StandingsDriverWidthSlider, 80, 500),
+                (this.TableCountryWidthSlider, 16, 80), (this.TableCarLogoWidthSlider, 16, 120), (this.TableCarLogoSizeSlider, 12, 80),
+                (this.TableSafetyRatingWidthSlider, 30, 120), (this.TablePenaltyWidthSlider, 30, 120), (this.StandingsIRatingWidthSlider, 30, 120),
+                (this.IRatingGainWidthSlider, 30, 120), (this.StandingsFastestWidthSlider, 50, 160), (this.StandingsLastWidthSlider, 50, 160),
+                (this.StandingsAverageLapWidthSlider, 50, 160), (this.StandingsGapWidthSlider, 40, 160), (this.MapRotationSlider, 0, 360),
+                (this.MapPlayerSizeSlider, 8, 60), (this.MapOtherSizeSlider, 8, 60), (this.MapTrackWidthSlider, 2, 20),
+                (this.MapTurnLabelSizeSlider, 8, 48), (this.FuelLevelBarHeightSlider, 2, 30), (this.FuelWarningPercentSlider, 1, 50),
+                (this.FuelWarningLapsSlider, 0.5, 10), (this.ChatMaximumMessagesSlider, 5, 200), (this.ChatMessageSpacingSlider, 0, 30),
+            })
+            {
+                slider.Minimum = minimum;
+                slider.Maximum = maximum;
+            }
+
+            this.HeaderInfoItemsControl.ItemTemplate = CreateEditorItemTemplate(this.WidgetInfoField_Changed, this.InfoFieldMoveUp_Click, this.InfoFieldMoveDown_Click, "Header", true);
+            this.FooterInfoItemsControl.ItemTemplate = CreateEditorItemTemplate(this.WidgetInfoField_Changed, this.InfoFieldMoveUp_Click, this.InfoFieldMoveDown_Click, "Footer", true);
+            this.FuelMetricItemsControl.ItemTemplate = CreateEditorItemTemplate(this.MetricField_Changed, this.MetricFieldMoveUp_Click, this.MetricFieldMoveDown_Click, "Fuel", true);
+            this.WeatherMetricItemsControl.ItemTemplate = CreateEditorItemTemplate(this.MetricField_Changed, this.MetricFieldMoveUp_Click, this.MetricFieldMoveDown_Click, "Weather", true);
+            this.TableColumnOrderItemsControl.ItemTemplate = CreateEditorItemTemplate(null, this.TableColumnMoveUp_Click, this.TableColumnMoveDown_Click, "Table", false);
+        }
+
+        /// <summary>
+        /// One row of an editor list: with checks, "shown" and "as icon" bound to the item, whose
+        /// Click (raised after the binding wrote the item) runs the change handler; otherwise the
+        /// label alone. Up and down buttons carry the list's name in Tag for the move handlers.
+        /// </summary>
+        private static DataTemplate CreateEditorItemTemplate(RoutedEventHandler? changed, RoutedEventHandler moveUp, RoutedEventHandler moveDown, string list, bool withChecks)
+        {
+            var row = new FrameworkElementFactory(typeof(StackPanel));
+            row.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+            if (withChecks)
+            {
+                foreach (var (path, caption) in new[] { ("IsEnabled", (string?)null), ("UseIcon", "Symbol") })
+                {
+                    var check = new FrameworkElementFactory(typeof(CheckBox));
+                    if (caption == null) check.SetBinding(ContentControl.ContentProperty, new System.Windows.Data.Binding("Label"));
+                    else check.SetValue(ContentControl.ContentProperty, caption);
+                    check.SetBinding(ToggleButton.IsCheckedProperty, new System.Windows.Data.Binding(path));
+                    check.SetValue(MarginProperty, new Thickness(0, 2, 10, 2));
+                    check.AddHandler(ButtonBase.ClickEvent, changed!);
+                    row.AppendChild(check);
+                }
+            }
+            else
+            {
+                var label = new FrameworkElementFactory(typeof(TextBlock));
+                label.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding("Label"));
+                label.SetValue(MarginProperty, new Thickness(0, 2, 10, 2));
+                row.AppendChild(label);
+            }
+            foreach (var (text, handler) in new[] { ("▲", moveUp), ("▼", moveDown) })
+            {
+                var button = new FrameworkElementFactory(typeof(Button));
+                button.SetValue(ContentControl.ContentProperty, text);
+                button.SetValue(TagProperty, list);
+                button.AddHandler(ButtonBase.ClickEvent, handler);
+                row.AppendChild(button);
+            }
+            return new DataTemplate { VisualTree = row };
+        }
+
+        private static void AddItems(ComboBox comboBox, params (string Content, string Tag)[] items)
+        {
+            foreach (var (content, tag) in items)
+            {
+                comboBox.Items.Add(new ComboBoxItem { Content = content, Tag = tag });
+            }
+        }
+
+        /// <summary>A caption above a control of the settings column.</summary>
+        private static TextBlock Caption(string text) => new() { Text = text, Margin = new Thickness(0, 6, 0, 2) };
 
         /// <summary>
         /// Wires one handler to both Checked and Unchecked. Indeterminate is not wired, so a
