@@ -55,6 +55,7 @@ public partial class MainWindow : Window
                 return view;
             },
             [NavigationPage.Hydro] = () => new HydroView(deviceService.Hydro),
+            [NavigationPage.Vision] = () => new VisionView(((App)Application.Current).VisionEngine, _settingsService),
             [NavigationPage.Rumble] = () =>
             {
                 var view = new RumbleView(deviceService.Rumble);
