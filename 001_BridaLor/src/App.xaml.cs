@@ -19,6 +19,9 @@ public partial class App : Application
 
     public UpdateService UpdateService { get; private set; } = null!;
 
+    /// <summary>The team planner's way to the Pitwall page.</summary>
+    public NavigationService NavigationService { get; } = new(AccountSession.Current);
+
     /// <summary>
     /// The one DeviceService: it owns the TelemetryManager, the serial devices and the controllers.
     /// </summary>
@@ -61,6 +64,7 @@ public partial class App : Application
         dashEngine.Start();
         var mainWindow = new MainWindow(SettingsService, DeviceService, dashEngine);
         AccountSession.Current.OpenAccount = () => mainWindow.Navigate(NavigationPage.Account);
+        NavigationService.ShowPitwall = mainWindow.ShowPitwall;
         MainWindow = mainWindow;
         MainWindow.Show();
         VisionEngine.StartEnabledOverlays();

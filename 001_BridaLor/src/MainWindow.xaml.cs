@@ -63,6 +63,7 @@ public partial class MainWindow : Window
                 return view;
             },
             [NavigationPage.Pitwall] = () => new PitwallModuleView(deviceService.Telemetry),
+            [NavigationPage.Teams] = () => new TeamPlannerView(((App)Application.Current).NavigationService),
         };
         dashEngine.OpenStudioRequested += () => Navigate(NavigationPage.Dash);
 
@@ -87,6 +88,15 @@ public partial class MainWindow : Window
     public AppSection CurrentSection { get; private set; } = AppSection.Calnevo;
 
     public NavigationPage CurrentPage { get; private set; } = NavigationPage.Dashboard;
+
+    /// <summary>
+    /// Navigates to the Pitwall page and returns its one view; the team planner opens rooms there.
+    /// </summary>
+    public PitwallModuleView ShowPitwall()
+    {
+        Navigate(NavigationPage.Pitwall);
+        return (PitwallModuleView)_pageViews[NavigationPage.Pitwall];
+    }
 
     public void Navigate(NavigationPage page)
     {

@@ -1,6 +1,7 @@
 // Stand-in for the account service under /account/ (sign-in with a pairing code confirmed in the
-// browser, profile, logout, password and e-mail change). Accounts live in memory. It answers
-// unpaid: a new account holds no entitlement (pitwall, broadcast, teams) and nothing here grants one.
+// browser, profile, logout, password and e-mail change, planned team rooms). Accounts live in
+// memory. It answers unpaid: an account holds no entitlement (pitwall, broadcast, teams) unless a
+// test's own call to test/grants sets it.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 
@@ -13,6 +14,7 @@ public static class AccountEndpoints
         public string Email = "";
         public string Password = "";
         public bool TwoFactorEnabled;
+        public readonly HashSet<string> Entitlements = [];
     }
 
     sealed class PendingLogin
@@ -26,10 +28,13 @@ public static class AccountEndpoints
     sealed record Logout(bool All);
     sealed record PasswordChange(string CurrentPassword, string NewPassword);
     sealed record EmailChange(string Email, string CurrentPassword);
+    sealed record Grant(string Email, string Entitlement);
+    sealed record PlannedRoom(string TeamId, string RaceId, string EntryId, bool Replace);
 
     static readonly ConcurrentDictionary<string, Account> Accounts = new(StringComparer.OrdinalIgnoreCase);
     static readonly ConcurrentDictionary<string, PendingLogin> Logins = new();
     static readonly ConcurrentDictionary<string, Account> Tokens = new();
+    static readonly ConcurrentDictionary<string, (string Code, string Password, string OwnerKey)> PlannedRooms = new();
 
     public static void Map(WebApplication app)
     {
@@ -78,14 +83,14 @@ public static class AccountEndpoints
         account.MapGet("/api/profile", (HttpRequest request) =>
         {
             if (Caller(request) is not { } user) return Error(401, "Nicht angemeldet.");
-            // Unpaid: the shop reports no purchase, so every entitlement stays off.
+            // Unpaid: the shop reports no purchase, so an entitlement is on only where a test set it.
             return Results.Json(new
             {
                 email = user.Email,
                 shopifyLinked = user.Password.Length == 0,
-                pitwall = false,
-                broadcast = false,
-                teamPlanner = false,
+                pitwall = user.Entitlements.Contains("pitwall"),
+                broadcast = user.Entitlements.Contains("broadcast"),
+                teamPlanner = user.Entitlements.Contains("teams"),
                 administrator = false,
                 twoFactorEnabled = user.TwoFactorEnabled
             });
@@ -109,6 +114,27 @@ public static class AccountEndpoints
             foreach (var pair in Tokens.Where(t => t.Value == user && t.Key != BearerOf(request)).ToArray())
                 Tokens.TryRemove(pair.Key, out _);
             return Results.Json(new { message = "Passwort geändert." });
+        });
+
+        // For tests only: grants one entitlement to a signed-up account.
+        account.MapPost("/test/grants", (Grant grant) =>
+        {
+            if (!Accounts.TryGetValue(grant.Email, out var user)) return Error(404, "Unbekanntes Konto.");
+            lock (user.Entitlements) user.Entitlements.Add(grant.Entitlement);
+            return Results.NoContent();
+        });
+
+        // The team room of a planned race entry: the entry keeps its room until a replace asks
+        // for a new one.
+        account.MapPost("/api/teams/rooms", (HttpRequest request, PlannedRoom planned) =>
+        {
+            if (Caller(request) is not { } user) return Error(401, "Nicht angemeldet.");
+            if (!user.Entitlements.Contains("teams")) return Error(403, "Für die Teamverwaltung fehlt die Freigabe.");
+            var key = $"{planned.TeamId}:{planned.RaceId}:{planned.EntryId}";
+            var room = planned.Replace
+                ? PlannedRooms[key] = TeamRoomEndpoints.CreateRoom()
+                : PlannedRooms.GetOrAdd(key, _ => TeamRoomEndpoints.CreateRoom());
+            return Results.Json(new { roomCode = room.Code, accessKey = room.Password, ownerKey = room.OwnerKey });
         });
 
         account.MapPost("/api/email", (HttpRequest request, EmailChange change) =>

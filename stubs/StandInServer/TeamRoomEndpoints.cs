@@ -62,9 +62,7 @@ public static class TeamRoomEndpoints
                 return Refuse(context, 400, "name-required");
             if (body.Password is { } password && (password.Trim() != password || password.Length is < 8 or > 64))
                 return Refuse(context, 400, "password-invalid");
-            var room = new Room { Code = NewCode(), OwnerKey = NewToken() };
-            room.Password = body.Password ?? NewToken();
-            Rooms[room.Code] = room;
+            var room = CreateRoom(body.Password);
             return Results.Json(new { roomCode = room.Code, accessKey = room.Password, ownerKey = room.OwnerKey, customPassword = body.Password is not null });
         });
 
@@ -98,6 +96,15 @@ public static class TeamRoomEndpoints
                 try { await push; } catch (Exception ex) when (ex is WebSocketException or OperationCanceledException) { }
             }
         });
+    }
+
+    /// <summary>Opens a room; the account stand-in uses it for planned team rooms.</summary>
+    internal static (string Code, string Password, string OwnerKey) CreateRoom(string? password = null)
+    {
+        var room = new Room { Code = NewCode(), OwnerKey = NewToken() };
+        room.Password = password ?? NewToken();
+        Rooms[room.Code] = room;
+        return (room.Code, room.Password, room.OwnerKey);
     }
 
     static async Task Push(Room room, Member member, WebSocket socket, CancellationToken token)

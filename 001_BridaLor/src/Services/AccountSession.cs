@@ -54,6 +54,11 @@ public sealed class AccountSession
 
     public string Status { get; private set; }
 
+    /// <summary>
+    /// The account service's address, ending in a slash.
+    /// </summary>
+    public Uri BaseAddress => _baseAddress;
+
     public Action? OpenAccount { get; set; }
 
     public bool HasAccess(string module)

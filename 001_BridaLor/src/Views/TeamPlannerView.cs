@@ -53,6 +53,9 @@ public sealed class TeamPlannerView : System.Windows.Controls.UserControl
         {
             if (!await AccountSession.Current.CheckAccessAsync("teams")) { Locked(); return; }
             if (_gone) return;
+            // The account service's address from the settings: its host, port and scheme are the
+            // only ones the view trusts.
+            var account = AccountSession.Current.BaseAddress;
             _web = new WebView2 { DefaultBackgroundColor = DrawingColor.FromArgb(17, 18, 20) };
             _root.Children.Add(_web);
             // A fixed user data folder keeps the portal's cookies and storage between runs.
@@ -68,34 +71,34 @@ public sealed class TeamPlannerView : System.Windows.Controls.UserControl
             core.Settings.IsStatusBarEnabled = false;
             // The filter only narrows which requests raise the event; the handler below checks
             // host, port and scheme again before adding anything.
-            core.AddWebResourceRequestedFilter("https://pitwall.example/account/*", CoreWebView2WebResourceContext.All);
+            core.AddWebResourceRequestedFilter(account.AbsoluteUri + "*", CoreWebView2WebResourceContext.All);
             core.WebResourceRequested += (_, args) =>
             {
                 if (!Uri.TryCreate(args.Request.Uri, UriKind.Absolute, out var u) ||
-                    u.Host != "pitwall.example" || u.Port != 443 || u.Scheme != "https")
+                    u.Host != account.Host || u.Port != account.Port || u.Scheme != account.Scheme)
                     return;
                 // The bearer token is only added for team pages, the team API and the csrf
                 // endpoint, and only while access holds; other account paths are sent without it.
-                if ((u.AbsolutePath.StartsWith("/account/teams/", StringComparison.Ordinal) ||
-                     u.AbsolutePath.StartsWith("/account/api/teams", StringComparison.Ordinal) ||
-                     u.AbsolutePath == "/account/api/csrf") && AccountSession.Current.HasAccess("teams"))
+                if ((u.AbsolutePath.StartsWith(account.AbsolutePath + "teams/", StringComparison.Ordinal) ||
+                     u.AbsolutePath.StartsWith(account.AbsolutePath + "api/teams", StringComparison.Ordinal) ||
+                     u.AbsolutePath == account.AbsolutePath + "api/csrf") && AccountSession.Current.HasAccess("teams"))
                 {
                     var token = AccountSession.Current.RelayToken(u);
                     if (token != null)
                         args.Request.Headers.SetHeader("Authorization", "Bearer " + token);
                 }
             };
-            // Only https pages under /account/teams/ on port 443 may load in the view; other
+            // Only pages under the account service's teams/ on its scheme, host and port may load; other
             // account pages are cancelled and handed to OpenAccount, and everything else is just
             // cancelled.
             core.NavigationStarting += (_, args) =>
             {
-                if (Uri.TryCreate(args.Uri, UriKind.Absolute, out var uri) && uri.Scheme == "https" &&
-                    uri.Host == "pitwall.example" && uri.Port == 443 &&
-                    uri.AbsolutePath.StartsWith("/account/teams/", StringComparison.Ordinal))
+                if (Uri.TryCreate(args.Uri, UriKind.Absolute, out var uri) && uri.Scheme == account.Scheme &&
+                    uri.Host == account.Host && uri.Port == account.Port &&
+                    uri.AbsolutePath.StartsWith(account.AbsolutePath + "teams/", StringComparison.Ordinal))
                     return;
                 args.Cancel = true;
-                if (args.Uri.StartsWith("https://pitwall.example/account/", StringComparison.Ordinal))
+                if (args.Uri.StartsWith(account.AbsoluteUri, StringComparison.Ordinal))
                     AccountSession.Current.OpenAccount?.Invoke();
             };
             core.NewWindowRequested += (_, args) =>
@@ -109,7 +112,7 @@ public sealed class TeamPlannerView : System.Windows.Controls.UserControl
             };
             core.PermissionRequested += (_, args) => args.State = CoreWebView2PermissionState.Deny;
             core.WebMessageReceived += Message;
-            core.Navigate("https://pitwall.example/account/teams/?desktop=1");
+            core.Navigate(new Uri(account, "teams/?desktop=1").AbsoluteUri);
         }
         catch (Exception exception)
         {
@@ -161,7 +164,7 @@ public sealed class TeamPlannerView : System.Windows.Controls.UserControl
     {
         // Messages are ignored during an open, after unload, from a source outside the team pages,
         // or without access.
-        if (_opening || _gone || !e.Source.StartsWith("https://pitwall.example/account/teams/", StringComparison.Ordinal)
+        if (_opening || _gone || !e.Source.StartsWith(new Uri(AccountSession.Current.BaseAddress, "teams/").AbsoluteUri, StringComparison.Ordinal)
             || !AccountSession.Current.HasAccess("teams"))
             return;
         try
