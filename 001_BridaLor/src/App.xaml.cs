@@ -48,6 +48,7 @@ public partial class App : Application
         DebugLogger.Log("BridaLor starting.");
         Pitwall.PitwallTeamClient.ServerAddress = settings.TeamServerAddress;
         Pitwall.PitwallTeamClient.AccountTokenProvider = AccountSession.Current.RelayToken;
+        DalraTor.RoomService.AccountTokenProvider = AccountSession.Current.RelayToken;
         UpdateService = new UpdateService(new Uri(settings.UpdateServerAddress));
         // A firmware update flashes over the device's own port, so the hub lets go of it first.
         FirmwareUpdateService.ReleasePortAsync = port =>
