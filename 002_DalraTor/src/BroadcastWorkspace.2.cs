@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using Calnevo.Localization;
-using CalnevoApp.Operations;
 
 namespace DalraTor;
 

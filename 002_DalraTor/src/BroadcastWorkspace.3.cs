@@ -7,8 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Calnevo.Localization;
-using CalnevoModuleBroadcast.Automation;
-using CalnevoModuleBroadcast.RaceControl;
 using Media = System.Windows.Media;
 using WinApp = System.Windows.Application;
 
@@ -340,7 +338,7 @@ public partial class BroadcastWorkspace
         _broadcastScreenSources = BroadcastScreenCapture.GetSources();
         ProgramScreenBox.ItemsSource = _broadcastScreenSources;
         _selectedBroadcastScreen = _broadcastScreenSources.FirstOrDefault(
-                item => item.Id == _state.BroadcastScreenId)
+                item => item.DeviceName == _state.BroadcastScreenDeviceName)
             ?? _broadcastScreenSources[0];
         ProgramScreenBox.SelectedItem = _selectedBroadcastScreen;
         CompleteOutputToggle.IsChecked = _state.BroadcastOutputIncludesScreen;

@@ -6,7 +6,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Calnevo.Localization;
 using Microsoft.Win32;
-using SVappsLAB.iRacingTelemetrySDK.Miscellaneous;
+using SVappsLAB.iRacingTelemetrySDK;
 
 namespace DalraTor;
 

@@ -52,7 +52,7 @@ public partial class BroadcastWorkspace : UserControl
             return new LocalComboBoxItem(){Tag = c.Value, Content = c.Label};
         }
 
-        internal g<string, string> CreateSceneEntry(BroadcastScene s, int i)
+        internal (string Nr, string Name) CreateSceneEntry(BroadcastScene s, int i)
         {
             // The scene number is one-based and zero-padded to two digits, so index 0 becomes "01"
             // and index 11 becomes "12".

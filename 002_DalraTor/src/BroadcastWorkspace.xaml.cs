@@ -5,7 +5,6 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using SVappsLAB.iRacingTelemetrySDK;
-using SVappsLAB.iRacingTelemetrySDK.EnumsAndFlags;
 using System.Media;
 using System.Net.Http;
 using System.Net.Http.Json;

@@ -21,7 +21,7 @@ namespace DalraTor {
         // still current; before the first frame this gives null.
         if(info.LastPresentTime==0||resource is null)return _hasFrame?_bitmap:null;
         using(ID3D11Texture2D frame=resource.QueryInterface<ID3D11Texture2D>()){
-          _context.CopyResource(_staging,frame);MappedSubresource map=_context.Map(_staging,0,MapMode.Read,MapFlags.None);
+          _context.CopyResource(_staging,frame);MappedSubresource map=_context.Map(_staging,0,MapMode.Read,Vortice.Direct3D11.MapFlags.None);
           try {
             _bitmap.Lock();
             byte* sourcePixels=(byte*)map.DataPointer;byte* target=(byte*)_bitmap.BackBuffer;int lineBytes=_bitmap.PixelWidth*4;
