@@ -2,6 +2,9 @@ using DalraTor;
 using SVappsLAB.iRacingTelemetrySDK;
 using Xunit;
 
+// The SDK stand-in's feed is one per process; the telemetry tests and these read it in turn.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace BridaLor.Tests.Broadcast;
 
 public class RaceControlServiceTests
