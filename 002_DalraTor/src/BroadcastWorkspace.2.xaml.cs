@@ -379,7 +379,7 @@ public partial class BroadcastWorkspace : UserControl
                 RefreshDecisionHistory(incident);
                 // The workspace is saved before the assignment message is sent, so the broadcast
                 // state matches what is stored.
-                SaveWorkspace(synchronize: true);
+                SaveWorkspace(silent: true);
                 await _room.SendAsync(new RoomMessage { Type = "assignment", Sender = CurrentOperatorName(), Text = incident.Id + ": Untersuchung gestartet.", Incident = incident });
             }
         }

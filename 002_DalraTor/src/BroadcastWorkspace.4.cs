@@ -198,13 +198,13 @@ public partial class BroadcastWorkspace : UserControl
             var commandResult = await SendRaceControlCommandAsync(command, operationId);
             // On failure nothing is audited, saved or announced to the room, so the audit trail
             // only records messages the command layer reported as sent.
-            if (!commandResult.success)
+            if (!commandResult.Success)
             {
                 return commandResult;
             }
 
             AddAudit(item, CurrentOperatorName(), "PRIVATE NACHRICHT AN IRACING", command[(command.IndexOf(' ') + 1)..]);
-            SaveWorkspace(requestPush: true);
+            SaveWorkspace(silent: true);
             await _room.SendAsync(new RoomMessage
             {
                 Type = "incident-message",
@@ -212,7 +212,7 @@ public partial class BroadcastWorkspace : UserControl
                 Text = item.Id + ": private Nachricht an #" + item.CarNumber.TrimStart('#') + " gesendet.",
                 Incident = item
             });
-            return (true, commandResult.message + "\n\nBitte kontrolliere die sichtbare Nachricht in iRacing.");
+            return (true, commandResult.Message + "\n\nBitte kontrolliere die sichtbare Nachricht in iRacing.");
         }
         finally
         {
@@ -262,7 +262,7 @@ public partial class BroadcastWorkspace : UserControl
 
                 AddAudit(existing, "iRacing Live", "DUPLIKAT ZUSAMMENGEFÜHRT", incident.Evidence);
                 _incidentView?.Refresh();
-                SaveWorkspace(requestPush: true);
+                SaveWorkspace(silent: true);
                 await PublishDetectedIncidentAsync(existing);
                 return;
             }
@@ -335,7 +335,7 @@ public partial class BroadcastWorkspace : UserControl
                 AddAudit(incident, "SYSTEM", "SYNCHRONISIERUNG AUSSTEHEND", "Internetraum wird neu verbunden");
             }
 
-            SaveWorkspace(requestPush: true);
+            SaveWorkspace(silent: true);
             AddActivity(incident.Id + " wird nach der Raum-Wiederverbindung synchronisiert");
         }
     }
@@ -372,7 +372,7 @@ public partial class BroadcastWorkspace : UserControl
             AddActivity("SESSIONWECHSEL · " + sessionChange);
             RecordAndShareOperationalLog("SESSIONWECHSEL", sessionChange);
             _raceContext.SelectedIncident = null;
-            SaveWorkspace(requestPush: true);
+            SaveWorkspace(silent: true);
         }
         // The previous snapshot must be replaced only after the flag and session comparisons
         // above, which read the old value.

@@ -109,9 +109,9 @@ public partial class BroadcastWorkspace : UserControl
                 // disconnected.
                 if (RoomConnectionStatusPolicy.IsConnected(s))
                 {
-                    _ = workspace.QueueGuardedTask(workspace.PublishIRacingCapabilityAsync, "iRacing-Bereitschaft synchronisieren");
-                    _ = workspace.QueueGuardedTask(workspace.PublishCameraCatalogAsync, "iRacing-Kameras synchronisieren");
-                    _ = workspace.QueueGuardedTask(workspace.FlushPendingDetectedIncidentsAsync, "Zwischengespeicherte Live-Vorfälle synchronisieren");
+                    workspace.QueueGuardedTask(workspace.PublishIRacingCapabilityAsync, "iRacing-Bereitschaft synchronisieren");
+                    workspace.QueueGuardedTask(workspace.PublishCameraCatalogAsync, "iRacing-Kameras synchronisieren");
+                    workspace.QueueGuardedTask(workspace.FlushPendingDetectedIncidentsAsync, "Zwischengespeicherte Live-Vorfälle synchronisieren");
                 }
                 // Disconnect is detected by German substrings in the status text, so renaming
                 // these status messages silently stops pending commands from being failed.
@@ -165,7 +165,7 @@ public partial class BroadcastWorkspace : UserControl
 
         internal void OnDriverSelectionChanged()
         {
-            _ = workspace.QueueGuardedTask(workspace.SynchronizeDriverSelectionAsync, "Fahrerauswahl synchronisieren");
+            workspace.QueueGuardedTask(workspace.SynchronizeDriverSelectionAsync, "Fahrerauswahl synchronisieren");
             _ = workspace.Dispatcher.BeginInvoke(new Action(RenderAfterSelection));
         }
 
@@ -501,7 +501,7 @@ public partial class BroadcastWorkspace : UserControl
                     MinHeight = 420,
                     Background = new SolidColorBrush(Color.FromRgb(28, 28, 28)),
                     Foreground = Brushes.White,
-                    Content = workspace.BuildOperationsView(inWindow: true)
+                    Content = workspace.BuildOperationsView(detached: true)
                 };
                 workspace._operationsWindow.Resources.MergedDictionaries.Add(BroadcastResources.Create());
                 WindowTheme.UseDarkTitleBar(workspace._operationsWindow);

@@ -62,7 +62,7 @@ public partial class BroadcastWorkspace
 
     private void RefreshDemoRoom()
     {
-        ApplyRoomPresentation(connected: true, owner: true, targeted: true);
+        ApplyRoomPresentation(connected: true, owner: true, active: true);
         DemoParticipantActions.Visibility = Visibility.Visible;
         RoomIntegrationStrip.Visibility = Visibility.Collapsed;
         RoomInviteExpander.Visibility = Visibility.Collapsed;
