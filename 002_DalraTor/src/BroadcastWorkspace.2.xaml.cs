@@ -359,11 +359,12 @@ public partial class BroadcastWorkspace : UserControl
         }
         catch (Exception exception) { return await RejectRemoteCommandAsync("Der iRacing-Befehl konnte nicht übertragen werden: " + exception.Message); }
         finally { _pendingRemoteCommands.Remove(requestId); }
+        Task<(bool, string)> RejectRemoteCommandAsync(string reason) => new CommandFailureScope { workspace = this, requestId = requestId, command = command }.FailAsync(reason);
     }
 
     private async Task<(bool Success, string Message)> SendReplayAndTrackAsync(ReplayControlCommand command)
     {
-        (bool success, string message) = await SendReplayControlCommandAsync(command);
+        (bool success, string message) = await SendReplayControlAsync(command);
         // Only a successful jump to an incident moves the incident into review. Other replay
         // actions are only passed through.
         if (success && command.Action.Equals("jump", StringComparison.OrdinalIgnoreCase) && command.Incident is { } incident)
@@ -440,6 +441,7 @@ public partial class BroadcastWorkspace : UserControl
         }
         (bool success, string sentMessage) = await _iracing.SendAdminCommandAsync(message.Command);
         await ReplyToRemoteCommandAsync(success, sentMessage);
+        Task ReplyToRemoteCommandAsync(bool success, string text) => new RemoteCommandResultScope { workspace = this, message = message }.ReportAsync(success, text);
     }
 
     private static bool IsRemoteCommandAuthorized(string role, string command)

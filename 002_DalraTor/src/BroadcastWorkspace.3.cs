@@ -356,7 +356,7 @@ public partial class BroadcastWorkspace
         _room.RoomCreated += info => Dispatcher.Invoke(() =>
         {
             SaveRoomResume(info);
-            ChatList.Items.Add($"{DateTime.Now:HH:mm}  {RaceControlTexts.RoomPrefix}: {info.RoomId} / {info.EventCode}");
+            ChatList.Items.Add($"{DateTime.Now:HH:mm}  {RaceControlTexts.RoomPrefix}: {info.RoomCode} / {info.AccessCode}");
         });
         _room.ResumeInfoChanged += info => Dispatcher.Invoke(() => SaveRoomResume(info));
         _room.MessageReceived += OnRoomMessage;
@@ -370,11 +370,11 @@ public partial class BroadcastWorkspace
         };
         _raceUiTimer.Tick += (_, _) => { _automation.Tick(); UpdateControlCenterStatus(); };
         _broadcastScreenTimer.Tick += (_, _) => RenderWindowCaptureOutput(null, EventArgs.Empty);
-        _stewardAvailabilityTimer.Tick += (_, _) => PruneStewardAvailability();
+        _stewardAvailabilityTimer.Tick += (_, _) => ProcessExpiredStewardDisconnects();
         _autosaveTimer.Tick += (_, _) =>
         {
             if (_room.IsConnected)
-                _ = PublishRoomStateAsync();
+                _ = SendRoomStateSnapshotAsync();
         };
         {
             var restoredWorkspaces = false;
@@ -388,7 +388,7 @@ public partial class BroadcastWorkspace
                 if (!restoredWorkspaces && _roomResumeInfo is not null)
                 {
                     restoredWorkspaces = true;
-                    try { _ = RestoreCollaborativeSessionAsync(); }
+                    try { _ = ResumeLastRoomAsync(); }
                     catch (Exception ex) { ChatList.Items.Add($"{DateTime.Now:HH:mm}  {RaceControlTexts.RoomResumeUnavailable}: {ex.Message}"); }
                 }
             }

@@ -83,7 +83,7 @@ public partial class BroadcastWorkspace : UserControl
             MessageBoxImage.Warning) == MessageBoxResult.Yes;
     }
 
-    private static void AddAudit(IncidentItem item, string actor, string action, string details)
+    private static void AddAudit(IncidentItem item, string actor, string action, string details = "")
     {
         item.AuditTrail ??= [];
         item.AuditTrail.Add(new IncidentAuditEntry { Actor = string.IsNullOrWhiteSpace(actor) ? "SYSTEM" : actor, Action = action, Details = details });

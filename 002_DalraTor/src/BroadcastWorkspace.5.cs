@@ -37,6 +37,10 @@ namespace DalraTor
             // negative.
             var originX = (viewportWidth - mapWidth) / 2.0;
             var originY = (viewportHeight - mapHeight) / 2.0;
+            var trackMap = new TrackMapScope { originX = originX, originY = originY, mapWidth = mapWidth, mapHeight = mapHeight, workspace = this };
+            double ScreenX(double x) => trackMap.MapX(x);
+            double ScreenY(double y) => trackMap.MapY(y);
+            System.Windows.Shapes.Polyline Poly(IReadOnlyList<MapPoint> points, Brush stroke, double thickness, DoubleCollection? dashes) => trackMap.CreatePolyline(points, stroke, thickness, dashes);
 
             // Without a track map, a circle is drawn: 181 points with radius 0.37 about (0.5,
             // 0.5). Steps of π/90 run from 0 to 2π inclusive, so the last point closes the loop.

@@ -64,7 +64,7 @@ public sealed class RaceAutomationService : IDisposable
         while (Activity.Count > 200) Activity.RemoveAt(Activity.Count - 1);
     }
 
-    /// <summary>Called once a second on the UI thread.</summary>
+    /// <summary>Called by the race UI timer on the UI thread.</summary>
     public void Tick()
     {
         if (!IsArmed) return;
