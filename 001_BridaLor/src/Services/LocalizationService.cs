@@ -100,6 +100,9 @@ public static class LocalizationService
         ["TeamRoleOrganization"] = ("Organisation", "Organisation"),
         ["TeamRoleDriver"] = ("Fahrer", "Driver"),
         ["TeamRoleCandidate"] = ("Anwärter", "Candidate"),
+        ["BroadcastCapture_Start"] = ("Aufnahme starten", "Start capture"),
+        ["BroadcastCapture_Stop"] = ("Aufnahme stoppen", "Stop capture"),
+        ["BroadcastCapture_Crop"] = ("Ausschnitt wählen", "Choose crop"),
     };
 
     private static string _currentLanguage = Normalize(null);

@@ -128,6 +128,24 @@ public partial class BroadcastModuleView : UserControl
 
     public BroadcastModuleView() : this(new TelemetryManager(), null) { }
 
+    /// <summary>
+    /// The one TelemetryManager of the app, and the race layout file whose folder also holds the
+    /// window-capture crop; without a path the first unlock fails closed.
+    /// </summary>
+    public BroadcastModuleView(TelemetryManager telemetry, string? raceLayoutPath)
+    {
+        InitializeComponent();
+        _telemetry = telemetry;
+        _raceLayoutPath = raceLayoutPath!;
+        DescriptionText.Text = L("Broadcast und Rennleitung sind mit der ReKo-/Broadcast-Freigabe deines Kontos verfügbar.",
+            "Broadcast and race control are available with the ReKo / Broadcast access of your account.");
+        PasswordLabel.Text = L("Ein Modulpasswort wird nicht mehr benötigt: Enter oder Freischalten prüft dein Konto.",
+            "A module password is no longer needed: Enter or Unlock checks your account.");
+        PreviewHint.Text = L("Ohne Freigabe bleibt das Modul gesperrt. Die Freigabe verwaltest du unter Mein Account.",
+            "Without access the module stays locked. Manage access under My Account.");
+        UnlockButton.Content = L("Freischalten", "Unlock");
+    }
+
     private void Unlock_Click(object sender, RoutedEventArgs e) => AccountSession.Current.OpenAccount?.Invoke();
 
     private async void StartUnlock_Click(object sender, RoutedEventArgs e) => await UnlockAsync();

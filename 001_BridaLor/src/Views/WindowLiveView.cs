@@ -25,8 +25,8 @@ public sealed class WindowLiveView : StackPanel, IDisposable
     private readonly string _cropPath;
     private readonly Image _preview;
     private readonly ComboBox _windows = new() { MinWidth = 260, Margin = new Thickness(0, 0, 6, 0) };
-    private readonly Button _start = new() { Content = "Aufnahme starten" };
-    private readonly System.Windows.Controls.Primitives.ToggleButton _cropToggle = new() { Content = "Ausschnitt wählen", Margin = new Thickness(6, 0, 0, 0) };
+    private readonly Button _start = new() { Content = LocalizationService.Get("BroadcastCapture_Start") };
+    private readonly System.Windows.Controls.Primitives.ToggleButton _cropToggle = new() { Content = LocalizationService.Get("BroadcastCapture_Crop"), Margin = new Thickness(6, 0, 0, 0) };
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromMilliseconds(33) };
     private Crop _crop = new(0, 0, 1, 1);
     private IntPtr _window;
@@ -64,13 +64,13 @@ public sealed class WindowLiveView : StackPanel, IDisposable
         {
             _timer.Stop();
             _window = IntPtr.Zero;
-            _start.Content = "Aufnahme starten";
+            _start.Content = LocalizationService.Get("BroadcastCapture_Start");
             FrameChanged?.Invoke(null);
             return;
         }
         if (_windows.SelectedItem is not WindowItem item) return;
         _window = item.Handle;
-        _start.Content = "Aufnahme stoppen";
+        _start.Content = LocalizationService.Get("BroadcastCapture_Stop");
         _timer.Start();
     }
 
