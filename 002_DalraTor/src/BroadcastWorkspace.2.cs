@@ -15,6 +15,9 @@ public partial class BroadcastWorkspace : UserControl
 {
     private FrameworkElement BuildOperationsView(bool detached)
     {
+        // The view's controls, shared with the operations-window scope that holds its wiring.
+        LocalTextBlock status = null!; LocalComboBox sections = null!; ComboBox target = null!; bool syncing; ContentControl content = null!; Dictionary<int, UIElement> views = null!;
+        var scope = new OperationsWindowScope { workspace = this };
         var root = new DockPanel
         {
             LastChildFill = true,
@@ -109,12 +112,52 @@ public partial class BroadcastWorkspace : UserControl
         OperationsModeChanged += ApplyOperationsMode;
         ApplyOperationsMode();
         return root;
+
+        OperationsWindowScope Scope()
+        {
+            (scope.target, scope.sections, scope.root, scope.status, scope.content, scope.views) = (target, sections, root, status, content, views);
+            return scope;
+        }
+        Task RefreshDriversAsync() { Scope().SyncTargetCars(); return Task.CompletedTask; }
+        Task TargetChangedAsync() { Scope().OnTargetSelectionChanged(target, null!); return Task.CompletedTask; }
+        void OnSnapshot(RaceControlSnapshot snapshot) => Scope().OnSnapshot(snapshot);
+        void OnSelectionChanged() => Scope().SyncUnlessOverview();
+        void OnPreviewSelectionChanged() => Scope().SyncIfOverview();
+        // Without operations access the view says so; the command paths refuse on their own.
+        void RefreshCommandVisibility() => status.Text = _operationsAccess() ? "" : "Keine Freigabe: Rennbefehle gesperrt.";
+        Button Button(string caption, Func<Task> action) => Scope().CreateActionButton(caption, action);
+        Task OpenStandaloneAsync() => Scope().ShowOperationsWindowAsync();
+        Task ShowSectionAsync() { Scope().OnSectionChanged(sections, null!); return Task.CompletedTask; }
+        // Switching between example and live data rebuilds the sections against the other context.
+        void ApplyOperationsMode()
+        {
+            views.Clear();
+            Scope().SyncTargetCars();
+            Scope().OnSectionChanged(sections, null!);
+            RefreshCommandVisibility();
+        }
     }
 
     private FrameworkElement BuildIncidentDesk(
         TextBlock feedback,
         Func<string, Func<Task>, Button> button)
     {
+        // The desk's controls and review state, shared with the incident review scope.
+        TextBox search = null!, note = null!, reason = null!;
+        ListBox list = null!, notes = null!, votes = null!, audit = null!, evidence = null!;
+        DockPanel detail = null!;
+        TextBlock title = null!, participants = null!, penalty = null!;
+        TabControl tabs = null!;
+        ComboBox assignee = null!;
+        LocalComboBox state = null!, choice = null!;
+        LocalTextBlock consensus = null!;
+        WrapPanel voteButtons = null!, penaltyButtons = null!;
+        IncidentItem? selected = null;
+        bool reviewDirty = false, loadingReview = false;
+        string lastSession = "";
+        // The desk is the operations view's "Vorfälle" section.
+        const string activeSection = "Vorfälle";
+        var review = new IncidentReviewScope { workspace = this, feedback = feedback };
         void Label(Panel parent, string text)
             => parent.Children.Add(new LocalTextBlock
             {
@@ -247,8 +290,8 @@ public partial class BroadcastWorkspace : UserControl
                 return;
             if (string.IsNullOrEmpty(value))
                 return;
-            dynamic item = e.Item;
-            string text = $"{Car(item.DriverNr)} {item.DriverName} {item.Lap} {item.What} {item.Location}";
+            if (e.Item is not IncidentItem item) return;
+            string text = $"{Car(item.CarNumber)} {item.DriverName} {item.Lap} {item.Type} {item.Description}";
             e.Accepted = text.Contains(value,
                 StringComparison.OrdinalIgnoreCase);
         };
@@ -411,7 +454,7 @@ public partial class BroadcastWorkspace : UserControl
                 StringComparison.Ordinal))
                 return;
             lastSession = OperationsContext.SelectedSessionId;
-            if (!IsActive || !string.Equals(activeSection, "Vorfälle",
+            if (!root.IsVisible || !string.Equals(activeSection, "Vorfälle",
                 StringComparison.Ordinal))
                 return;
             await ApplyOperationsFiltersAsync(false);
@@ -431,6 +474,81 @@ public partial class BroadcastWorkspace : UserControl
         }
         ApplyLayout(true);
         return root;
+
+        static string Status(string? status) => (status ?? "").Trim().ToUpperInvariant();
+        static bool IsDecision(string? status) => Status(status) is "GESCHLOSSEN" or "ENTSCHIEDEN";
+        static string Car(string? number) => "#" + (number ?? "").TrimStart('#');
+        StackPanel Tab(string header)
+        {
+            var panel = new StackPanel { Margin = new Thickness(0, 6, 0, 0) };
+            tabs.Items.Add(new TabItem { Header = header, Content = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto } });
+            return panel;
+        }
+        void ReviewInputChanged()
+        {
+            if (!loadingReview) reviewDirty = true;
+        }
+        void Selected()
+        {
+            selected = list.SelectedItem as IncidentItem;
+            reviewDirty = false;
+            if (selected is null) return;
+            OperationsContext.SelectedIncident = selected;
+            PresentIncident(selected);
+        }
+        void PresentIncident(IncidentItem item)
+        {
+            // Edits typed but not saved are kept while another member changes the incident.
+            if (!ReferenceEquals(item, selected) || reviewDirty) return;
+            loadingReview = true;
+            title.Text = $"{item.Id} · {item.Type} · {Car(item.CarNumber)} {item.DriverName}";
+            assignee.SelectedItem = StewardOptions.FirstOrDefault(option => StewardAssignmentPolicy.Matches(item.AssignedTo, option.Name));
+            state.SelectedItem = Status(item.Status);
+            participants.Text = string.Join(", ", (item.Participants ?? []).Select(participant => participant.DisplayName));
+            notes.ItemsSource = (item.InvestigationNotes ?? []).OrderByDescending(entry => entry.Time).ToArray();
+            choice.SelectedItem = DecisionConsensusPolicy.Decisions.FirstOrDefault(decision => decision == item.Decision);
+            votes.ItemsSource = (item.Votes ?? []).ToArray();
+            consensus.Text = IsDecision(item.Status) ? "Entschieden: " + item.Decision : $"{(item.Votes ?? []).Count} Stimme(n)";
+            penalty.Text = string.IsNullOrWhiteSpace(item.PenaltyCommand) ? "—" : item.PenaltyCommand + " · " + item.PenaltyStatus;
+            audit.ItemsSource = (item.AuditTrail ?? []).OrderByDescending(entry => entry.Time).Select(entry => entry.DisplayText).ToArray();
+            evidence.ItemsSource = (item.ReplayEvidence ?? []).ToArray();
+            loadingReview = false;
+        }
+        void OnSelectionChanged()
+        {
+            if (!_overviewExample && !ReferenceEquals(list.SelectedItem, _raceContext.SelectedIncident)) list.SelectedItem = _raceContext.SelectedIncident;
+        }
+        void OnPreviewSelectionChanged()
+        {
+            if (_overviewExample && !ReferenceEquals(list.SelectedItem, _operationsDemo.Context.SelectedIncident)) list.SelectedItem = _operationsDemo.Context.SelectedIncident;
+        }
+        // Narrow views put the details under the list instead of beside it.
+        void ApplyLayout(bool initial = false)
+        {
+            var narrow = root.ActualWidth is > 0 and < 720;
+            root.ColumnDefinitions[0].Width = narrow ? new GridLength(1, GridUnitType.Star) : new GridLength(300);
+            root.ColumnDefinitions[1].Width = narrow ? new GridLength(0) : new GridLength(1, GridUnitType.Star);
+            root.RowDefinitions[1].Height = narrow ? new GridLength(1, GridUnitType.Star) : new GridLength(0);
+            Grid.SetColumn(detail, narrow ? 0 : 1);
+            Grid.SetRow(detail, narrow ? 1 : 0);
+        }
+        async Task OnSelectedAsync(Func<IncidentItem, Task> action)
+        {
+            (review.note, review.reason, review.selected, review.source) = (note, reason, selected, source!);
+            await review.RunOnSelectedAsync(action, null!);
+            reviewDirty = review.reviewDirty;
+        }
+        Task OpenReplayAsync() => OnSelectedAsync(OpenIncidentReplayAsync);
+        Task TakeAsync() => OnSelectedAsync(ClaimIncidentAsync);
+        Task ReleaseAsync() => OnSelectedAsync(ReleaseIncidentAsync);
+        Task SaveAssignAsync() => OnSelectedAsync(item => AssignIncidentFromWorkspaceAsync(item,
+            (assignee.SelectedItem as StewardOption)?.Name ?? "Freie Zuweisung", state.SelectedItem as string ?? IncidentStatus.Open));
+        Task AddInvolvedDriverAsync() => OnSelectedAsync(AddSelectedParticipantAsync);
+        Task SaveNoteAsync() => OnSelectedAsync(review.AddNoteAsync);
+        Task VoteAsync() => OnSelectedAsync(item => SaveDecisionFromWorkspaceAsync(item, choice.SelectedItem as string ?? "", reason.Text));
+        Task DecideAsync() => OnSelectedAsync(item => FinalizeDecisionFromWorkspaceAsync(item, choice.SelectedItem as string ?? "", reason.Text));
+        Task PushPenaltyAsync() => OnSelectedAsync(review.SendPenaltyAsync);
+        Task PenaltyStatusAsync(string step) => OnSelectedAsync(step == "applied" ? ConfirmPenaltyAsync : ReleasePenaltyDispatchAsync);
     }
 
     private static UIElement CompactCommands(UIElement view)
