@@ -277,6 +277,9 @@ public partial class BroadcastModuleView : UserControl
         return LockAsync();
     }
 
+    /// <summary>Saves the running workspace at once; null while the module is locked.</summary>
+    internal string? TryEmergencySave() => _workspace?.TryEmergencySave();
+
     public async Task FailClosedAsync(Exception exception)
     {
         _failedClosed = true;
