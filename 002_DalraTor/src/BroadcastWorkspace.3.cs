@@ -368,8 +368,15 @@ public partial class BroadcastWorkspace
             if (_iracingStatusLogPolicy.ShouldRecord(status, DateTime.UtcNow))
                 Dispatcher.Invoke(() => ChatList.Items.Add($"{DateTime.Now:HH:mm}  iRacing: {RaceControlTexts.Translate(status)}"));
         };
+        // The room and iRacing status, the driver selection and the restore of the additional
+        // work surfaces run through the services scope.
+        var services = new RoomServiceScope { workspace = this, startServices = startServices };
+        _room.StatusChanged += services.OnRoomStatusChanged;
+        _iracing.StatusChanged += services.OnIRacingStatus;
+        _raceContext.SelectionChanged += services.OnDriverSelectionChanged;
+        Loaded += new WorkspaceRestoreScope { services = services }.OnLoaded;
         _raceUiTimer.Tick += (_, _) => { _automation.Tick(); UpdateControlCenterStatus(); };
-        _broadcastScreenTimer.Tick += (_, _) => RenderWindowCaptureOutput(null, EventArgs.Empty);
+        _broadcastScreenTimer.Tick += (_, _) => RefreshBroadcastScreen();
         _stewardAvailabilityTimer.Tick += (_, _) => ProcessExpiredStewardDisconnects();
         _autosaveTimer.Tick += (_, _) =>
         {

@@ -33,7 +33,7 @@ public partial class BroadcastWorkspace
 
     // Timers: race snapshots up to four times a second, the program screen at the output rate.
     private readonly DispatcherTimer _raceUiTimer = new() { Interval = TimeSpan.FromMilliseconds(250) };
-    private readonly DispatcherTimer _broadcastScreenTimer = new() { Interval = TimeSpan.FromMilliseconds(1000d / 60d) };
+    private readonly DispatcherTimer _broadcastScreenTimer = new() { Interval = TimeSpan.FromMilliseconds(1000d / 30d) };
     private readonly DispatcherTimer _stewardAvailabilityTimer = new() { Interval = TimeSpan.FromSeconds(1) };
     private readonly DispatcherTimer _autosaveTimer = new() { Interval = TimeSpan.FromSeconds(30) };
     private readonly DispatcherTimer _operationsAccessTimer = new() { Interval = TimeSpan.FromSeconds(1) };
