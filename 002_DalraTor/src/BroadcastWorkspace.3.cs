@@ -7,8 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Calnevo.Localization;
-using CalnevoModuleBroadcast.Automation;
-using CalnevoModuleBroadcast.RaceControl;
 using Media = System.Windows.Media;
 using WinApp = System.Windows.Application;
 
@@ -340,7 +338,7 @@ public partial class BroadcastWorkspace
         _broadcastScreenSources = BroadcastScreenCapture.GetSources();
         ProgramScreenBox.ItemsSource = _broadcastScreenSources;
         _selectedBroadcastScreen = _broadcastScreenSources.FirstOrDefault(
-                item => item.Id == _state.BroadcastScreenId)
+                item => item.DeviceName == _state.BroadcastScreenDeviceName)
             ?? _broadcastScreenSources[0];
         ProgramScreenBox.SelectedItem = _selectedBroadcastScreen;
         CompleteOutputToggle.IsChecked = _state.BroadcastOutputIncludesScreen;
@@ -358,7 +356,7 @@ public partial class BroadcastWorkspace
         _room.RoomCreated += info => Dispatcher.Invoke(() =>
         {
             SaveRoomResume(info);
-            ChatList.Items.Add($"{DateTime.Now:HH:mm}  {RaceControlTexts.RoomPrefix}: {info.RoomId} / {info.EventCode}");
+            ChatList.Items.Add($"{DateTime.Now:HH:mm}  {RaceControlTexts.RoomPrefix}: {info.RoomCode} / {info.AccessCode}");
         });
         _room.ResumeInfoChanged += info => Dispatcher.Invoke(() => SaveRoomResume(info));
         _room.MessageReceived += OnRoomMessage;
@@ -370,13 +368,20 @@ public partial class BroadcastWorkspace
             if (_iracingStatusLogPolicy.ShouldRecord(status, DateTime.UtcNow))
                 Dispatcher.Invoke(() => ChatList.Items.Add($"{DateTime.Now:HH:mm}  iRacing: {RaceControlTexts.Translate(status)}"));
         };
+        // The room and iRacing status, the driver selection and the restore of the additional
+        // work surfaces run through the services scope.
+        var services = new RoomServiceScope { workspace = this, startServices = startServices };
+        _room.StatusChanged += services.OnRoomStatusChanged;
+        _iracing.StatusChanged += services.OnIRacingStatus;
+        _raceContext.SelectionChanged += services.OnDriverSelectionChanged;
+        Loaded += new WorkspaceRestoreScope { services = services }.OnLoaded;
         _raceUiTimer.Tick += (_, _) => { _automation.Tick(); UpdateControlCenterStatus(); };
-        _broadcastScreenTimer.Tick += (_, _) => RenderWindowCaptureOutput(null, EventArgs.Empty);
-        _stewardAvailabilityTimer.Tick += (_, _) => PruneStewardAvailability();
+        _broadcastScreenTimer.Tick += (_, _) => RefreshBroadcastScreen();
+        _stewardAvailabilityTimer.Tick += (_, _) => ProcessExpiredStewardDisconnects();
         _autosaveTimer.Tick += (_, _) =>
         {
             if (_room.IsConnected)
-                _ = PublishRoomStateAsync();
+                _ = SendRoomStateSnapshotAsync();
         };
         {
             var restoredWorkspaces = false;
@@ -390,7 +395,7 @@ public partial class BroadcastWorkspace
                 if (!restoredWorkspaces && _roomResumeInfo is not null)
                 {
                     restoredWorkspaces = true;
-                    try { _ = RestoreCollaborativeSessionAsync(); }
+                    try { _ = ResumeLastRoomAsync(); }
                     catch (Exception ex) { ChatList.Items.Add($"{DateTime.Now:HH:mm}  {RaceControlTexts.RoomResumeUnavailable}: {ex.Message}"); }
                 }
             }
