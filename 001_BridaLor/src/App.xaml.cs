@@ -46,6 +46,9 @@ public partial class App : Application
         ApplyLanguage();
 
         DebugLogger.Log("BridaLor starting.");
+        DispatcherUnhandledException += (_, args) => WriteCrash("UI", args.Exception);
+        AppDomain.CurrentDomain.UnhandledException += (_, args) => WriteCrash("AppDomain", args.ExceptionObject as Exception ?? new Exception(args.ExceptionObject?.ToString()));
+        TaskScheduler.UnobservedTaskException += (_, args) => WriteCrash("Task", args.Exception);
         Pitwall.PitwallTeamClient.ServerAddress = settings.TeamServerAddress;
         Pitwall.PitwallTeamClient.AccountTokenProvider = AccountSession.Current.RelayToken;
         DalraTor.RoomService.AccountTokenProvider = AccountSession.Current.RelayToken;
@@ -70,6 +73,20 @@ public partial class App : Application
         MainWindow.Show();
         VisionEngine.StartEnabledOverlays();
         _ = StartDevicesAsync();
+    }
+
+    /// <summary>Logs a crash with the Broadcast workspace's emergency save as the recovery.</summary>
+    private void WriteCrash(string source, Exception exception)
+    {
+        string? recovery = null;
+        try
+        {
+            recovery = Dispatcher.CheckAccess()
+                ? (MainWindow as MainWindow)?.TryBroadcastEmergencySave()
+                : Dispatcher.Invoke(() => (MainWindow as MainWindow)?.TryBroadcastEmergencySave());
+        }
+        catch (Exception ex) { recovery = "Notsicherung nicht möglich: " + ex.Message; }
+        DalraTor.CrashLogService.Write(DalraTor.CrashLogService.DefaultPath, source, exception, recovery);
     }
 
     private async Task StartDevicesAsync()

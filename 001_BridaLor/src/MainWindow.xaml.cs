@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using BridaLor.Dash;
@@ -64,6 +65,8 @@ public partial class MainWindow : Window
             },
             [NavigationPage.Pitwall] = () => new PitwallModuleView(deviceService.Telemetry),
             [NavigationPage.Teams] = () => new TeamPlannerView(((App)Application.Current).NavigationService),
+            [NavigationPage.Broadcast] = () => new BroadcastModuleView(deviceService.Telemetry,
+                Path.Combine(Path.GetDirectoryName(SettingsService.DefaultPath)!, "race-control-layout.json")),
         };
         dashEngine.OpenStudioRequested += () => Navigate(NavigationPage.Dash);
 
@@ -79,6 +82,20 @@ public partial class MainWindow : Window
             var button = new Button { Content = page.ToString(), Tag = page, Style = (Style)FindResource("NavButtonStyle") };
             button.Click += (_, _) => Navigate(page);
             NavigationPanel.Children.Add(button);
+        }
+
+        // The Broadcast page's sections follow its button, each opening the page on that section.
+        var broadcastIndex = NavigationPanel.Children.IndexOf(
+            NavigationPanel.Children.OfType<Button>().First(button => NavigationPage.Broadcast.Equals(button.Tag)));
+        foreach (var (section, offset) in new[] { "Broadcast", "RaceControl", "Team" }.Select((section, index) => (section, index + 1)))
+        {
+            var button = new Button { Content = "  " + section, Style = (Style)FindResource("NavButtonStyle") };
+            button.Click += (_, _) =>
+            {
+                Navigate(NavigationPage.Broadcast);
+                (_pageViews.GetValueOrDefault(NavigationPage.Broadcast) as BroadcastModuleView)?.NavigateSection(section);
+            };
+            NavigationPanel.Children.Insert(broadcastIndex + offset, button);
         }
 
         var lastPage = _settingsService.Load().LastPage;
@@ -97,6 +114,10 @@ public partial class MainWindow : Window
         Navigate(NavigationPage.Pitwall);
         return (PitwallModuleView)_pageViews[NavigationPage.Pitwall];
     }
+
+    /// <summary>The Broadcast workspace's emergency save, when the page has been opened and unlocked.</summary>
+    public string? TryBroadcastEmergencySave() =>
+        (_pageViews.GetValueOrDefault(NavigationPage.Broadcast) as BroadcastModuleView)?.TryEmergencySave();
 
     public void Navigate(NavigationPage page)
     {
@@ -166,6 +187,7 @@ public partial class MainWindow : Window
     {
         (_pageViews.GetValueOrDefault(NavigationPage.Wind) as WindView)?.CommitSettings();
         (_pageViews.GetValueOrDefault(NavigationPage.Pitwall) as PitwallModuleView)?.Shutdown();
+        _ = (_pageViews.GetValueOrDefault(NavigationPage.Broadcast) as BroadcastModuleView)?.ShutdownAsync();
         _trayIcon?.Dispose();
         base.OnClosed(e);
     }

@@ -29,4 +29,23 @@ public sealed record RaceControlSnapshot(
     public string SessionType { get; init; } = "";
     public bool IsOnTrack { get; init; }
     public bool AutomationLive { get; init; }
+
+    /// <summary>
+    /// The session the desk works in; the workspace context sets it from SessionKey.
+    /// </summary>
+    public RaceControlSession? Session { get; init; }
+
+    /// <summary>
+    /// Every incident of the session the desk has seen, as the workspace context last pushed them.
+    /// </summary>
+    public IReadOnlyList<IncidentItem> Incidents { get; init; } = [];
 }
+
+public sealed record RaceControlSession(string SessionId);
+
+/// <summary>
+/// What the incident desk asks for: incidents with one of <paramref name="Statuses"/> ("OFFEN" for
+/// the undecided, "ABGESCHLOSSEN" for the decided) whose car, driver, type or text contains
+/// <paramref name="Search"/>.
+/// </summary>
+public sealed record RaceControlFilters(string? Car, string[]? Statuses, string? Steward, bool IncludeArchived, string Search);

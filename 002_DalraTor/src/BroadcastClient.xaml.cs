@@ -319,6 +319,8 @@ public sealed class StewardOption
 {
     public string Name { get; init; } = "";
     public string Role { get; init; } = "Rennkommission";
+    /// <summary>The room member's id; empty for the local steward without a room.</summary>
+    public string UserId { get; init; } = "";
     public override string ToString() => Name + " · " + Role;
 }
 

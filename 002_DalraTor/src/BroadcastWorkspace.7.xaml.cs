@@ -476,7 +476,7 @@ public partial class BroadcastWorkspace : UserControl
                 catch (Exception ex)
                 {
                     AppLog.Warn(ex);
-                    status.Caption = $"{caption.ToUpperInvariant()} FEHLER · {ex.Message}";
+                    status.Text = $"{caption.ToUpperInvariant()} FEHLER · {ex.Message}";
                 }
                 finally
                 {

@@ -78,7 +78,7 @@ public partial class BroadcastWorkspace
                 }
                 foreach (var member in message.Members.Where(member => RaceControlRolePolicy.IsSteward(member.Role)))
                 {
-                    StewardOptions.Add(new StewardOption { Name = member.Name, Role = member.Role });
+                    StewardOptions.Add(new StewardOption { Name = member.Name, Role = member.Role, UserId = member.Id });
                 }
                 if (StewardOptions.Count == 0)
                 {

@@ -181,6 +181,7 @@ public partial class BroadcastWorkspace
         if (_overviewExample != example)
         {
             _overviewExample = example;
+            IOperations.DesignMode = example;
             _automation.Disarm();
             if (example) _operationsDemo.Start(true);
             else _operationsDemo.Stop();

@@ -13,6 +13,7 @@ public sealed class RaceControlWorkspaceContext : INotifyPropertyChanged
     private RaceControlSnapshot _snapshot = null!;
     private RaceCarItem? _selectedCar;
     private IncidentItem? _selectedIncident;
+    private readonly List<IncidentItem> _sessionIncidents = [];
 
     public RaceControlWorkspaceContext(
         ObservableCollection<IncidentItem> incidents,
@@ -20,6 +21,14 @@ public sealed class RaceControlWorkspaceContext : INotifyPropertyChanged
     {
         Incidents = incidents;
         DriverNotes = driverNotes;
+        OperationsClient = new(this);
+        // The desk rebuilds its list from the snapshot's incidents, so every incident it has seen
+        // is kept here, also while a filter hides it.
+        Incidents.CollectionChanged += (_, e) =>
+        {
+            foreach (IncidentItem incident in e.NewItems ?? Array.Empty<IncidentItem>())
+                if (!_sessionIncidents.Contains(incident)) _sessionIncidents.Add(incident);
+        };
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;
@@ -45,6 +54,25 @@ public sealed class RaceControlWorkspaceContext : INotifyPropertyChanged
     public ObservableCollection<RaceCarItem> Cars { get; } = [];
     public ObservableCollection<CameraItem> Cameras { get; } = [];
     public ObservableCollection<DriverNote> DriverNotes { get; }
+    public RaceOperationsClient OperationsClient { get; }
+
+    public string SelectedSessionId => _snapshot?.SessionKey ?? "";
+
+    /// <summary>The car index whose marker was clicked last; -1 when the selection follows live.</summary>
+    public int SelectionSource { get; set; } = -1;
+
+    public void ClearSelection()
+    {
+        SelectedIncident = null;
+        SelectedCar = null;
+    }
+
+    /// <summary>Leaves any picked car or incident, so the views follow the live field again.</summary>
+    public void ReturnToLive()
+    {
+        SelectionSource = -1;
+        ClearSelection();
+    }
 
     public RaceControlSnapshot Snapshot
     {
@@ -108,7 +136,7 @@ public sealed class RaceControlWorkspaceContext : INotifyPropertyChanged
 
         // Assigned after Cars is rebuilt, so PropertyChanged listeners read the new list. Pushing
         // the same instance raises nothing.
-        Snapshot = snapshot;
+        Snapshot = snapshot with { Session = new(snapshot.SessionKey), Incidents = _sessionIncidents.ToArray() };
 
         // The selection is restored by car number. If that car is missing from the new snapshot,
         // SelectedCar becomes null.

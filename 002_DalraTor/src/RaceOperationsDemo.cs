@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics;
+using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 
 namespace DalraTor;
@@ -18,6 +19,11 @@ public sealed class RaceOperationsDemo : IDisposable
         new() { Name = "Jonas", Role = "Rennkommission" },
         new() { Name = "Felix", Role = "Rennkommission" }
     ];
+
+    /// <summary>
+    /// Checked, the desk follows the live selection instead of the example's.
+    /// </summary>
+    public ToggleButton ShowLiveButton { get; } = new() { Content = "Live zeigen" };
 
     public RaceOperationsDemo()
     {
@@ -175,6 +181,16 @@ public sealed class RaceOperationsDemo : IDisposable
         item.AuditTrail.Add(new() { Actor = "Du", Action = action.ToUpperInvariant(), Details = value });
         Context.NotifyIncidentDetailsChanged(item);
         return action == "penalty" ? "Strafversand simuliert – kein iRacing-Befehl." : "";
+    }
+
+    /// <summary>Selects the example incident the desk shows, or clears the selection.</summary>
+    public void ShowSyntheticSelection(IncidentItem? incident) => Context.SelectedIncident = incident;
+
+    /// <summary>While the example runs, its selection follows the driver chosen live.</summary>
+    public void ChangeSelectedDriver(string? driver)
+    {
+        if (Active && driver is not null && Context.Cars.FirstOrDefault(car => car.Driver == driver) is { } car)
+            Context.SelectedCar = car;
     }
 
     public void Dispose() => Stop();

@@ -32,7 +32,9 @@ public sealed class RoomService : IAsyncDisposable
     public string RoomCode { get; private set; } = "";
     public string AccessCode { get; private set; } = "";
     public string OwnerToken { get; private set; } = "";
-    public string LocalParticipantId { get; private set; } = "";
+    private string _localParticipantId = "";
+    /// <summary>Also published as Script.NetInfo.UserId, the identity the incident desk filters by.</summary>
+    public string LocalParticipantId { get => _localParticipantId; private set => Script.NetInfo.UserId = _localParticipantId = value; }
     public string LocalRole { get; private set; } = "Beobachter";
     public bool IsConnected => _socket?.State == WebSocketState.Open;
     public bool HasActiveRoomSession => !_stopping && _sessionCts is { IsCancellationRequested: false } && _baseUri is not null;
@@ -468,5 +470,14 @@ public static class StewardAvailabilityPolicy
                 !currentById.TryGetValue(previous.Id, out var current) ||
                 !RaceControlRolePolicy.IsSteward(current.Role))
             .ToArray();
+    }
+}
+
+/// <summary>This machine's identity in the production room, as RoomService last learned it.</summary>
+public static class Script
+{
+    public static class NetInfo
+    {
+        public static string UserId { get; set; } = "";
     }
 }
