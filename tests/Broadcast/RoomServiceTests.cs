@@ -7,7 +7,7 @@ namespace BridaLor.Tests.Broadcast;
 
 public class RoomServiceTests
 {
-    sealed class Inbox
+    internal sealed class Inbox
     {
         readonly BlockingCollection<RoomMessage> _messages = [];
         public Inbox(RoomService room) => room.MessageReceived += _messages.Add;
