@@ -320,6 +320,7 @@ public partial class BroadcastWorkspace
                 target.FinalDecision = incoming.FinalDecision;
                 target.Votes = (incoming.Votes ?? []).ToList();
                 target.DecisionRevision = Math.Max(target.DecisionRevision, incoming.DecisionRevision);
+                target.ReviewRevision = Math.Max(target.ReviewRevision, incoming.ReviewRevision);
                 if (changed)
                 {
                     AddRemoteAudit(target, message, "FINALISIERT", target.Decision);
