@@ -103,7 +103,12 @@ public partial class BroadcastWorkspace : UserControl
         };
         views = [];
         if (!detached)
+        {
             toolbar.Children.Add(Button("↗", OpenStandaloneAsync));
+            // The hub shows this view, not the workspace's race-control toolbar, so further
+            // race workspaces open from here.
+            toolbar.Children.Add(Button("ARBEITSBEREICH ÖFFNEN", OpenRaceWorkspaceAsync));
+        }
         DockPanel.SetDock(toolbar, Dock.Top);
         root.Children.Add(toolbar);
         root.Children.Add(content);
@@ -127,6 +132,7 @@ public partial class BroadcastWorkspace : UserControl
         void RefreshCommandVisibility() => status.Text = _operationsAccess() ? "" : "Keine Freigabe: Rennbefehle gesperrt.";
         Button Button(string caption, Func<Task> action) => Scope().CreateActionButton(caption, action);
         Task OpenStandaloneAsync() => Scope().ShowOperationsWindowAsync();
+        Task OpenRaceWorkspaceAsync() { OpenRaceWorkspace_Click(this, new RoutedEventArgs()); return Task.CompletedTask; }
         Task ShowSectionAsync() { Scope().OnSectionChanged(sections, null!); return Task.CompletedTask; }
         // Switching between example and live data rebuilds the sections against the other context.
         void ApplyOperationsMode()
@@ -532,23 +538,28 @@ public partial class BroadcastWorkspace : UserControl
             Grid.SetColumn(detail, narrow ? 0 : 1);
             Grid.SetRow(detail, narrow ? 1 : 0);
         }
-        async Task OnSelectedAsync(Func<IncidentItem, Task> action)
+        // In the overview example the same button acts on the demo incident instead.
+        async Task OnSelectedAsync(Func<IncidentItem, Task> action, string demoAction, string value = "", string demoNote = "")
         {
             (review.note, review.reason, review.selected, review.source) = (note, reason, selected, source!);
-            await review.RunOnSelectedAsync(action, null!);
+            await review.RunOnSelectedAsync(action, item => _operationsDemo.Act(item, demoAction, value, demoNote));
             reviewDirty = review.reviewDirty;
         }
-        Task OpenReplayAsync() => OnSelectedAsync(OpenIncidentReplayAsync);
-        Task TakeAsync() => OnSelectedAsync(ClaimIncidentAsync);
-        Task ReleaseAsync() => OnSelectedAsync(ReleaseIncidentAsync);
-        Task SaveAssignAsync() => OnSelectedAsync(item => AssignIncidentFromWorkspaceAsync(item,
-            (assignee.SelectedItem as StewardOption)?.Name ?? "Freie Zuweisung", state.SelectedItem as string ?? IncidentStatus.Open));
-        Task AddInvolvedDriverAsync() => OnSelectedAsync(AddSelectedParticipantAsync);
-        Task SaveNoteAsync() => OnSelectedAsync(review.AddNoteAsync);
-        Task VoteAsync() => OnSelectedAsync(item => SaveDecisionFromWorkspaceAsync(item, choice.SelectedItem as string ?? "", reason.Text));
-        Task DecideAsync() => OnSelectedAsync(item => FinalizeDecisionFromWorkspaceAsync(item, choice.SelectedItem as string ?? "", reason.Text));
-        Task PushPenaltyAsync() => OnSelectedAsync(review.SendPenaltyAsync);
-        Task PenaltyStatusAsync(string step) => OnSelectedAsync(step == "applied" ? ConfirmPenaltyAsync : ReleasePenaltyDispatchAsync);
+        Task OpenReplayAsync() => OnSelectedAsync(OpenIncidentReplayAsync, "replay");
+        Task TakeAsync() => OnSelectedAsync(ClaimIncidentAsync, "claim");
+        Task ReleaseAsync() => OnSelectedAsync(ReleaseIncidentAsync, "release");
+        Task SaveAssignAsync()
+        {
+            var (name, status) = ((assignee.SelectedItem as StewardOption)?.Name ?? "Freie Zuweisung", state.SelectedItem as string ?? IncidentStatus.Open);
+            return OnSelectedAsync(item => AssignIncidentFromWorkspaceAsync(item, name, status), "assign", name, status);
+        }
+        Task AddInvolvedDriverAsync() => OnSelectedAsync(AddSelectedParticipantAsync, "participant");
+        Task SaveNoteAsync() => OnSelectedAsync(review.AddNoteAsync, "note", "", note.Text);
+        string Choice() => choice.SelectedItem as string ?? "";
+        Task VoteAsync() => OnSelectedAsync(item => SaveDecisionFromWorkspaceAsync(item, Choice(), reason.Text), "vote", Choice(), reason.Text);
+        Task DecideAsync() => OnSelectedAsync(item => FinalizeDecisionFromWorkspaceAsync(item, Choice(), reason.Text), "finalize", Choice(), reason.Text);
+        Task PushPenaltyAsync() => OnSelectedAsync(review.SendPenaltyAsync, "penalty");
+        Task PenaltyStatusAsync(string step) => OnSelectedAsync(step == "applied" ? ConfirmPenaltyAsync : ReleasePenaltyDispatchAsync, step == "applied" ? "confirm" : step);
     }
 
     private static UIElement CompactCommands(UIElement view)

@@ -365,7 +365,7 @@ public partial class BroadcastWorkspace
         _iracing.IncidentDetected += OnIncidentDetected;
         _iracing.StatusChanged += status =>
         {
-            if (_iracingStatusLogPolicy.ShouldRecord(status, DateTime.UtcNow))
+            if (_iracingStatusLogPolicy.ShouldLog(status, DateTimeOffset.UtcNow))
                 Dispatcher.Invoke(() => ChatList.Items.Add($"{DateTime.Now:HH:mm}  iRacing: {RaceControlTexts.Translate(status)}"));
         };
         // The room and iRacing status, the driver selection and the restore of the additional
@@ -383,6 +383,7 @@ public partial class BroadcastWorkspace
             if (_room.IsConnected)
                 _ = SendRoomStateSnapshotAsync();
         };
+        _autosaveTimer.Tick += services.OnAutosaveTick;
         {
             var restoredWorkspaces = false;
 

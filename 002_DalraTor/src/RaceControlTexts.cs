@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using BridaLor.Services;
 using Calnevo.Localization;
 
@@ -48,32 +47,4 @@ public static class AppIdentity
 public static class AppLog
 {
     public static void Warn(Exception ex) => DebugLogger.Log("WARN " + ex);
-}
-
-/// <summary>
-/// Keeps repeated status texts out of the logs: one status is recorded when it changes, and the
-/// same status again only after the repeat interval.
-/// </summary>
-public sealed class OperationalStatusLogPolicy
-{
-    static readonly TimeSpan RepeatInterval = TimeSpan.FromSeconds(30);
-    string _lastStatus = "";
-    DateTime _lastRecordedUtc;
-
-    /// <summary>One line, at most 240 characters.</summary>
-    public static string Normalize(string? status)
-    {
-        var text = Regex.Replace(status ?? "", @"\s+", " ").Trim();
-        return text.Length <= 240 ? text : text[..240];
-    }
-
-    public bool ShouldRecord(string? status, DateTime utcNow)
-    {
-        var normalized = Normalize(status);
-        if (normalized.Length == 0) return false;
-        if (normalized == _lastStatus && utcNow - _lastRecordedUtc < RepeatInterval) return false;
-        _lastStatus = normalized;
-        _lastRecordedUtc = utcNow;
-        return true;
-    }
 }

@@ -62,4 +62,18 @@ public class BroadcastPageTests
         Assert.Equal(frame, await http.GetByteArrayAsync(server.Url + "frame.png"));
         Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync(server.Url + "other")).StatusCode);
     }
+
+    [Fact]
+    public void AnIRacingStatusTheChatShowedStillReachesTheLogOnce()
+    {
+        var policy = new OperationalStatusLogPolicy();
+        var now = new DateTime(2026, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+        Assert.True(policy.ShouldLog("Verbunden  mit\niRacing", now));
+        Assert.True(policy.ShouldRecord("Verbunden mit iRacing", now));
+        // The same status again is kept out of the log until the repeat interval has passed.
+        Assert.False(policy.ShouldRecord("Verbunden mit iRacing", now.AddSeconds(29)));
+        Assert.False(policy.ShouldLog("Verbunden mit iRacing", now.AddSeconds(29)));
+        Assert.True(policy.ShouldRecord("Verbunden mit iRacing", now.AddSeconds(30)));
+        Assert.False(policy.ShouldRecord("   ", now.AddMinutes(5)));
+    }
 }
