@@ -13,13 +13,17 @@ namespace BridaLor;
 
 /// <summary>
 /// Navigates over NavigationPage in the Calnevo section and shows TeamShellView in the Team section.
-/// Each page's view is created once and kept. A page without a view in the build is left off.
+/// Each visit builds the page's view anew, as the views detach their handlers on Unloaded; only the
+/// pages that hold connections or a workspace (Pitwall, Broadcast) are created once and kept. A page
+/// without a view in the build is left off.
 /// </summary>
 public partial class MainWindow : Window
 {
     private readonly SettingsService _settingsService;
     private readonly Dictionary<NavigationPage, Func<FrameworkElement>> _pageFactories;
+    private static readonly NavigationPage[] KeptPages = [NavigationPage.Pitwall, NavigationPage.Broadcast];
     private readonly Dictionary<NavigationPage, FrameworkElement> _pageViews = new();
+    private SettingsSection _settingsSection;
     private TeamShellView? _teamShell;
     private Forms.NotifyIcon? _trayIcon;
 
@@ -33,11 +37,12 @@ public partial class MainWindow : Window
             [NavigationPage.Account] = () => new AccountView(),
             [NavigationPage.Settings] = () => new SettingsView(
                 ((App)Application.Current).UpdateService, deviceService,
-                ((App)Application.Current).VisionEngine, ((App)Application.Current).VisionHotkeyService),
+                ((App)Application.Current).VisionEngine, ((App)Application.Current).VisionHotkeyService, _settingsSection),
             [NavigationPage.Telemetry] = () =>
             {
                 var view = new TelemetryView(deviceService.CurrentTelemetry);
                 deviceService.TelemetryUpdated += view.UpdateTelemetry;
+                view.Unloaded += (_, _) => deviceService.TelemetryUpdated -= view.UpdateTelemetry;
                 return view;
             },
             [NavigationPage.Devices] = () => new HomeView(
@@ -51,8 +56,14 @@ public partial class MainWindow : Window
             [NavigationPage.Wind] = () =>
             {
                 var view = new WindView(deviceService.Wind, deviceService.Input, deviceService.WindHotkeys, deviceService.GetWindDevice(), deviceService.CurrentTelemetry);
+                Action devicesChanged = () => Dispatcher.BeginInvoke(() => view.SetDevice(deviceService.GetWindDevice()));
                 deviceService.TelemetryUpdated += view.UpdateTelemetry;
-                deviceService.DevicesChanged += () => Dispatcher.BeginInvoke(() => view.SetDevice(deviceService.GetWindDevice()));
+                deviceService.DevicesChanged += devicesChanged;
+                view.Unloaded += (_, _) =>
+                {
+                    deviceService.TelemetryUpdated -= view.UpdateTelemetry;
+                    deviceService.DevicesChanged -= devicesChanged;
+                };
                 return view;
             },
             [NavigationPage.Hydro] = () => new HydroView(deviceService.Hydro),
@@ -60,7 +71,9 @@ public partial class MainWindow : Window
             [NavigationPage.Rumble] = () =>
             {
                 var view = new RumbleView(deviceService.Rumble);
-                deviceService.DevicesChanged += () => Dispatcher.BeginInvoke(view.UpdateDevice);
+                Action devicesChanged = () => Dispatcher.BeginInvoke(view.UpdateDevice);
+                deviceService.DevicesChanged += devicesChanged;
+                view.Unloaded += (_, _) => deviceService.DevicesChanged -= devicesChanged;
                 return view;
             },
             [NavigationPage.Pitwall] = () => new PitwallModuleView(deviceService.Telemetry),
@@ -73,7 +86,6 @@ public partial class MainWindow : Window
         // The scan runs on App's timer; the Devices page is built anew from each change it finds.
         deviceService.DevicesChanged += () => Dispatcher.BeginInvoke(() =>
         {
-            _pageViews.Remove(NavigationPage.Devices);
             if (CurrentSection == AppSection.Calnevo && CurrentPage == NavigationPage.Devices) Navigate(NavigationPage.Devices);
         });
 
@@ -84,22 +96,44 @@ public partial class MainWindow : Window
             NavigationPanel.Children.Add(button);
         }
 
-        // The Broadcast page's sections follow its button, each opening the page on that section.
-        var broadcastIndex = NavigationPanel.Children.IndexOf(
-            NavigationPanel.Children.OfType<Button>().First(button => NavigationPage.Broadcast.Equals(button.Tag)));
-        foreach (var (section, offset) in new[] { "Broadcast", "RaceControl", "Team" }.Select((section, index) => (section, index + 1)))
+        // The Broadcast and Settings pages' sections follow their buttons, each opening the page on
+        // that section.
+        AddSectionButtons(NavigationPage.Broadcast, ["Broadcast", "RaceControl", "Team"], section =>
         {
-            var button = new Button { Content = "  " + section, Style = (Style)FindResource("NavButtonStyle") };
-            button.Click += (_, _) =>
-            {
-                Navigate(NavigationPage.Broadcast);
-                (_pageViews.GetValueOrDefault(NavigationPage.Broadcast) as BroadcastModuleView)?.NavigateSection(section);
-            };
-            NavigationPanel.Children.Insert(broadcastIndex + offset, button);
-        }
+            Navigate(NavigationPage.Broadcast);
+            (_pageViews.GetValueOrDefault(NavigationPage.Broadcast) as BroadcastModuleView)?.NavigateSection(section);
+        });
+        AddSectionButtons(NavigationPage.Settings, Enum.GetNames<SettingsSection>(), section =>
+        {
+            _settingsSection = Enum.Parse<SettingsSection>(section);
+            Navigate(NavigationPage.Settings);
+            _settingsSection = SettingsSection.General;
+        });
+
+        // The language is saved for the next start and set at once; the views follow LanguageChanged.
+        LanguageComboBox.SelectedValue = LocalizationService.CurrentLanguage;
+        LanguageComboBox.SelectionChanged += (_, _) =>
+        {
+            var settings = _settingsService.Load();
+            settings.Language = (string)LanguageComboBox.SelectedValue;
+            _settingsService.Save(settings);
+            LocalizationService.CurrentLanguage = settings.Language;
+        };
 
         var lastPage = _settingsService.Load().LastPage;
         Navigate(_pageFactories.ContainsKey(lastPage) ? lastPage : NavigationPage.Dashboard);
+    }
+
+    private void AddSectionButtons(NavigationPage page, IEnumerable<string> sections, Action<string> open)
+    {
+        var index = NavigationPanel.Children.IndexOf(
+            NavigationPanel.Children.OfType<Button>().First(button => page.Equals(button.Tag)));
+        foreach (var section in sections)
+        {
+            var button = new Button { Content = "  " + section, Style = (Style)FindResource("NavButtonStyle") };
+            button.Click += (_, _) => open(section);
+            NavigationPanel.Children.Insert(++index, button);
+        }
     }
 
     public AppSection CurrentSection { get; private set; } = AppSection.Calnevo;
@@ -125,7 +159,7 @@ public partial class MainWindow : Window
         if (!_pageViews.TryGetValue(page, out var view))
         {
             view = factory();
-            _pageViews[page] = view;
+            if (KeptPages.Contains(page)) _pageViews[page] = view;
         }
 
         CurrentSection = AppSection.Calnevo;
@@ -183,11 +217,20 @@ public partial class MainWindow : Window
         Hide();
     }
 
+    /// <summary>
+    /// The Broadcast page's shutdown starts while the owned race-workspace windows are still open, so
+    /// it closes them itself and they keep OpenOnStartup for the next start.
+    /// </summary>
+    protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+    {
+        base.OnClosing(e);
+        _ = (_pageViews.GetValueOrDefault(NavigationPage.Broadcast) as BroadcastModuleView)?.ShutdownAsync();
+    }
+
     protected override void OnClosed(EventArgs e)
     {
-        (_pageViews.GetValueOrDefault(NavigationPage.Wind) as WindView)?.CommitSettings();
+        (PageContent.Content as WindView)?.CommitSettings();
         (_pageViews.GetValueOrDefault(NavigationPage.Pitwall) as PitwallModuleView)?.Shutdown();
-        _ = (_pageViews.GetValueOrDefault(NavigationPage.Broadcast) as BroadcastModuleView)?.ShutdownAsync();
         _trayIcon?.Dispose();
         base.OnClosed(e);
     }

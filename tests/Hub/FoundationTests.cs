@@ -63,6 +63,7 @@ public class SettingsServiceTests : IDisposable
         var first = new SettingsService(path);
         var settings = first.Load();
         settings.MinimizeToTray = true;
+        settings.Language = "en";
         settings.Vision = new VisionSettings();
         first.Save(settings);
 
@@ -73,6 +74,7 @@ public class SettingsServiceTests : IDisposable
         File.Copy(path, copy);
         var reloaded = new SettingsService(copy).Load();
         Assert.True(reloaded.MinimizeToTray);
+        Assert.Equal("en", reloaded.Language);
         Assert.NotNull(reloaded.Vision);
     }
 

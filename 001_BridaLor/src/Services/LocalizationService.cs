@@ -103,6 +103,7 @@ public static class LocalizationService
         ["BroadcastCapture_Start"] = ("Aufnahme starten", "Start capture"),
         ["BroadcastCapture_Stop"] = ("Aufnahme stoppen", "Stop capture"),
         ["BroadcastCapture_Crop"] = ("Ausschnitt wählen", "Choose crop"),
+        ["Language"] = ("Sprache", "Language"),
     };
 
     private static string _currentLanguage = Normalize(null);

@@ -13,9 +13,9 @@ public partial class DashIdleScreenView : UserControl
     {
         _engine = engine;
         InitializeComponent();
-        // Subscribes on each load, as the page is kept and shown again, and unsubscribes on unload
-        // so the engine stops calling back into a page that is no longer shown.
-        Loaded += ( _, _ ) => { _engine.StateChanged += Engine_StateChanged; Refresh(); };
+        _engine.StateChanged += Engine_StateChanged;
+        // Unsubscribes on unload so the engine stops calling back into a page that is no longer
+        // shown.
         Unloaded += ( _, _ ) => _engine.StateChanged -= Engine_StateChanged;
         Refresh();
     }

@@ -31,6 +31,8 @@ public partial class HydroView : UserControl
         Loaded += HydroView_Loaded;
         Unloaded += HydroView_Unloaded;
 
+        _hydroController.StateChanged += HydroController_StateChanged;
+
         UpdateView();
 
         _isInitializing = false;
@@ -38,8 +40,6 @@ public partial class HydroView : UserControl
 
     private void HydroView_Loaded(object sender, RoutedEventArgs e)
     {
-        _hydroController.StateChanged += HydroController_StateChanged;
-
         UpdateView();
     }
 

@@ -91,6 +91,11 @@ public WindView(
             _windController.OutputChanged -= WindController_OutputChanged;
             _windController.StaticWindStateChanged -= WindController_StaticWindStateChanged;
             _windHotkeyService.StateChanged -= WindHotkeyService_StateChanged;
+
+            // Loaded is detached as well, so if this same instance is shown again, its
+            // subscriptions and LoadCurrentSettings are not restored.
+            Loaded -= WindView_Loaded;
+            Unloaded -= WindView_Unloaded;
         }
 
         /// <summary>
