@@ -104,7 +104,7 @@ public static class AccountEndpoints
             return Results.Json(new { message = "Abgemeldet." });
         });
 
-        account.MapPost("/api/password", (HttpRequest request, PasswordChange change) =>
+        account.MapPost("/password", (HttpRequest request, PasswordChange change) =>
         {
             if (Caller(request) is not { } user) return Error(401, "Nicht angemeldet.");
             if (user.Password != change.CurrentPassword) return Error(403, "Das aktuelle Passwort stimmt nicht.");
@@ -137,7 +137,7 @@ public static class AccountEndpoints
             return Results.Json(new { roomCode = room.Code, accessKey = room.Password, ownerKey = room.OwnerKey });
         });
 
-        account.MapPost("/api/email", (HttpRequest request, EmailChange change) =>
+        account.MapPost("/email", (HttpRequest request, EmailChange change) =>
         {
             if (Caller(request) is not { } user) return Error(401, "Nicht angemeldet.");
             if (user.Password != change.CurrentPassword) return Error(403, "Das aktuelle Passwort stimmt nicht.");

@@ -16,10 +16,10 @@ public class AccountSessionTests : IClassFixture<StandInServerProcess>
     /// <summary>
     /// Plays the user in the browser: signs in and confirms the pairing code the app showed.
     /// </summary>
-    private static void ConfirmInBrowser(Uri page, string email, string pairingCode)
+    private static void ConfirmInBrowser(Uri page, string email, string pairingCode, string password = "")
     {
         using var http = new HttpClient();
-        var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["pairingCode"] = pairingCode, ["email"] = email });
+        var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["pairingCode"] = pairingCode, ["email"] = email, ["password"] = password });
         http.PostAsync(new Uri(page, "api/login/confirm"), form).Result.EnsureSuccessStatusCode();
     }
 
@@ -32,7 +32,7 @@ public class AccountSessionTests : IClassFixture<StandInServerProcess>
         {
             opened.Add(page);
             ConfirmInBrowser(page, "driver@example.com", code!);
-        });
+        }, teamServer: new Uri("https://teamserver.example"));
 
         await session.LoginWithShopifyAsync(c => code = c, CancellationToken.None);
 
@@ -42,8 +42,9 @@ public class AccountSessionTests : IClassFixture<StandInServerProcess>
         Assert.False(await session.CheckAccessAsync("broadcast"));
         Assert.False(session.HasAccess("pitwall"));
         Assert.False(session.HasAccess("teams"));
-        // The token goes to the account service's own host only.
+        // The token goes to the account service's own host and the team room server only.
         Assert.NotNull(session.RelayToken(new Uri(AccountAddress, "teams/")));
+        Assert.NotNull(session.RelayToken(new Uri("https://teamserver.example/")));
         Assert.Null(session.RelayToken(new Uri("https://relay.example/api/rooms")));
 
         await session.LogoutAsync(false);
@@ -62,11 +63,23 @@ public class AccountSessionTests : IClassFixture<StandInServerProcess>
         Assert.False(await session.CheckAccessAsync("pitwall"));
     }
 
-    [Theory]
-    [InlineData("kurz", "kurz")]
-    [InlineData("lang-genug-123", "lang-genug-124")]
-    public void NewPasswordIsRefusedBeforeAnyRequest(string newPassword, string repeated)
+    [Fact]
+    public async Task PasswordAndEmailChangeAreAcceptedWithTheCurrentPasswordOnly()
     {
-        Assert.Throws<InvalidOperationException>(() => AccountSession.CheckNewPassword(newPassword, repeated));
+        string? code = null;
+        var session = new AccountSession(AccountAddress, openBrowser: page => ConfirmInBrowser(page, "legacy@example.com", code!, "altes-Passwort-1"));
+        await session.LoginWithShopifyAsync(c => code = c, CancellationToken.None);
+
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            session.RequestAsync("password", new { currentPassword = "falsch", newPassword = "neues-Passwort-1" }, true));
+        Assert.Equal("Das aktuelle Passwort stimmt nicht.", refused.Message);
+        await session.RequestAsync("password", new { currentPassword = "altes-Passwort-1", newPassword = "neues-Passwort-1" }, true);
+        await session.CredentialsChangedAsync();
+        Assert.StartsWith("Zugangsdaten geändert", session.Status);
+
+        var changed = await session.RequestAsync("email", new { email = "neu@example.com", currentPassword = "neues-Passwort-1" }, true);
+        Assert.Equal("E-Mail-Adresse geändert: neu@example.com", changed.GetProperty("message").GetString());
+        await session.RefreshAsync();
+        Assert.Equal("neu@example.com", session.Profile!.Email);
     }
 }

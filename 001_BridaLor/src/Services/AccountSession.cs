@@ -22,9 +22,11 @@ public sealed class AccountSession
 
     public static AccountSession Current { get; } = new(
         new Uri(new SettingsService().Load().AccountServiceAddress),
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BridaLor", "account.token"));
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BridaLor", "account.token"),
+        teamServer: new Uri(new SettingsService().Load().TeamServerAddress));
 
     private readonly Uri _baseAddress;
+    private readonly Uri? _teamServer;
     private readonly string? _tokenFile;
     private readonly Action<Uri> _openBrowser;
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(20) };
@@ -33,8 +35,10 @@ public sealed class AccountSession
     /// <param name="baseAddress">The account service, e.g. https://pitwall.example/account/.</param>
     /// <param name="tokenFile">Where the token is kept between runs; null keeps it in memory only.</param>
     /// <param name="openBrowser">Opens the sign-in page; the system browser by default.</param>
-    public AccountSession(Uri baseAddress, string? tokenFile = null, Action<Uri>? openBrowser = null)
+    /// <param name="teamServer">The team room server (TeamServerAddress), which also gets the token.</param>
+    public AccountSession(Uri baseAddress, string? tokenFile = null, Action<Uri>? openBrowser = null, Uri? teamServer = null)
     {
+        _teamServer = teamServer;
         _baseAddress = baseAddress.AbsoluteUri.EndsWith('/') ? baseAddress : new Uri(baseAddress.AbsoluteUri + "/");
         _tokenFile = tokenFile;
         _openBrowser = openBrowser ?? (uri => Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true }));
@@ -88,11 +92,13 @@ public sealed class AccountSession
     }
 
     /// <summary>
-    /// The bearer token, only for the account service's own host.
+    /// The bearer token, only for the account service's own host and the team room server's.
     /// </summary>
     public string? RelayToken(Uri uri) =>
-        uri.IsAbsoluteUri && uri.Scheme == _baseAddress.Scheme && uri.Port == _baseAddress.Port
-        && string.Equals(uri.Host, _baseAddress.Host, StringComparison.OrdinalIgnoreCase) ? _token : null;
+        uri.IsAbsoluteUri && (SameHost(uri, _baseAddress) || _teamServer is not null && SameHost(uri, _teamServer)) ? _token : null;
+
+    private static bool SameHost(Uri uri, Uri host) =>
+        uri.Scheme == host.Scheme && uri.Port == host.Port && string.Equals(uri.Host, host.Host, StringComparison.OrdinalIgnoreCase);
 
     public async Task RefreshAsync()
     {
@@ -157,15 +163,6 @@ public sealed class AccountSession
         using var response = await _http.SendAsync(request);
         await EnsureSuccess(response);
         return await response.Content.ReadFromJsonAsync<JsonElement>(JsonOptions);
-    }
-
-    /// <summary>
-    /// A new password has at least 12 characters and is typed the same twice; otherwise no request is sent.
-    /// </summary>
-    public static void CheckNewPassword(string newPassword, string repeatedPassword)
-    {
-        if (newPassword.Length < 12 || newPassword != repeatedPassword)
-            throw new InvalidOperationException("Mindestens 12 Zeichen verwenden und das neue Passwort identisch wiederholen.");
     }
 
     /// <summary>

@@ -87,7 +87,8 @@ public partial class AccountView : UserControl
         {
             // Validation throws inside Run so its message reaches StatusText through the shared
             // handler.
-            AccountSession.CheckNewPassword(NewPassword.Password, RepeatPassword.Password);
+            if (NewPassword.Password.Length < 12 || NewPassword.Password != RepeatPassword.Password)
+                throw new InvalidOperationException("Mindestens 12 Zeichen verwenden und das neue Passwort identisch wiederholen.");
             try
             {
                 await _account.RequestAsync("password", new { currentPassword = CurrentPassword.Password, newPassword = NewPassword.Password }, true);
