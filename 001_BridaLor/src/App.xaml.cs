@@ -71,7 +71,12 @@ public partial class App : Application
         NavigationService.ShowPitwall = mainWindow.ShowPitwall;
         MainWindow = mainWindow;
         MainWindow.Show();
-        VisionEngine.StartEnabledOverlays();
+        // With "overlay startup" on, the overlays open when iRacing connects; otherwise at the start.
+        TelemetryManager.ProviderConnectionStateChanged += (_, connected) =>
+        {
+            if (connected && SettingsService.Load().Vision?.AutoStartWithIRacing == true) Dispatcher.BeginInvoke(VisionEngine.StartEnabledOverlays);
+        };
+        if (settings.Vision?.AutoStartWithIRacing != true) VisionEngine.StartEnabledOverlays();
         _ = StartDevicesAsync();
     }
 

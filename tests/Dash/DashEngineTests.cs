@@ -102,5 +102,7 @@ public class DashEngineTests : IDisposable
 
         byte[] header = [0x00, 0x2C, 4, 0, 0, 0];
         Assert.Equal([.. header, 0x00, 0xF8, 0x1F, 0x00, .. header, 0x1F, 0x00, 0x00, 0xF8], File.ReadAllBytes(screen));
+        // A path that is no screen is reported as not opened, as DashEngine expects.
+        Assert.Null(DashVoCoreDevice.Open(Path.Combine(_folder, "missing")));
     }
 }

@@ -8,8 +8,11 @@ namespace BridaLor.Tests.Telemetry;
 
 /// <summary>
 /// Drives the real TelemetryManager and IRacingTelemetryProvider through the SDK stand-in's feed.
-/// The feed is one per process, so these tests stay in one class and run one after another.
+/// The feed is one per process, so these tests stay in one class and run one after another; the
+/// class runs apart from the others because the clock test changes the machine's time zone.
 /// </summary>
+[Collection(nameof(TelemetryTests))]
+[CollectionDefinition(nameof(TelemetryTests), DisableParallelization = true)]
 public class TelemetryTests
 {
     private const string Session = "100:200:2";
@@ -116,6 +119,31 @@ public class TelemetryTests
         Assert.Equal(("C. Dahl", 1, 1, 91.5, 0.0), (session.Drivers[3].DisplayName, session.Drivers[3].SessionPosition,
             session.Drivers[3].SessionClassPosition, session.Drivers[3].SessionBestLapTimeSeconds, session.Drivers[3].SessionLastLapTimeSeconds));
         Assert.Equal([new PitwallCameraChoice(4, 1, "TV1 · Main")], sim.Manager.CapturePitwallCameras());
+    }
+
+    [Fact]
+    public async Task InGameClockIsTheSessionsTimeOfDayWhateverTheMachinesTimeZone()
+    {
+        string? zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            await using var sim = new Sim();
+            await sim.Manager.StartAsync();
+            var info = SessionInfo();
+            (info.WeekendInfo!.WeekendOptions!.TimeOfDay, info.WeekendInfo.WeekendOptions.Date) = ("2:07 pm", new DateTime(2026, 5, 1));
+            TelemetryFeed.Send(info);
+            TelemetryFeed.Send(Frame(120));
+            Until(() => sim.Frames.Count == 1);
+
+            Assert.Equal(new DateTime(2026, 5, 1, 14, 7, 0), sim.Sessions.Single().InGameStart);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
     }
 
     [Fact]

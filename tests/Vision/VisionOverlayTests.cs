@@ -34,7 +34,7 @@ public class VisionOverlayTests
         var calculator = new StandingsCalculator();
         calculator.UpdateSession(Session(true, Driver(0), Driver(1), Driver(2)));
 
-        var snapshot = calculator.Calculate(Frame([0.40f, 0.50f, 0.30f], [5, 5, 4], [2, 1, 3]), 3);
+        var snapshot = calculator.Calculate(Frame([0.40f, 0.50f, 0.30f], [5, 5, 4], [2, 1, 3]), new VisionWidgetSettings());
 
         Assert.Equal([1, 0, 2], snapshot.Entries.Select(e => e.CarIdx));
         Assert.Equal(0, snapshot.Entries[0].GapToLeaderSeconds, 3);
@@ -49,12 +49,31 @@ public class VisionOverlayTests
         var calculator = new StandingsCalculator();
         calculator.UpdateSession(Session(true, Driver(0), Driver(1, 2), Driver(2)));
 
-        var snapshot = calculator.Calculate(Frame([0.40f, 0.90f, 0.30f], [5, 5, 5], [2, 1, 3]), 3);
+        var snapshot = calculator.Calculate(Frame([0.40f, 0.90f, 0.30f], [5, 5, 5], [2, 1, 3]), new VisionWidgetSettings());
 
         Assert.True(snapshot.IsMulticlass);
         Assert.Equal(0, snapshot.Entries.Single(e => e.CarIdx == 0).GapToLeaderSeconds, 3);
         Assert.Equal(9, snapshot.Entries.Single(e => e.CarIdx == 2).GapToLeaderSeconds, 3);
         Assert.Equal(2, snapshot.ClassCarCounts[1]);
+    }
+
+    [Fact]
+    public void StandingsAreTrimmedToTheVisibleRowsOrToTheLeadersAndTheCarsAroundThePlayer()
+    {
+        var calculator = new StandingsCalculator();
+        calculator.UpdateSession(Session(true, Enumerable.Range(0, 8).Select(carIdx => Driver(carIdx)).ToArray()));
+        // The player (car 0) runs fifth of eight.
+        var frame = Frame(new float[8], new int[8], [5, 1, 2, 3, 4, 6, 7, 8]);
+
+        var rows = calculator.Calculate(frame, new VisionWidgetSettings { VisibleRows = 3 });
+        var focused = calculator.Calculate(frame, new VisionWidgetSettings
+        {
+            StandingsFocusedLayout = true, StandingsTopCount = 1, StandingsCarsAhead = 1, StandingsCarsBehind = 2, VisibleRows = 3
+        });
+
+        Assert.Equal([1, 2, 3], rows.Entries.Select(e => e.OverallPosition));
+        Assert.Equal([1, 4, 5, 6, 7], focused.Entries.Select(e => e.OverallPosition));
+        Assert.Equal(8, focused.ClassCarCounts[1]);
     }
 
     [Fact]

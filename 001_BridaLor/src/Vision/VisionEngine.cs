@@ -73,7 +73,13 @@ public sealed class VisionEngine : IDisposable
             Apply(kind, window);
         }
 
-        _fuelWarning?.ApplySettings(_settings.GetWidget(VisionWidgetKind.FuelCalculator), _settings.GetThemeForWidget(VisionWidgetKind.FuelCalculator));
+        var fuel = _settings.GetWidget(VisionWidgetKind.FuelCalculator);
+        if (_fuelWarning != null && fuel.FuelWarningWidth > 0 && fuel.FuelWarningHeight > 0)
+        {
+            (_fuelWarning.Left, _fuelWarning.Top, _fuelWarning.Width, _fuelWarning.Height) = (fuel.FuelWarningX, fuel.FuelWarningY, fuel.FuelWarningWidth, fuel.FuelWarningHeight);
+        }
+
+        _fuelWarning?.ApplySettings(fuel, _settings.GetThemeForWidget(VisionWidgetKind.FuelCalculator));
     }
 
     /// <summary>Opens the window of each enabled widget and closes those of disabled ones.</summary>
@@ -162,7 +168,9 @@ public sealed class VisionEngine : IDisposable
 
     public void SetBrowserSourceEnabled(bool enabled)
     {
-        _settings.BrowserSourceEnabled = enabled;
+        var saved = _settingsService.Load();
+        (saved.Vision ??= new VisionSettings()).BrowserSourceEnabled = _settings.BrowserSourceEnabled = enabled;
+        _settingsService.Save(saved);
         _browserServer?.Dispose();
         _browserServer = null;
         _browserTimer.Stop();
@@ -370,7 +378,7 @@ public sealed class VisionEngine : IDisposable
         {
             switch (window)
             {
-                case StandingsOverlayWindow w: w.UpdateSnapshot(_standings.Calculate(frame, _settings.GetWidget(VisionWidgetKind.Standings).StandingsAverageLapWindow), _settings, sessionInfo); break;
+                case StandingsOverlayWindow w: w.UpdateSnapshot(_standings.Calculate(frame, _settings.GetWidget(VisionWidgetKind.Standings)), _settings, sessionInfo); break;
                 case RelativeOverlayWindow w: w.UpdateSnapshot(relative, _settings, sessionInfo); break;
                 case TrackMapOverlayWindow w: w.UpdateSnapshot(_trackMap.Calculate(frame, session), _settings); break;
                 case FuelOverlayWindow w: w.UpdateSnapshot(fuel, _settings, sessionInfo, iRatings); break;

@@ -845,6 +845,7 @@ namespace BridaLor.Telemetry.Providers
             bool hasTime = DateTime.TryParse(
                 options.TimeOfDay, System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.AssumeUniversal |
+                System.Globalization.DateTimeStyles.AdjustToUniversal |
                 System.Globalization.DateTimeStyles.AllowWhiteSpaces,
                 out DateTime clock);
             // Dates within a day of DateTime.MinValue are treated as unset.

@@ -40,7 +40,11 @@ public sealed class StandingsCalculator
         _session = session ?? VisionSessionSnapshot.Empty;
     }
 
-    public StandingsSnapshot Calculate(VisionTelemetryFrame frame, int averageLapWindow)
+    /// <summary>
+    /// Builds the standings and trims them to the widget's rows: the first VisibleRows entries, or
+    /// in the focused layout the top cars and the cars just ahead of and behind the player.
+    /// </summary>
+    public StandingsSnapshot Calculate(VisionTelemetryFrame frame, VisionWidgetSettings widget)
     {
         _pitStatusTracker.Update(frame);
         if (!frame.IsConnected)
@@ -75,7 +79,7 @@ public sealed class StandingsCalculator
             double best = Best(frame, driver);
             (bool hasGap, double gap, int lapsBehind) = _session.IsRaceSession ? RaceGap(frame, driver, leader) : (best > 0 && Best(frame, leader) > 0, best - Best(frame, leader), 0);
             var recent = _lapTimes.GetValueOrDefault(driver.CarIdx);
-            double average = recent is { Count: > 0 } ? recent.TakeLast(Math.Max(1, averageLapWindow)).Average() : 0;
+            double average = recent is { Count: > 0 } ? recent.TakeLast(Math.Max(1, widget.StandingsAverageLapWindow)).Average() : 0;
             int classPosition = At(frame.ClassPosition, driver.CarIdx, 0);
             return new StandingsEntry(
                 driver.CarIdx, Position(frame, driver), classPosition > 0 ? classPosition : driver.SessionClassPosition, driver.DisplayName,
@@ -87,7 +91,11 @@ public sealed class StandingsCalculator
                 best, Last(frame, driver), average, hasGap, gap, lapsBehind);
         }).ToList();
         var classCounts = drivers.GroupBy(driver => driver.CarClassId).ToDictionary(group => group.Key, group => group.Count());
-        return new StandingsSnapshot(true, multiclass, _session.TeamRacing, entries, classCounts);
+        int player = entries.FindIndex(entry => entry.IsPlayer);
+        var shown = !widget.StandingsFocusedLayout ? entries.Take(Math.Max(1, widget.VisibleRows))
+            : entries.Where((_, index) => index < widget.StandingsTopCount ||
+                (player >= 0 && index >= player - widget.StandingsCarsAhead && index <= player + widget.StandingsCarsBehind));
+        return new StandingsSnapshot(true, multiclass, _session.TeamRacing, shown.ToList(), classCounts);
     }
 
     /// <summary>
