@@ -50,6 +50,8 @@ public partial class App : Application
         AppDomain.CurrentDomain.UnhandledException += (_, args) => WriteCrash("AppDomain", args.ExceptionObject as Exception ?? new Exception(args.ExceptionObject?.ToString()));
         TaskScheduler.UnobservedTaskException += (_, args) => WriteCrash("Task", args.Exception);
         Pitwall.PitwallTeamClient.ServerAddress = settings.TeamServerAddress;
+        Vision.Chat.StreamChatClient.TwitchChatAddress = new Uri(settings.TwitchChatAddress);
+        Vision.Chat.StreamChatClient.YouTubeApiAddress = new Uri(settings.YouTubeApiAddress);
         Pitwall.PitwallTeamClient.AccountTokenProvider = AccountSession.Current.RelayToken;
         DalraTor.RoomService.AccountTokenProvider = AccountSession.Current.RelayToken;
         UpdateService = new UpdateService(new Uri(settings.UpdateServerAddress));

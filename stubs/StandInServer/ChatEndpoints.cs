@@ -13,7 +13,7 @@ public static class ChatEndpoints
     private sealed record ChatPost(string Author, string Text);
     private sealed record Viewer(WebSocket Socket, SemaphoreSlim Gate) { public string? Channel { get; set; } }
 
-    private static readonly ConcurrentDictionary<Viewer, byte> TwitchViewers = new();
+    private static readonly ConcurrentDictionary<WebSocket, Viewer> TwitchViewers = new();
     private static readonly ConcurrentDictionary<string, List<object>> YouTubeChats = new();
     private static readonly ConcurrentDictionary<string, byte> YouTubeKeys = new();
 
@@ -23,7 +23,7 @@ public static class ChatEndpoints
         {
             if (!context.WebSockets.IsWebSocketRequest) { context.Response.StatusCode = 400; return; }
             var viewer = new Viewer(await context.WebSockets.AcceptWebSocketAsync(), new SemaphoreSlim(1));
-            TwitchViewers[viewer] = 0;
+            TwitchViewers[viewer.Socket] = viewer;
             var buffer = new byte[4096];
             try
             {
@@ -39,11 +39,11 @@ public static class ChatEndpoints
                 }
             }
             catch (Exception ex) when (ex is WebSocketException or OperationCanceledException) { }
-            finally { TwitchViewers.TryRemove(viewer, out _); }
+            finally { TwitchViewers.TryRemove(viewer.Socket, out _); }
         });
         app.MapPost("/chat/twitch/{channel}", async (string channel, ChatPost post) =>
         {
-            var viewers = TwitchViewers.Keys.Where(v => string.Equals(v.Channel, channel, StringComparison.OrdinalIgnoreCase)).ToList();
+            var viewers = TwitchViewers.Values.Where(v => string.Equals(v.Channel, channel, StringComparison.OrdinalIgnoreCase)).ToList();
             string login = post.Author.ToLowerInvariant();
             foreach (var viewer in viewers)
                 await SendAsync(viewer, $"@badges=;color=#1E90FF;display-name={post.Author} :{login}!{login}@{login}.tmi.twitch.tv PRIVMSG #{channel} :{post.Text}");

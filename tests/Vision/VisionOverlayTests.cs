@@ -8,6 +8,7 @@ using BridaLor.Vision.Fuel;
 using BridaLor.Vision.Relative;
 using BridaLor.Vision.Standings;
 using BridaLor.Vision.Telemetry;
+using BridaLor.Vision.TrackMap;
 using Xunit;
 
 namespace BridaLor.Tests.Vision;
@@ -87,6 +88,62 @@ public class VisionOverlayTests
         Assert.Equal([1, 0, 2], snapshot.Entries.Select(e => e.CarIdx));
         Assert.True(snapshot.Entries[0].GapSeconds < 0 && snapshot.Entries[2].GapSeconds > 0);
         Assert.True(snapshot.Entries[1].IsReference);
+    }
+
+    /// <summary>A lap's samples over the ground, (east, north) in metres around 37° N 121.75° W.</summary>
+    private static IEnumerable<VisionTelemetryFrame> Lap(Func<double, (double East, double North)> place, Func<double, bool>? onPitRoad = null) =>
+        Enumerable.Range(0, 1000).Select(sample => sample / 1000.0).Select(distance => Frame([(float)distance], [1], [1]) with
+        {
+            LapDistancePercent = (float)distance, PlayerIsOnTrack = true, PlayerOnPitRoad = onPitRoad?.Invoke(distance) == true,
+            Latitude = 37 + place(distance).North / 6371000 * 180 / Math.PI,
+            Longitude = -121.75 + place(distance).East / (6371000 * Math.Cos(37 * Math.PI / 180)) * 180 / Math.PI
+        });
+
+    [Fact]
+    public void TrackMapOfACircularTrackIsRoundWithThePlayerOnIt()
+    {
+        var calculator = new TrackMapCalculator(Directory.CreateTempSubdirectory("trackmap-").FullName);
+        var session = Session(true, Driver(0)) with { TrackName = "circle" };
+        var snapshot = TrackMapSnapshot.Disconnected;
+        foreach (var frame in Lap(distance => (500 * Math.Cos(2 * Math.PI * distance), 500 * Math.Sin(2 * Math.PI * distance))))
+            snapshot = calculator.Calculate(frame, session);
+
+        // 1000 m across fit the canvas's 550 of 650 units: a circle of 275 around the centre.
+        Assert.True(snapshot.IsLearnedTrack);
+        Assert.All(snapshot.Path, point => Assert.InRange(Math.Sqrt(Math.Pow(point.X * 1000 - 500, 2) + Math.Pow(point.Y * 650 - 325, 2)), 273, 276));
+        var player = Assert.Single(snapshot.Markers);
+        Assert.Equal((0.775, 0.5), (player.Point.X, player.Point.Y), (a, b) => Math.Abs(a.Item1 - b.Item1) < 0.005 && Math.Abs(a.Item2 - b.Item2) < 0.005);
+    }
+
+    [Fact]
+    public void TrackMapLearnsThePitLaneFromAPitVisitAndNumbersTheCornersInDrivingOrder()
+    {
+        // An 800 m square driven anticlockwise from the middle of its south side; the pit lane runs
+        // 30 m inside that side, from 0.93 of the second lap to 0.07 of the third.
+        static (double, double) Square(double distance)
+        {
+            double s = distance * 3200;
+            return s < 400 ? (s, -400) : s < 1200 ? (400, s - 800) : s < 2000 ? (1600 - s, 400) : s < 2800 ? (-400, 2400 - s) : (s - 3200, -400);
+        }
+        static (double, double) Pit(double distance) => distance is > 0.93 or < 0.07 ? (Square(distance).Item1, -370) : Square(distance);
+        string folder = Directory.CreateTempSubdirectory("trackmap-").FullName;
+        var calculator = new TrackMapCalculator(folder);
+        var session = Session(true, Driver(0)) with { TrackName = "square", TurnCount = 4 };
+        var snapshot = TrackMapSnapshot.Disconnected;
+        foreach (var frame in Lap(Square).Concat(Lap(Pit, distance => distance > 0.93)).Concat(Lap(Pit, distance => distance < 0.07).Take(200)))
+            snapshot = calculator.Calculate(frame, session);
+
+        // The square spans 550 units from (225, 50); the pit lane lies at 370 m south, from its
+        // entry in the west to its exit in the east.
+        Assert.All(snapshot.PitPath, point => Assert.Equal((50 + 770 * 0.6875) / 650, point.Y, 3));
+        Assert.True(snapshot.PitPath[0].X < 0.4 && snapshot.PitPath[^1].X > 0.6);
+        Assert.Equal([1, 2, 3, 4], snapshot.Turns.Select(turn => turn.Number));
+        Assert.Equal([(0.775, 0.923), (0.775, 0.077), (0.225, 0.077), (0.225, 0.923)], snapshot.Turns.Select(turn => (turn.Point.X, turn.Point.Y)),
+            (a, b) => Math.Abs(a.Item1 - b.Item1) < 0.005 && Math.Abs(a.Item2 - b.Item2) < 0.005);
+
+        // Saved and loaded again, the map needs no more learning.
+        var loaded = new TrackMapCalculator(folder).Calculate(Frame([0.5f], [1], [1]), session);
+        Assert.Equal((true, snapshot.PitPath.Count, 4), (loaded.IsLearnedTrack, loaded.PitPath.Count, loaded.Turns.Count));
     }
 
     [Fact]

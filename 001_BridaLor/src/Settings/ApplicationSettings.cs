@@ -45,6 +45,14 @@ public sealed class ApplicationSettings
     public string UpdateServerAddress { get; set; } = "https://pitwall.example/updates/";
 
     /// <summary>
+    /// Where the chat overlay reads Twitch chat (IRC over WebSocket) and the YouTube Data API
+    /// (ending in a slash).
+    /// </summary>
+    public string TwitchChatAddress { get; set; } = "wss://irc-ws.chat.twitch.tv:443";
+
+    public string YouTubeApiAddress { get; set; } = "https://www.googleapis.com/youtube/v3/";
+
+    /// <summary>
     /// The Hydro pump's power in percent and the button that pumps while held.
     /// </summary>
     public int HydroPumpPower { get; set; } = 100;
