@@ -135,7 +135,7 @@ public static class TeamRoomEndpoints
         {
             ["protocolVersion"] = Protocol, ["selfId"] = self.Id, ["roomCode"] = room.Code, ["ownerId"] = room.OwnerId,
             ["selfRoleSwitch"] = room.SelfRoles, ["notes"] = room.Notes, ["notesRevision"] = room.NotesRevision,
-            ["transferId"] = room.TransferTo == self.Id ? room.TransferId : null,
+            ["transferId"] = room.TransferTo == self.Id || room.OwnerId == self.Id ? room.TransferId : null, ["transferTo"] = room.TransferTo,
             ["pitResult"] = self.PitResult?.DeepClone(), ["pitDelivery"] = self.Delivery?.DeepClone(), ["members"] = members
         };
     }

@@ -8,15 +8,16 @@ namespace BridaLor.Tests.Pitwall;
 public class PitwallPageTests
 {
     [Fact]
-    public void MoveAndResizeSnapToANeighbourEdgeAndPlacementsStayOnTheCanvas()
+    public void MoveAndResizeSnapToANeighbourEdgeOrTheGridAndPlacementsStayOnTheCanvas()
     {
         var others = new[] { new PitwallWidgetPlacement(200, 0, 300, 100) };
         var resized = PitwallLayoutTools.Snap(new PitwallWidgetPlacement(0, 0, 195, 94), others, resize: true);
         Assert.Equal(new PitwallWidgetPlacement(0, 0, 200, 100), resized);
+        // Edges with no neighbour in reach go to the 8-px grid.
         var far = PitwallLayoutTools.Snap(new PitwallWidgetPlacement(0, 300, 150, 94), others, resize: true);
-        Assert.Equal(new PitwallWidgetPlacement(0, 300, 150, 94), far);
-        // A move snaps the edge that has a neighbour within reach, even when the other edge has none.
-        Assert.Equal(new PitwallWidgetPlacement(0, 300, 150, 94), PitwallLayoutTools.Snap(new PitwallWidgetPlacement(7, 300, 150, 94), others, resize: false));
+        Assert.Equal(new PitwallWidgetPlacement(0, 300, 152, 92), far);
+        // A move snaps the edge that has a neighbour within reach, the other axis to the grid.
+        Assert.Equal(new PitwallWidgetPlacement(0, 296, 150, 94), PitwallLayoutTools.Snap(new PitwallWidgetPlacement(7, 299, 150, 94), others, resize: false));
         Assert.Equal(new PitwallWidgetPlacement(0, 0, 240, 6000), new PitwallWidgetPlacement(-5, double.NaN, 50, 9000).Normalize("Map"));
         Assert.Equal(new PitwallWidgetPlacement(0, 0, 120, 40), new PitwallWidgetPlacement(0, 0, 50, 10).Normalize("Time"));
     }

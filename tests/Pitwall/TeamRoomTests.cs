@@ -58,6 +58,39 @@ public class TeamRoomTests(StandInServerProcess server) : IClassFixture<StandInS
     }
 
     [Fact]
+    public async Task NotesSavedByOneMemberReachTheOtherAndAStaleRevisionIsRefused()
+    {
+        await using PitwallTeamClient engineer = new(), driver = new();
+        await engineer.CreateAsync(server.BaseAddress.ToString(), "Eng", "Box 4");
+        await driver.JoinAsync(server.BaseAddress.ToString(), "Drv", engineer.RoomCode, engineer.AccessKey);
+        await Until(() => engineer.State);
+
+        await engineer.SaveNotesAsync("Box in Runde 12", engineer.State!.NotesRevision);
+        var seen = await Until(() => driver.State is { NotesRevision: 1 } state ? state : null);
+        Assert.Equal("Box in Runde 12", seen.Notes);
+        // One socket keeps the order: the stale save comes first and must not count.
+        await driver.SaveNotesAsync("veraltet", 0);
+        await driver.SaveNotesAsync("Reifen wechseln", 1);
+        Assert.Equal(2, (await Until(() => engineer.State is { Notes: "Reifen wechseln" } state ? state : null)).NotesRevision);
+    }
+
+    [Fact]
+    public async Task AnAcceptedOwnershipOfferMovesTheOwner()
+    {
+        await using PitwallTeamClient owner = new(), member = new();
+        await owner.CreateAsync(server.BaseAddress.ToString(), "Eng", "Box 5");
+        await member.JoinAsync(server.BaseAddress.ToString(), "Drv", owner.RoomCode, owner.AccessKey);
+        var creator = (await Until(() => owner.State)).SelfId;
+        var self = (await Until(() => member.State)).SelfId;
+        Assert.Equal(creator, member.State!.OwnerId);
+
+        await owner.OfferOwnershipAsync(self);
+        await member.AcceptOwnershipAsync(await Until(() => member.State?.TransferId));
+
+        Assert.Equal(self, (await Until(() => owner.State?.OwnerId == self ? owner.State : null)).OwnerId);
+    }
+
+    [Fact]
     public async Task AWrongRoomPasswordIsRefused()
     {
         await using PitwallTeamClient engineer = new(), driver = new();

@@ -102,12 +102,12 @@ public sealed record PitwallWidgetPlacement(double X, double Y, double Width, do
 
 public static class PitwallLayoutTools
 {
-    private const double Reach = 10, Gap = 12;
+    private const double Reach = 10, Gap = 12, Grid = 8;
 
     /// <summary>
     /// Snaps a dragged widget to the other widgets: a moved widget's edges to their edges (or one
     /// card gap beside them), a resized widget's right and bottom edges the same way, when within
-    /// 10 px.
+    /// 10 px; an edge with no neighbour in reach goes to the 8-px grid.
     /// </summary>
     public static PitwallWidgetPlacement Snap(PitwallWidgetPlacement placement, IEnumerable<PitwallWidgetPlacement> others, bool resize)
     {
@@ -117,8 +117,8 @@ public static class PitwallLayoutTools
         if (resize)
             return placement with
             {
-                Width = (Nearest(placement.X + placement.Width, xs) ?? placement.X + placement.Width) - placement.X,
-                Height = (Nearest(placement.Y + placement.Height, ys) ?? placement.Y + placement.Height) - placement.Y
+                Width = (Nearest(placement.X + placement.Width, xs) ?? OnGrid(placement.X + placement.Width)) - placement.X,
+                Height = (Nearest(placement.Y + placement.Height, ys) ?? OnGrid(placement.Y + placement.Height)) - placement.Y
             };
         // Of the two edges, the one that snaps with the shorter move wins; an edge that finds
         // nothing within reach does not count.
@@ -130,8 +130,10 @@ public static class PitwallLayoutTools
     }
 
     private static double Closer(double current, double? first, double? second) =>
-        first is not { } a ? second ?? current
+        first is not { } a ? second ?? OnGrid(current)
         : second is not { } b || Math.Abs(a - current) <= Math.Abs(b - current) ? a : b;
+
+    private static double OnGrid(double value) => Math.Round(value / Grid) * Grid;
 
     private static double? Nearest(double value, double[] candidates)
     {

@@ -16,7 +16,7 @@ public static class PitwallWeatherPresenter
             ["Luft"] = Number(data?.AirTemperature, "0.0", " °C"),
             ["Strecke"] = Number(data?.TrackTemperature, "0.0", " °C"),
             ["Luftfeuchte"] = Number(data?.RelativeHumidity, "0", " %", 100),
-            ["Niederschlag"] = Number(data?.Precipitation, "0", " %", 100),
+            ["REGEN · AKTUELL"] = Number(data?.Precipitation, "0", " %", 100),
             // The sim gives the wind in m/s and its direction in radians.
             ["Wind"] = Number(data?.WindVelocity, "0.0", " km/h", 3.6f),
             ["Windrichtung"] = data?.WindDirection is { } direction && float.IsFinite(direction)

@@ -50,6 +50,16 @@ public sealed class TeamState
     public int ProtocolVersion { get; init; }
     public string SelfId { get; init; } = "";
     public string RoomCode { get; init; } = "";
+    /// <summary>The member that may set every role, the policy and offer the room to another member.</summary>
+    public string OwnerId { get; init; } = "";
+    /// <summary>Whether a member may switch its own role.</summary>
+    public bool SelfRoleSwitch { get; init; }
+    /// <summary>A pending ownership offer to TransferTo; its id goes to the owner and the offered member.</summary>
+    public string? TransferId { get; init; }
+    public string? TransferTo { get; init; }
+    public string Notes { get; init; } = "";
+    /// <summary>Notes are saved only with this revision; each save raises it by one.</summary>
+    public long NotesRevision { get; init; }
     /// <summary>The answer to this member's last pit order.</summary>
     public TeamPitResult? PitResult { get; init; }
     /// <summary>A pit order for this member's car, repeated in every state until it is answered.</summary>

@@ -24,12 +24,18 @@ public sealed class TeamView : UserControl
     readonly LocalTextBlock _roomText = new() { FontSize = 16, FontWeight = FontWeights.SemiBold };
     readonly StackPanel _members = new();
     readonly LocalCheckBox _shareInputs = new() { Content = "Meine Inputs für Renningenieure freigeben", IsChecked = true, Margin = new Thickness(0, 8, 0, 0) };
+    readonly LocalCheckBox _selfRoles = new() { Content = "Mitglieder dürfen ihre Rolle selbst wechseln", IsEnabled = false, Margin = new Thickness(0, 8, 0, 0) };
+    readonly LocalTextBlock _transferText = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 4) };
+    readonly LocalButton _acceptTransfer = new() { Content = "Raumleitung annehmen", Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 0, 6, 0) };
+    readonly LocalButton _cancelTransfer = new() { Content = "Angebot verwerfen", Padding = new Thickness(10, 4, 10, 4) };
+    readonly StackPanel _transfer = new() { Visibility = Visibility.Collapsed };
     volatile VisionSessionSnapshot _session = VisionSessionSnapshot.Empty;
     volatile VisionTelemetryFrame _frame = VisionTelemetryFrame.Disconnected;
     TeamRoomGrant? _grant;
     bool _example, _closed, _share = true;
     readonly string _pitGrant = Guid.NewGuid().ToString("N");
     string _membersSignature = "";
+    string _notesKey = "";
 
     /// <summary>Carries out pit orders on this machine; the Pitwall page hands in its TelemetryManager.</summary>
     public TelemetryManager? Telemetry { get; set; }
@@ -55,12 +61,20 @@ public sealed class TeamView : UserControl
         root.Children.Add(forms);
         root.Children.Add(new LocalTextBlock { Text = "MITGLIEDER", FontSize = 11, Foreground = Brushes.Silver, Margin = new Thickness(0, 12, 0, 4) });
         root.Children.Add(_members);
+        _selfRoles.Click += async (_, _) => await Run(() => _client.SetSelfRoleSwitchAsync(_selfRoles.IsChecked == true), false);
+        root.Children.Add(_selfRoles);
+        _acceptTransfer.Click += async (_, _) => await Run(() => _client.AcceptOwnershipAsync(_client.State?.TransferId ?? ""), false);
+        _cancelTransfer.Click += async (_, _) => await Run(() => _client.CancelOwnershipAsync(_client.State?.TransferId ?? ""), false);
+        var transferButtons = new StackPanel { Orientation = Orientation.Horizontal };
+        transferButtons.Children.Add(_acceptTransfer); transferButtons.Children.Add(_cancelTransfer);
+        _transfer.Children.Add(_transferText); _transfer.Children.Add(transferButtons);
+        root.Children.Add(_transfer);
         _shareInputs.Click += (_, _) => _share = _shareInputs.IsChecked == true;
         root.Children.Add(_shareInputs);
         root.Children.Add(new LocalTextBlock { Text = "NOTIZEN", FontSize = 11, Foreground = Brushes.Silver, Margin = new Thickness(0, 12, 0, 4) });
         root.Children.Add(_notes);
         var saveNotes = new LocalButton { Content = "Notizen speichern", Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 6, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
-        saveNotes.Click += async (_, _) => await Run(() => _client.SaveNotesAsync(_notes.Text, DateTime.UtcNow.Ticks), false);
+        saveNotes.Click += async (_, _) => await Run(() => _client.SaveNotesAsync(_notes.Text, _client.State?.NotesRevision ?? 0), false);
         root.Children.Add(saveNotes);
         var leave = new LocalButton { Content = "Raum verlassen", Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 12, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
         leave.Click += async (_, _) => { _example = false; await _client.StopAsync(); PaintRoom(); };
@@ -126,7 +140,7 @@ public sealed class TeamView : UserControl
     public Task JoinPlannedRoom(JsonElement room)
     {
         string Read(string name) => room.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString()! : "";
-        return Run(() => _client.JoinPlannedAsync(_name.Text, Read("roomCode"), Read("accessKey"), Read("ownerKey")));
+        return Run(() => _client.JoinPlannedAsync(string.IsNullOrWhiteSpace(_name.Text) ? AccountSession.Current.Profile?.Email ?? "" : _name.Text, Read("roomCode"), Read("accessKey"), Read("ownerKey")));
     }
 
     public void Shutdown()
@@ -141,22 +155,39 @@ public sealed class TeamView : UserControl
         var room = CaptureRoom();
         var state = room.State;
         _roomText.Text = state is null ? ModuleLanguage.Text("Kein Raum verbunden") : ModuleLanguage.Text("Raum") + " " + state.RoomCode + (room.IsConnected ? "" : " · " + ModuleLanguage.Text("getrennt"));
+        // The room's notes replace the box's text whenever the room or their revision changes.
+        string notesKey = state?.RoomCode + "/" + state?.NotesRevision;
+        if (notesKey != _notesKey) { _notesKey = notesKey; _notes.Text = state?.Notes ?? ""; }
         var members = state?.Members ?? [];
-        string signature = string.Join("|", members.Select(m => m.Id + m.Name + m.Role + m.CanViewPitwall + (m.Data?.Number ?? "")));
+        string signature = string.Join("|", members.Select(m => m.Id + m.Name + m.Role + m.CanViewPitwall + (m.Data?.Number ?? ""))) + state?.OwnerId + state?.SelfRoleSwitch + state?.TransferId + state?.TransferTo;
         if (signature == _membersSignature) return;
         _membersSignature = signature;
         _members.Children.Clear();
-        bool engineer = members.Any(m => m.Id == state!.SelfId && m.Role == "Renningenieur");
+        // The owner sets every role and offers the room; a member switches its own role where the room allows it.
+        bool owner = state is not null && state.OwnerId == state.SelfId && !room.IsExample;
         foreach (var member in members)
         {
             var row = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
-            var role = new LocalComboBox { Width = 150, ItemsSource = new[] { "Fahrer", "Renningenieur" }, SelectedItem = member.Role, IsEnabled = engineer && !room.IsExample };
+            var role = new LocalComboBox { Width = 150, ItemsSource = new[] { "Fahrer", "Renningenieur" }, SelectedItem = member.Role, IsEnabled = !room.IsExample && (owner || member.Id == state!.SelfId && state.SelfRoleSwitch) };
             role.SelectionChanged += async (_, _) => { if (role.SelectedItem is string chosen && chosen != member.Role) await Run(() => _client.SetRoleAsync(member.Id, chosen), false); };
             DockPanel.SetDock(role, Dock.Right);
             row.Children.Add(role);
-            row.Children.Add(new TextBlock { Text = member.Name + (member.Id == state!.SelfId ? " (du)" : "") + (member.Data is { } car ? " · #" + car.Number : ""), Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center });
+            if (owner && member.Id != state!.SelfId)
+            {
+                var offer = new LocalButton { Content = "Raumleitung anbieten", Padding = new Thickness(8, 2, 8, 2), Margin = new Thickness(0, 0, 6, 0) };
+                offer.Click += async (_, _) => await Run(() => _client.OfferOwnershipAsync(member.Id), false);
+                DockPanel.SetDock(offer, Dock.Right);
+                row.Children.Add(offer);
+            }
+            row.Children.Add(new TextBlock { Text = member.Name + (member.Id == state!.SelfId ? " (du)" : "") + (member.Id == state.OwnerId ? " · Raumleitung" : "") + (member.Data is { } car ? " · #" + car.Number : ""), Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center });
             _members.Children.Add(row);
         }
+        _selfRoles.IsChecked = state?.SelfRoleSwitch == true;
+        _selfRoles.IsEnabled = owner;
+        bool offered = state?.TransferId is not null && state.TransferTo == state.SelfId;
+        _transfer.Visibility = state?.TransferId is null ? Visibility.Collapsed : Visibility.Visible;
+        _transferText.Text = offered ? "Dir wird die Raumleitung angeboten." : "Raumleitung angeboten an " + members.FirstOrDefault(m => m.Id == state?.TransferTo)?.Name + ".";
+        _acceptTransfer.Visibility = offered ? Visibility.Visible : Visibility.Collapsed;
     }
 
     /// <summary>This machine's car for the room, built from the newest frame; null while not in a car.</summary>
@@ -167,7 +198,7 @@ public sealed class TeamView : UserControl
         var inputs = new TeamDriverInputs(frame.SessionTime, session.SessionIdentity + "|" + driver.CarNumber, frame.ThrottleInput, frame.BrakeInput, frame.ClutchInput,
             frame.SteeringWheelRadians, frame.AbsActive, frame.WheelSlipActive);
         bool share = _share;
-        return new TeamCarData(session.SessionIdentity, session.TrackName, driver.CarNumber, driver.DisplayName, driver.TeamName,
+        return new TeamCarData(session.SessionIdentity, session.TrackName, driver.CarNumber, string.IsNullOrWhiteSpace(driver.FullName) ? driver.DisplayName : driver.FullName, driver.TeamName,
             frame.PitwallFuelLitres, frame.Lap, frame.LapDistancePercent, frame.SpeedMetersPerSecond * 3.6f, frame.PlayerOnPitRoad, frame.PlayerIncidentCount,
             null, TeamCarControls.Capture(frame.TractionControl, frame.AbsSetting, frame.PitwallBrakeBias), frame.PitSettings,
             share && TeamDriverInputs.Valid(inputs) ? inputs : null, share, new TeamPitAccess(3, _pitGrant, frame.SessionTime),
