@@ -226,7 +226,10 @@ public partial class BroadcastWorkspace
             CreateEffectiveIRacingDiagnosticSnapshot, CreateRaceControlReadinessReport, () => SaveWorkspace(true), CurrentOperatorName));
     }
 
-    /// <summary>Rebuilds the detail editor of the selected widget through the widget editor scope.</summary>
+    /// <summary>
+    /// Rebuilds the detail editor of the selected widget from the widget editor scope: a row for
+    /// each of its setters, in sections; the map, image, driver and list sections for their kinds.
+    /// </summary>
     private void RefreshTowerEditor()
     {
         _towerEditorBody.Children.Clear();
@@ -239,35 +242,140 @@ public partial class BroadcastWorkspace
             appearance = element.Appearance ??= new(),
             tower = element.Tower ??= new()
         };
+        var look = editor.appearance;
+        var tower = editor.tower;
+        void Button(string caption, RoutedEventHandler click)
+        {
+            var button = new LocalButton { Content = caption, Margin = new Thickness(0, 2, 0, 2) };
+            button.Click += click;
+            editor.section.Children.Add(button);
+        }
+        (string, string)[] preset = [("Preset", "Preset")];
+        (string, string)[] names = [("Full", "VOLLER NAME"), ("Last", "NACHNAME"), ("Short", "INITIAL UND NACHNAME"), ("Code", "KÜRZEL")];
+        (string, string)[] shapes = [("Preset", "Preset"), ("Rectangle", "ECKIG"), ("Rounded", "ABGERUNDET"), ("Slanted", "SCHRÄG")];
         editor.AddSection("POSITION UND GRÖSSE");
         editor.AddNumber("X", element.X, 0, 960, editor.SetX);
         editor.AddNumber("Y", element.Y, 0, 540, editor.SetY);
         editor.AddNumber("BREITE", element.Width, 20, 960, editor.SetWidth);
         editor.AddNumber("HÖHE", element.Height, 20, 540, editor.SetHeight);
-        editor.AddSection("AUSSEHEN");
-        editor.AddPercentSlider("TRANSPARENZ", (1 - editor.appearance.Opacity) * 100, 0, 100, editor.SetOpacityPercent);
-        editor.AddPercentSlider("HINTERGRUND-TRANSPARENZ", (1 - editor.appearance.BackgroundOpacity) * 100, 0, 100, editor.SetBackgroundOpacityPercent);
-        editor.AddNumber("SCHRIFTGRÖSSE %", editor.appearance.FontScale * 100, 50, 300, editor.SetFontScalePercent);
-        editor.AddColor("HINTERGRUND", editor.appearance.Background, editor.SetBackground);
-        editor.AddColor("TEXTFARBE", editor.appearance.TextColor, editor.SetTextColor);
-        editor.AddColor("RAHMEN", editor.appearance.BorderColor, editor.SetBorderColor);
-        editor.AddCheck("KOPFZEILE", editor.appearance.ShowHeader, editor.SetShowHeader);
-        var reset = new LocalButton { Content = "AUSSEHEN ZURÜCKSETZEN" };
-        reset.Click += editor.ResetAppearance_Click;
-        editor.section.Children.Add(reset);
+        Button("NACH VORNE", editor.MoveElement(1));
+        Button("NACH HINTEN", editor.MoveElement(-1));
+        editor.AddSection("SCHRIFT");
+        editor.AddNumber("SCHRIFTGRÖSSE %", look.FontScale * 100, 50, 300, editor.SetFontScalePercent);
+        editor.AddChoice("SCHRIFTART", look.FontFamily, [.. preset, ("Segoe UI", "Segoe UI"), ("Arial", "Arial"), ("Bahnschrift", "Bahnschrift"), ("Consolas", "Consolas"), ("Impact", "Impact")], editor.SetFontFamily);
+        editor.AddChoice("SCHRIFTSTIL", look.FontStyle, [.. preset, ("Normal", "NORMAL"), ("Italic", "KURSIV")], editor.SetFontStyle);
+        editor.AddChoice("SCHRIFTSTÄRKE", look.FontWeight, [.. preset, ("Normal", "NORMAL"), ("SemiBold", "HALBFETT"), ("Bold", "FETT"), ("Black", "EXTRAFETT")], editor.SetFontWeight);
+        editor.AddChoice("AUSRICHTUNG", look.TextAlignment, [.. preset, ("Left", "LINKS"), ("Center", "MITTE"), ("Right", "RECHTS")], editor.SetTextAlignment);
+        editor.AddSection("FORM");
+        editor.AddChoice("FORM", look.Shape, shapes, editor.SetShape);
+        editor.AddNumber("NEIGUNG", look.Slant, 0, 60, editor.SetSlant);
+        editor.AddNumber("ECKENRADIUS", look.CornerRadius, 0, 60, editor.SetCornerRadius);
+        editor.AddNumber("INNENABSTAND (-1 = STANDARD)", look.Padding, -1, 60, editor.SetPadding);
+        editor.AddNumber("RAHMENBREITE (-1 = STANDARD)", look.BorderWidth, -1, 20, editor.SetBorderWidth);
+        editor.AddCheck("KOPFZEILE", look.ShowHeader, editor.SetShowHeader);
+        editor.AddNumber("KOPFZEILENHÖHE", look.HeaderHeight, 0, 100, editor.SetHeaderHeight);
+        if (element.Kind is not ("Image" or "Timing Tower" or "Starting Grid" or "Results"))
+        {
+            editor.AddSection("LOGO");
+            var browse = new LocalButton { Content = "LOGO WÄHLEN", Margin = new Thickness(0, 2, 0, 2) };
+            browse.Click += editor.BrowseLogo(browse);
+            editor.section.Children.Add(browse);
+            Button("LOGO ENTFERNEN", editor.ClearLogo_Click);
+            editor.AddNumber("LOGOBREITE", look.LogoWidth, 0, 400, editor.SetLogoWidth);
+        }
+        editor.AddSection("FARBEN");
+        editor.AddColor("AKZENT", element.Accent, editor.SetAccent);
+        editor.AddColor("HINTERGRUND", look.Background, editor.SetBackground);
+        editor.AddColor("KOPFZEILE HINTERGRUND", look.HeaderBackground, editor.SetHeaderBackground);
+        editor.AddColor("KOPFZEILE TEXT", look.HeaderColor, editor.SetHeaderColor);
+        editor.AddColor("TEXTFARBE", look.TextColor, editor.SetTextColor);
+        editor.AddColor("DETAILFARBE", look.DetailColor, editor.SetDetailColor);
+        editor.AddColor("WERT HINTERGRUND", look.ValueBackground, editor.SetValueBackground);
+        editor.AddColor("WERTFARBE", look.ValueColor, editor.SetValueColor);
+        editor.AddColor("RAHMEN", look.BorderColor, editor.SetBorderColor);
+        editor.AddPercentSlider("TRANSPARENZ", (1 - look.Opacity) * 100, 0, 100, editor.SetOpacityPercent);
+        editor.AddPercentSlider("HINTERGRUND-TRANSPARENZ", (1 - look.BackgroundOpacity) * 100, 0, 100, editor.SetBackgroundOpacityPercent);
+        Button("AUSSEHEN ZURÜCKSETZEN", editor.ResetAppearance_Click);
+        editor.AddSection("INHALT");
+        if (element.Kind != "Driver Card") editor.AddCheck("EIGENER TEXT", look.UseCustomText, editor.SetUseCustomText);
+        var valueText = new TextBox { Text = look.ValueText, FontSize = 11 };
+        editor.HookValueText(valueText);
+        editor.AddRow("WERT-TEXT", valueText);
+        editor.AddCheck("HAUPTZEILE", look.ShowMain, editor.SetShowMain);
+        editor.AddCheck("DETAILZEILE", look.ShowDetail, editor.SetShowDetail);
+        editor.AddCheck("WERT", look.ShowValue, editor.SetShowValue);
+        switch (element.Kind)
+        {
+            case "Track Map":
+                editor.AddSection("STRECKENKARTE");
+                editor.AddCheck("FAHRZEUGE", look.ShowMapCars, editor.SetShowMapCars);
+                editor.AddChoice("BESCHRIFTUNG", look.MapLabels, [("None", "KEINE"), ("Number", "STARTNUMMER"), ("Position", "POSITION"), ("Name", "NAME")], editor.SetMapLabels);
+                editor.AddNumber("MAX. FAHRZEUGE", look.MapMaxCars, 0, 64, editor.SetMapMaxCars);
+                editor.AddNumber("MARKERGRÖSSE", look.MapMarkerSize, 2, 40, editor.SetMapMarkerSize);
+                editor.AddNumber("LINIENBREITE", look.MapStrokeWidth, 0, 20, editor.SetMapStrokeWidth);
+                break;
+            case "Image":
+                editor.AddSection("BILD / LOGO");
+                var image = new LocalButton { Content = "BILD WÄHLEN", Margin = new Thickness(0, 2, 0, 2) };
+                image.Click += editor.BrowseLogo(image);
+                editor.section.Children.Add(image);
+                editor.AddChoice("BILDANPASSUNG", look.ImageFit, [("Uniform", "EINPASSEN"), ("UniformToFill", "FÜLLEN"), ("Fill", "STRECKEN"), ("None", "ORIGINAL")], editor.SetImageFit);
+                break;
+            case "Driver Card":
+                editor.AddSection("FAHRERKARTE");
+                editor.AddChoice("NAME", look.NameMode, names, editor.SetNameMode);
+                editor.AddCheck("STARTNUMMER", look.ShowNumber, editor.SetShowNumber);
+                editor.AddCheck("KLASSE", look.ShowClass, editor.SetShowClass);
+                editor.AddCheck("RUNDE", look.ShowLap, editor.SetShowLap);
+                editor.AddCheck("EIGENER TEXT", look.UseCustomText, editor.SetDriverUseCustomText);
+                break;
+        }
         if (element.Kind is not ("Timing Tower" or "Starting Grid" or "Results")) return;
         editor.AddSection("LISTE");
-        editor.AddNumber("ZEILEN", editor.tower.MaxRows, 1, 64, editor.SetTowerMaxRows);
-        editor.AddNumber("ZEILENHÖHE", editor.tower.RowHeight, 10, 60, editor.SetTowerRowHeight);
-        editor.AddNumber("SCHRIFTGRÖSSE", editor.tower.FontSize, 8, 40, editor.SetTowerFontSize);
-        editor.AddColor("AKZENT", editor.tower.Accent, editor.SetTowerAccent);
-        editor.AddColor("HINTERGRUND", editor.tower.Background, editor.SetTowerBackground);
-        editor.AddCheck("ABSTAND", editor.tower.ShowGap ?? true, editor.SetTowerShowGap);
-        var logo = new LocalButton { Content = "LOGO WÄHLEN" };
-        logo.Click += editor.SelectTowerLogo_Click;
-        var resetTower = new LocalButton { Content = "LISTE ZURÜCKSETZEN" };
-        resetTower.Click += editor.ResetTower_Click;
-        editor.section.Children.Add(logo);
-        editor.section.Children.Add(resetTower);
+        Button("LOGO WÄHLEN", editor.SelectTowerLogo_Click);
+        Button("LOGO ENTFERNEN", editor.ClearTowerLogo_Click);
+        editor.AddNumber("LOGOHÖHE", tower.LogoHeight, 0, 300, editor.SetTowerLogoHeight);
+        editor.AddChoice("FORM", tower.Shape, shapes, editor.SetTowerShape);
+        editor.AddChoice("NAME", tower.NameMode, [.. preset, .. names], editor.SetTowerNameMode);
+        editor.AddChoice("ABSTAND", tower.GapMode, [.. preset, ("Leader", "ZUM FÜHRENDEN"), ("Interval", "ZUM VORDERMANN")], editor.SetTowerGapMode);
+        editor.AddNumber("ZEILEN", tower.MaxRows, 1, 64, editor.SetTowerMaxRows);
+        editor.AddNumber("ZEILENHÖHE", tower.RowHeight, 10, 60, editor.SetTowerRowHeight);
+        editor.AddNumber("ZEILENABSTAND", tower.RowSpacing, 0, 20, editor.SetTowerRowSpacing);
+        editor.AddNumber("SCHRIFTGRÖSSE", tower.FontSize, 8, 40, editor.SetTowerFontSize);
+        editor.AddNumber("NEIGUNG", tower.Slant, 0, 60, editor.SetTowerSlant);
+        editor.AddNumber("ECKENRADIUS", tower.CornerRadius, 0, 60, editor.SetTowerCornerRadius);
+        editor.AddNumber("NAMENSBREITE (0 = AUTO)", tower.NameWidth, 0, 400, editor.SetTowerNameWidth);
+        editor.AddNumber("NUMMERNBREITE (0 = AUTO)", tower.NumberWidth, 0, 200, editor.SetTowerNumberWidth);
+        editor.AddNumber("ABSTANDSBREITE (0 = AUTO)", tower.GapWidth, 0, 200, editor.SetTowerGapWidth);
+        editor.AddSection("SPALTEN");
+        editor.order = BroadcastPresentation.ColumnOrderOf(tower);
+        editor.orderNames = BroadcastPresentation.TowerColumns;
+        editor.orderBox = new LocalComboBox { FontSize = 11 };
+        editor.RefreshColumnOrder(0);
+        editor.AddRow("REIHENFOLGE", editor.orderBox);
+        Button("NACH OBEN", editor.MoveColumn(-1));
+        Button("NACH UNTEN", editor.MoveColumn(1));
+        editor.AddCheck("KOPFZEILE", tower.ShowHeader, editor.SetTowerShowHeader);
+        editor.AddCheck("UHR", tower.ShowClock, editor.SetTowerShowClock);
+        editor.AddCheck("POSITION", tower.ShowPosition, editor.SetTowerShowPosition);
+        editor.AddCheck("NUMMER", tower.ShowNumber, editor.SetTowerShowNumber);
+        editor.AddCheck("NAME", tower.ShowName, editor.SetTowerShowName);
+        editor.AddCheck("LOGO", tower.ShowBadge ?? false, editor.SetTowerShowBadge);
+        editor.AddCheck("ABSTAND", tower.ShowGap ?? true, editor.SetTowerShowGap);
+        editor.AddCheck("KLASSE", tower.ShowClass, editor.SetTowerShowClass);
+        editor.AddCheck("LETZTE RUNDE", tower.ShowLastLap, editor.SetTowerShowLastLap);
+        editor.AddCheck("BESTE RUNDE", tower.ShowBestLap, editor.SetTowerShowBestLap);
+        editor.AddCheck("BOX", tower.ShowPit, editor.SetTowerShowPit);
+        editor.AddCheck("KLASSENFARBEN", tower.ClassColors, editor.SetTowerClassColors);
+        editor.AddSection("LISTENFARBEN");
+        editor.AddColor("AKZENT", tower.Accent, editor.SetTowerAccent);
+        editor.AddColor("HINTERGRUND", tower.Background, editor.SetTowerBackground);
+        editor.AddColor("NAME HINTERGRUND", tower.NameBackground, editor.SetTowerNameBackground);
+        editor.AddColor("TEXTFARBE", tower.TextColor, editor.SetTowerTextColor);
+        editor.AddColor("NUMMER HINTERGRUND", tower.NumberBackground, editor.SetTowerNumberBackground);
+        editor.AddColor("NUMMERNFARBE", tower.NumberColor, editor.SetTowerNumberColor);
+        editor.AddColor("ABSTAND HINTERGRUND", tower.GapBackground, editor.SetTowerGapBackground);
+        editor.AddColor("ABSTANDSFARBE", tower.GapColor, editor.SetTowerGapColor);
+        Button("LISTE ZURÜCKSETZEN", editor.ResetTower_Click);
     }
 }

@@ -48,6 +48,6 @@ public static class RaceTimingService
     /// <summary>
     /// Zero or negative shows a dash. 83.456 s shows "1:23.456".
     /// </summary>
-    private static string FormatLapTime(double seconds)
+    internal static string FormatLapTime(double seconds)
     { if (seconds <= 0) return "—"; var t = TimeSpan.FromSeconds(seconds); return $"{(int)t.TotalMinutes}:{t.Seconds:00}.{t.Milliseconds:000}"; }
 }
