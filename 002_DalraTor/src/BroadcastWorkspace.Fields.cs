@@ -25,7 +25,7 @@ public partial class BroadcastWorkspace
     private readonly RaceOperationsDemo _operationsDemo = new();
     private readonly RaceTrackMapService _trackMaps = new();
     private readonly OperationalStatusLogPolicy _iracingStatusLogPolicy = new();
-    private readonly StewardAvailabilityTracker _stewardAvailability = new(TimeSpan.FromSeconds(30));
+    private readonly StewardAvailabilityTracker _stewardAvailability = new(TimeSpan.FromSeconds(35));
     /// <summary>Race commands, replay and automation are refused until the hub hands in its access check.</summary>
     private Func<bool> _operationsAccess = () => false;
     private bool _shutdownInProgress;

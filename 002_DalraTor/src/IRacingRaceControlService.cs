@@ -21,8 +21,10 @@ public sealed record IRacingControlResult(bool Sent, string Message)
 public sealed class IRacingRaceControlService : IAsyncDisposable
 {
     const string SimWindowTitle = "iRacing.com Simulator";
+    /// <summary>A car nearly stopped on track this long after it was last fast counts as a stopped car.</summary>
+    const double StopAfterFastSeconds = 5;
     readonly IRacingDiagnosticBuffer _diagnostics = new();
-    readonly Dictionary<int, (double Distance, double Time, double SpeedKph, TrackLocation Surface)> _previous = [];
+    readonly Dictionary<int, (double Distance, double Time, double FastTime, double FastKph, TrackLocation Surface)> _previous = [];
     readonly SemaphoreSlim _chatGate = new(1, 1);
     readonly object _sync = new();
     CancellationTokenSource? _cts;
@@ -118,15 +120,19 @@ public sealed class IRacingRaceControlService : IAsyncDisposable
                 var surface = At(telemetry.CarIdxTrackSurface, idx, TrackLocation.NotInWorld);
                 _previous.TryGetValue(idx, out var previous);
                 var hasPrevious = _previous.ContainsKey(idx);
-                var speed = hasPrevious && TelemetryMotionPolicy.TryCalculateSpeed(previous.Distance, previous.Time, distance, sessionTime, trackLengthKm, out var kph) ? kph : 0;
-                _previous[idx] = (distance, sessionTime, speed, surface);
+                var speed = 0.0;
+                var validSpeed = hasPrevious && TelemetryMotionPolicy.TryCalculateSpeed(previous.Distance, previous.Time, distance, sessionTime, trackLengthKm, out speed);
+                // The last moment the car was fast, so a stop braked over many samples is still seen; a reported stop forgets it.
+                var (fastTime, fastKph) = validSpeed && speed > 60 ? (sessionTime, speed) : hasPrevious ? (previous.FastTime, previous.FastKph) : (double.NaN, 0);
+                var stopped = validSpeed && surface == TrackLocation.OnTrack && speed < 10 && sessionTime - fastTime <= StopAfterFastSeconds;
+                _previous[idx] = (distance, sessionTime, stopped ? double.NaN : fastTime, fastKph, surface);
                 var car = new RaceCarItem
                 {
                     CarIdx = idx, Number = driver.CarNumber ?? "", Driver = driver.UserName ?? "", Position = At(telemetry.CarIdxPosition, idx, 0),
                     ClassPosition = At(telemetry.CarIdxClassPosition, idx, 0), CarClass = driver.CarClassShortName ?? "", CarModel = driver.CarScreenName ?? "",
-                    TeamName = driver.TeamName ?? "", ClassColor = "#" + driver.CarClassColor.ToString("X6"), Lap = At(telemetry.CarIdxLap, idx, 0),
+                    TeamName = driver.TeamName ?? "", Country = string.Join("|", new[] { driver.FlairName, driver.ClubName }.Where(value => !string.IsNullOrWhiteSpace(value))), ClassColor = "#" + driver.CarClassColor.ToString("X6"), Lap = At(telemetry.CarIdxLap, idx, 0),
                     LapDistance = distance, OnPitRoad = At(telemetry.CarIdxOnPitRoad, idx, false), TrackLocation = (int)surface, SpeedKph = speed,
-                    LastLapTime = At(telemetry.CarIdxLastLapTime, idx, 0f), BestLapTime = At(telemetry.CarIdxBestLapTime, idx, 0f),
+                    LastLapTime = Math.Round(At(telemetry.CarIdxLastLapTime, idx, 0f), 3), BestLapTime = Math.Round(At(telemetry.CarIdxBestLapTime, idx, 0f), 3),
                     F2Time = At(telemetry.CarIdxF2Time, idx, 0f), FastRepairsUsed = At(telemetry.CarIdxFastRepairsUsed, idx, 0),
                     SessionFlags = telemetry.CarIdxSessionFlags is { } flags && idx < flags.Length ? (uint)flags[idx] : null,
                     HasValidTrackPosition = surface != TrackLocation.NotInWorld && distance >= 0
@@ -136,8 +142,8 @@ public sealed class IRacingRaceControlService : IAsyncDisposable
                 if (!hasPrevious || telemetry.IsReplayPlaying == true || car.OnPitRoad) continue;
                 if (surface == TrackLocation.OffTrack && previous.Surface == TrackLocation.OnTrack)
                     detected.Add(CreateIncident(car, "Off Track", "MITTEL", 80, "Streckenoberfläche OnTrack → OffTrack", sessionKey, sessionNumber, sessionTime));
-                else if (surface == TrackLocation.OnTrack && speed > 0 && speed < 10 && previous.SpeedKph > 60)
-                    detected.Add(CreateIncident(car, "Stehendes Fahrzeug", "HOCH", 70, $"Tempo {previous.SpeedKph:0} → {speed:0} km/h auf der Strecke", sessionKey, sessionNumber, sessionTime));
+                else if (stopped)
+                    detected.Add(CreateIncident(car, "Stehendes Fahrzeug", "HOCH", 70, $"Tempo {fastKph:0} → {speed:0} km/h auf der Strecke", sessionKey, sessionNumber, sessionTime));
             }
             snapshot = new RaceControlSnapshot(true, weekend?.TrackDisplayName ?? weekend?.TrackName ?? "", trackMapKey, weekend?.TrackNumTurns ?? 0,
                 sessionNumber, sessionTime, telemetry.SessionTimeRemain ?? 0, telemetry.SessionLapsRemain ?? 0,
@@ -146,7 +152,8 @@ public sealed class IRacingRaceControlService : IAsyncDisposable
             {
                 SessionKey = sessionKey,
                 SessionType = _session?.SessionInfo?.Sessions?.FirstOrDefault(session => session.SessionNum == sessionNumber)?.SessionType ?? "",
-                IsOnTrack = telemetry.IsOnTrack ?? false
+                IsOnTrack = telemetry.IsOnTrack ?? false,
+                AutomationLive = telemetry.IsReplayPlaying != true
             };
             _lastSnapshot = snapshot;
             _lastTelemetryUtc = now;

@@ -22,12 +22,21 @@ public sealed class RaceControlWorkspaceContext : INotifyPropertyChanged
         Incidents = incidents;
         DriverNotes = driverNotes;
         OperationsClient = new(this);
-        // The desk rebuilds its list from the snapshot's incidents, so every incident it has seen
-        // is kept here, also while a filter hides it.
+        // The desk rebuilds its list from the snapshot's incidents, so every incident of the store,
+        // the loaded ones too, is kept here, also while a filter hides it. A room snapshot's copy
+        // of an incident takes the place of the one kept; a new one at the top of the store goes
+        // to the top here too.
+        _sessionIncidents.AddRange(incidents);
         Incidents.CollectionChanged += (_, e) =>
         {
             foreach (IncidentItem incident in e.NewItems ?? Array.Empty<IncidentItem>())
-                if (!_sessionIncidents.Contains(incident)) _sessionIncidents.Add(incident);
+            {
+                var kept = _sessionIncidents.FindIndex(item => item.Id == incident.Id);
+                if (kept >= 0) _sessionIncidents[kept] = incident;
+                else _sessionIncidents.Insert(e.NewStartingIndex == 0 ? 0 : _sessionIncidents.Count, incident);
+            }
+            // The last snapshot shows them at once, also while no new one comes (sim closed, example mode).
+            if (_snapshot is not null) _snapshot = _snapshot with { Incidents = _sessionIncidents.ToArray() };
         };
     }
 
