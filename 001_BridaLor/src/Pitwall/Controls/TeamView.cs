@@ -186,7 +186,7 @@ public sealed class TeamView : UserControl
         _selfRoles.IsEnabled = owner;
         bool offered = state?.TransferId is not null && state.TransferTo == state.SelfId;
         _transfer.Visibility = state?.TransferId is null ? Visibility.Collapsed : Visibility.Visible;
-        _transferText.Text = offered ? "Dir wird die Raumleitung angeboten." : "Raumleitung angeboten an " + members.FirstOrDefault(m => m.Id == state?.TransferTo)?.Name + ".";
+        _transferText.Text = offered ? "Dir wird die Raumleitung angeboten." : string.Format(ModuleLanguage.Text("Raumleitung angeboten an {0}."), members.FirstOrDefault(m => m.Id == state?.TransferTo)?.Name);
         _acceptTransfer.Visibility = offered ? Visibility.Visible : Visibility.Collapsed;
     }
 
