@@ -22,7 +22,7 @@ public partial class BroadcastWorkspace
         if (!await _roomStateSnapshotGate.WaitAsync(0)) return;
         try
         {
-            var chunks = RoomSnapshotChunker.Create(_state.Incidents.ToList(), OperatorNameBox.Text.Trim(), ProjectNameBox.Text.Trim(), _state.RaceControlLog.ToList());
+            var chunks = RoomSnapshotChunker.Create(_raceContext.SessionIncidents.ToList(), OperatorNameBox.Text.Trim(), ProjectNameBox.Text.Trim(), _state.RaceControlLog.ToList());
             foreach (var chunk in chunks)
                 await _room!.SendAsync(chunk);
             var snapshotId = Guid.NewGuid().ToString("N");

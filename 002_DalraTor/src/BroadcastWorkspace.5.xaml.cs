@@ -114,7 +114,7 @@ namespace DalraTor
             {
                 CaptureRaceControlLayout();
                 _state.ProjectName = ProjectNameBox.Text.Trim();
-                WorkspacePersistence.Save(_savePath, _state, new JsonSerializerOptions { WriteIndented = true });
+                WorkspacePersistence.Save(_savePath, SavedState(), new JsonSerializerOptions { WriteIndented = true });
             }
             catch (Exception exception)
             {
@@ -135,13 +135,24 @@ namespace DalraTor
             {
                 CaptureRaceControlLayout();
                 _state.ProjectName = ProjectNameBox.Text.Trim();
-                WorkspacePersistence.Save(_savePath, _state, new JsonSerializerOptions { WriteIndented = true });
+                WorkspacePersistence.Save(_savePath, SavedState(), new JsonSerializerOptions { WriteIndented = true });
                 return $"Arbeitsstand wurde unmittelbar nach {_savePath} gesichert.";
             }
             catch (Exception exception)
             {
                 return $"Notsicherung fehlgeschlagen: {exception.Message}. Die letzte automatische Sicherung bleibt erhalten.";
             }
+        }
+
+        /// <summary>
+        /// The state as saved, with every incident of the session: the desk's filter keeps only
+        /// the matching ones in the store, and a save must not lose the others.
+        /// </summary>
+        private System.Text.Json.Nodes.JsonNode SavedState()
+        {
+            var state = JsonSerializer.SerializeToNode(_state)!;
+            state[nameof(WorkspaceState.Incidents)] = JsonSerializer.SerializeToNode(_raceContext.SessionIncidents);
+            return state;
         }
 
         private void ProjectNameBox_LostFocus(object sender, RoutedEventArgs e) => _state.ProjectName = ProjectNameBox.Text.Trim();

@@ -60,6 +60,8 @@ public sealed class RaceControlWorkspaceContext : INotifyPropertyChanged
     public event Action? DriverNotesChanged;
 
     public ObservableCollection<IncidentItem> Incidents { get; }
+    /// <summary>Every incident of the session, also those the desk's filter leaves out of Incidents.</summary>
+    public IReadOnlyList<IncidentItem> SessionIncidents => _sessionIncidents;
     public ObservableCollection<RaceCarItem> Cars { get; } = [];
     public ObservableCollection<CameraItem> Cameras { get; } = [];
     public ObservableCollection<DriverNote> DriverNotes { get; }
