@@ -111,6 +111,7 @@ public partial class BroadcastWorkspace
             incident.AuditTrail ??= [];
             _state.Incidents.Add(incident);
         }
+        _raceContext.ReplaceSessionIncidents(_state.Incidents);
         if (message.RaceControlLogSnapshot != null)
         {
             _state.RaceControlLog.Clear();

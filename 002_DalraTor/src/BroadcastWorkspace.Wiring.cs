@@ -51,8 +51,11 @@ public partial class BroadcastWorkspace
         dispose?.Invoke();
     }
 
-    /// <summary>Before a command leaves, a reconnecting room refuses it rather than act only locally.</summary>
-    private void ActivateWorkspaceBeforeSend() => EnsureCollaborativeConnection();
+    /// <summary>
+    /// Runs before every action button of the operations view, outside its try, so it does not
+    /// throw: opening a window is no room action, and the room actions check the connection themselves.
+    /// </summary>
+    private void ActivateWorkspaceBeforeSend() { }
 
     private void SaveRoomResume(RoomCreated room) => new RoomServiceScope { workspace = this }.OnRoomCreated(room);
     private void SaveRoomResume(RoomResumeInfo info) => new RoomServiceScope { workspace = this }.OnRoomResumeInfo(info);

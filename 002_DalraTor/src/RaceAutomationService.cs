@@ -90,7 +90,7 @@ public sealed class RaceAutomationService : IDisposable
         {
             var since = now.AddSeconds(-rule.WindowSeconds);
             if (_ruleFired.TryGetValue(rule, out var last) && last > since) since = last;
-            var count = _context.Incidents.Count(incident => incident.Time > since && IsAutomaticReport(incident));
+            var count = _context.SessionIncidents.Count(incident => incident.Time > since && IsAutomaticReport(incident));
             if (count < rule.Threshold) continue;
             _ruleFired[rule] = now;
             if (rule.Action.StartsWith("AUTO:", StringComparison.Ordinal))

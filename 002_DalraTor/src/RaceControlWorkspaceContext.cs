@@ -23,9 +23,9 @@ public sealed class RaceControlWorkspaceContext : INotifyPropertyChanged
         DriverNotes = driverNotes;
         OperationsClient = new(this);
         // The desk rebuilds its list from the snapshot's incidents, so every incident of the store,
-        // the loaded ones too, is kept here, also while a filter hides it. A room snapshot's copy
-        // of an incident takes the place of the one kept; a new one at the top of the store goes
-        // to the top here too.
+        // the loaded ones too, is kept here, also while a filter hides it. A copy of an incident
+        // takes the place of the one kept; a new one at the top of the store goes to the top here
+        // too; a room's state snapshot replaces them all (ReplaceSessionIncidents).
         _sessionIncidents.AddRange(incidents);
         Incidents.CollectionChanged += (_, e) =>
         {
@@ -38,6 +38,14 @@ public sealed class RaceControlWorkspaceContext : INotifyPropertyChanged
             // The last snapshot shows them at once, also while no new one comes (sim closed, example mode).
             if (_snapshot is not null) _snapshot = _snapshot with { Incidents = _sessionIncidents.ToArray() };
         };
+    }
+
+    /// <summary>A room's state snapshot takes the place of the session's incidents, in its order.</summary>
+    public void ReplaceSessionIncidents(IEnumerable<IncidentItem> incidents)
+    {
+        _sessionIncidents.Clear();
+        _sessionIncidents.AddRange(incidents);
+        if (_snapshot is not null) _snapshot = _snapshot with { Incidents = _sessionIncidents.ToArray() };
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;

@@ -85,4 +85,22 @@ public class RaceControlRulesTests
         Assert.True(IRacingCommandPolicy.IsAuthorized("Reko-Leiter", "/all Bitte sauber fahren"));
         Assert.False(IRacingCommandPolicy.IsAuthorized("Beobachter", "/#12 Hallo"));
     }
+
+    [Fact]
+    public void TheAutoStewardCountsLiveReportsWhileTheDesksFilterHidesThem()
+    {
+        var store = new System.Collections.ObjectModel.ObservableCollection<IncidentItem>();
+        var context = new RaceControlWorkspaceContext(store, []);
+        context.UpdateSnapshot(new RaceControlSnapshot(true, "Spa", "spa", 19, 2, 600, 1200, -1, "Racing", "Green", true, "NotPacing", []) { SessionKey = "iracing|123|spa|2" });
+        var sent = new List<string>();
+        var rule = new AutoStewardRule { Enabled = true, Name = "Kontakte", Threshold = 2, WindowSeconds = 60, Action = "AUTO: !yellow" };
+        using var automation = new RaceAutomationService(context, [], [rule], command => { sent.Add(command); return Task.FromResult((true, "")); }) { CanArm = () => true };
+        automation.Arm();
+        foreach (var carIdx in new[] { 4, 9 })
+            store.Insert(0, new IncidentItem { Type = "Kontakt", Source = "iRacing Live", Confidence = 90, CarIdx = carIdx, Time = DateTime.Now.AddSeconds(1) });
+        // The desk on "Abgeschlossen" refills the store with none of the open reports.
+        store.Clear();
+        automation.Tick();
+        Assert.Equal(["!yellow"], sent);
+    }
 }

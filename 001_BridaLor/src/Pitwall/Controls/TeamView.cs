@@ -179,7 +179,7 @@ public sealed class TeamView : UserControl
                 DockPanel.SetDock(offer, Dock.Right);
                 row.Children.Add(offer);
             }
-            row.Children.Add(new TextBlock { Text = member.Name + (member.Id == state!.SelfId ? " (du)" : "") + (member.Id == state.OwnerId ? " · Raumleitung" : "") + (member.Data is { } car ? " · #" + car.Number : ""), Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center });
+            row.Children.Add(new TextBlock { Text = member.Name + (member.Id == state!.SelfId ? " (" + ModuleLanguage.Text("du") + ")" : "") + (member.Id == state.OwnerId ? " · " + ModuleLanguage.Text("Raumleitung") : "") + (member.Data is { } car ? " · #" + car.Number : ""), Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center });
             _members.Children.Add(row);
         }
         _selfRoles.IsChecked = state?.SelfRoleSwitch == true;
