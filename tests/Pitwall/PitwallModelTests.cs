@@ -33,12 +33,14 @@ public class PitwallModelTests
         int[] laps = [5, 5, 4];
         foreach (var (time, inPit) in new[] { (100.0, false), (100.5, true), (101.0, true), (101.0, true), (101.5, false) })
         {
-            var frame = Frame(time, percents, laps, [false, false, inPit]);
+            // Car 0 carries the disqualify flag and car 2 the repair flag.
+            var frame = Frame(time, percents, laps, [false, false, inPit]) with { CarSessionFlags = [0x00020000, 0, 0x00100000] };
             model.Update(session, frame, frame.TimestampUtc);
         }
 
         Assert.True(model.IsLive);
         Assert.Equal([1, 0, 2], model.Rows.Select(r => r.CarIdx));
+        Assert.Equal([false, false, true], model.Rows.Select(r => r.Status.EndsWith("REPARATUR")));
         Assert.Equal(["LEADER", "+10.000", "+1 L"], model.Rows.Select(r => r.Gap));
         Assert.Equal(["—", "+10.000", "+95.000"], model.Rows.Select(r => r.Interval));
         Assert.Equal(["0", "0", "1"], model.Rows.Select(r => r.PitVisits));

@@ -281,7 +281,7 @@ public sealed class PitwallModel
                     _incidents.Observe(i, t, lap, started2, surface, pit, session.TrackLengthMeters, (message, at) => Add(d, message, at));
                 string status = pit == true ? "In der Boxengasse" : !fresh ? "—" : surface == 0 ? "Neben der Strecke" : "Auf der Strecke";
                 if ((Get(frame.CarSessionFlags, i, 0) & 0x00010000) != 0) status += " · SCHWARZ";
-                if ((Get(frame.CarSessionFlags, i, 0) & 0x00020000) != 0) status += " · REPARATUR";
+                if ((Get(frame.CarSessionFlags, i, 0) & 0x00100000) != 0) status += " · REPARATUR";
                 int op = Position(frame.OverallPosition, i, d.SessionPosition);
                 int cl = Position(frame.ClassPosition, i, d.SessionClassPosition);
                 result.Add(new PitwallRow(i, d.CarClassId, d.CarClassName, "#" + (d.CarClassColor & 0xFFFFFF).ToString("X6"), PosText(op), PosText(cl), d.CarNumber, string.IsNullOrWhiteSpace(d.TeamName) ? "—" : d.TeamName, driver,
