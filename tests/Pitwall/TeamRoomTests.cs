@@ -33,6 +33,13 @@ public class TeamRoomTests(StandInServerProcess server) : IClassFixture<StandInS
         Assert.True(engineer.IsConnected);
         Assert.Equal("21", seen.Data!.Number);
         Assert.Equal(seen.Id, (await Until(() => driver.State?.Members.Length == 2 ? driver.State : null)).SelfId);
+
+        // A data source that throws ends the session; the client still stops and opens a new room.
+        engineer.DataSource = () => throw new InvalidOperationException("no data");
+        await Until(() => engineer.IsConnected ? null : engineer);
+        engineer.DataSource = null;
+        await engineer.CreateAsync(server.BaseAddress.ToString(), "Eng", "Box 4");
+        await Until(() => engineer.IsConnected ? engineer : null);
     }
 
     [Fact]

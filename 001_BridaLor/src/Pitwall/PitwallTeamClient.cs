@@ -207,7 +207,7 @@ public sealed partial class PitwallTeamClient : IAsyncDisposable
         // Cancel and abort first so both loops unblock before they are awaited.
         _cts?.Cancel(); _socket?.Abort();
         try { if (_receiving is not null) await _receiving; if (_sending is not null) await _sending; }
-        catch (OperationCanceledException) { }
+        catch (Exception) { }
         _socket?.Dispose(); _cts?.Dispose();
         _socket = null; _cts = null; _receiving = _sending = null;
         // Clearing the state and receive time makes IsConnected false right away.
