@@ -13,6 +13,8 @@ public partial class DashHotkeysView : UserControl
     /// waiting.
     /// </summary>
     private CancellationTokenSource? _capture;
+    private Button? _captureButton;
+    private readonly Dictionary<Button, string> _labels = new();
     private bool _updating;
 
     public DashHotkeysView( DashEngine engine )
@@ -59,8 +61,11 @@ public partial class DashHotkeysView : UserControl
         _capture?.Cancel();
         // The capture gives up after 15 seconds through token cancellation, shown as cancelled
         // rather than as no input.
-        _capture = new CancellationTokenSource( TimeSpan.FromSeconds( 15 ) );
-        string original = button.Content?.ToString() ?? "ASSIGN";
+        CancellationTokenSource capture = new CancellationTokenSource( TimeSpan.FromSeconds( 15 ) );
+        _capture = capture;
+        _captureButton = button;
+        if ( !_labels.TryGetValue( button, out string? original ) )
+            _labels[button] = original = button.Content?.ToString() ?? "ASSIGN";
         button.Content = "PRESS KEY / BUTTON…";
         CaptureStatusText.Text = "Press a keyboard key or controller button now.";
         // Hotkeys are held off while waiting so the pressed key is recorded instead of firing its
@@ -83,10 +88,11 @@ public partial class DashHotkeysView : UserControl
         }
         finally
         {
-            // Runs on success, no input and cancellation alike, so hotkeys never stay suspended
-            // after a capture.
-            _engine.ResumeHotkeys();
-            button.Content = original;
+            // Runs on success, no input and cancellation alike; the latest capture resumes hotkeys,
+            // so they never stay suspended after a capture.
+            bool current = ReferenceEquals( _capture, capture );
+            if ( current ) _engine.ResumeHotkeys();
+            if ( current || !ReferenceEquals( _captureButton, button ) ) button.Content = original;
             RefreshBindings();
         }
     }
