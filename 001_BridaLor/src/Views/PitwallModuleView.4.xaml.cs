@@ -189,7 +189,7 @@ public partial class PitwallModuleView : System.Windows.Controls.UserControl
             var visible = WidgetEnabled(key);
             // While the map is expanded, every other card is hidden and the map fills the full
             // width at 730 high.
-            if (_mapExpanded) { visible = key == "Map"; if (visible) position = new PitwallWidgetPlacement(0, 0, Math.Max(460, Workspace.Width), 730); }
+            if (_mapExpanded) { visible = key == "Map"; if (visible) position = new PitwallWidgetPlacement(0, 0, Math.Max(460, double.IsFinite(Workspace.Width) ? Workspace.Width : Workspace.ActualWidth), 730); }
             host.Visibility = visible ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed; System.Windows.Controls.Canvas.SetLeft(host, position.X); System.Windows.Controls.Canvas.SetTop(host, position.Y); host.Width = position.Width; host.Height = position.Height; _widgetCards[key].Visibility = visible ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
             // The drag and resize grips show only in edit mode.
             foreach (var grip in host.Children.OfType<Thumb>()) grip.Visibility = _editing ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
