@@ -17,6 +17,7 @@ public partial class PitwallModuleView : System.Windows.Controls.UserControl {
     private string _adjustmentTarget;
     private string _adjustmentControl;
     private string _adjustmentSelection;
+    private string _adjustmentError = "";
     private System.DateTime _adjustmentSent;
     private float? _adjustmentBefore;
     private bool _adjustmentSending;

@@ -94,7 +94,7 @@ public partial class PitwallModuleView
         _adjustmentBefore = ControlValue(_focusControls, control);
         _adjustmentSent = DateTime.UtcNow;
         try { await TeamView.SendPitCommandAsync(request); }
-        catch { _adjustmentStatus.Text = "Verbindung unterbrochen. Keine automatische Wiederholung."; _adjustmentId = ""; }
+        catch { _adjustmentError = "Verbindung unterbrochen. Keine automatische Wiederholung."; _adjustmentId = ""; }
         finally { _adjustmentSending = false; PaintAdjustments(); }
     }
 
@@ -104,7 +104,7 @@ public partial class PitwallModuleView
         var selection = _sessionIdentity + "|" + _focus.ToString();
         // Switching session or focused car drops the pending id and status, so a result for the
         // old car is never shown against the new one.
-        if (selection != _adjustmentSelection) { _adjustmentSelection = selection; _adjustmentId = ""; _adjustmentStatus.Text = ""; }
+        if (selection != _adjustmentSelection) { _adjustmentSelection = selection; _adjustmentId = ""; _adjustmentError = ""; _adjustmentStatus.Text = ""; }
         foreach (var pair in _adjustmentRows)
         {
             var value = ControlValue(_focusControls, pair.Key);
@@ -117,7 +117,8 @@ public partial class PitwallModuleView
             pair.Value.Plus.IsEnabled = !_adjustmentSending && !sending && CaptureAdjustment(pair.Key, 1) is not null;
             pair.Value.Plus.ToolTip = pair.Value.Minus.ToolTip = "Ein Schritt. Fahrer muss die Taste im Teamraum zuordnen und iRacing im Vordergrund haben.";
         }
-        if (_adjustmentId.Length == 0) { _adjustmentStatus.Text = "Fahrer: Tasten einmal im Teamraum zuordnen."; return; }
+        // A failed send keeps its error in place of the hint until the selection changes.
+        if (_adjustmentId.Length == 0) { _adjustmentStatus.Text = _adjustmentError.Length > 0 ? _adjustmentError : "Fahrer: Tasten einmal im Teamraum zuordnen."; return; }
         var result = TeamView.CaptureRoom().State?.PitResult;
         if (result?.Id == _adjustmentId)
         {
