@@ -743,6 +743,7 @@ public WindView(
                 // example, setting the maximum to 20 when the minimum is 35 lowers the minimum to
                 // 20.
                 Settings.SpeedBasedMaximumPower = Math.Max(Settings.SpeedBasedMaximumPower, minimum);
+                SpeedMaximumPowerTextBox.Text = Settings.SpeedBasedMaximumPower.ToString(CultureInfo.InvariantCulture);
                 changed = true;
             }
             else if (sender == SpeedMaximumPowerTextBox &&
