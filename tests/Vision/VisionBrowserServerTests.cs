@@ -24,6 +24,10 @@ public class VisionBrowserServerTests
         Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync(otherKey)).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync(otherKey + "api/state")).StatusCode);
 
+        // Before the first publish a browser that takes gzip still gets the empty state.
+        using var browser = new HttpClient(new HttpClientHandler { AutomaticDecompression = DecompressionMethods.GZip });
+        Assert.Contains("\"enabled\":false", await browser.GetStringAsync(server.Url + "api/state"));
+
         server.Publish(Encoding.UTF8.GetBytes("{\"enabled\":true,\"widgets\":[{\"id\":\"Standings\"}]}"));
         var first = await http.GetAsync(server.Url + "api/state");
         Assert.Contains("Standings", await first.Content.ReadAsStringAsync());

@@ -32,9 +32,17 @@ public sealed class VisionBrowserServer : IDisposable
     private long _revision, _lastRequest;
     private PublishedScene _state = new(
         "{\"enabled\":false,\"widgets\":[]}"u8.ToArray(),
-        [],
+        Compress("{\"enabled\":false,\"widgets\":[]}"u8.ToArray()),
         "\"initial\"");
     private sealed record PublishedScene(byte[] Json, byte[] Gzip, string ETag);
+
+    private static byte[] Compress(byte[] json)
+    {
+        using var gzip = new MemoryStream();
+        using (var encoder = new GZipStream(gzip, CompressionLevel.Fastest, leaveOpen: true))
+            encoder.Write(json);
+        return gzip.ToArray();
+    }
 
     /// <summary>
     /// A viewer counts as present while it has polled the state feed within the last three seconds;
