@@ -58,6 +58,7 @@ internal sealed class VisionSvgWriter
         _body.Clear(); _defs.Clear(); _usedGlyphs.Clear();
         _prefix = prefix; _id = 0; using var xml = _xml = Writer(_body);
         Draw(drawing);
+        xml.Flush();
         // `_defs` is emitted ahead of `_body` so every referenced clip and glyph is declared
         // first.
         return $"<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 {N(width)} {N(height)}\" width=\"{N(width)}\" height=\"{N(height)}\"><defs>{_defs}</defs>{_body}</svg>";
