@@ -777,7 +777,7 @@ namespace BridaLor.Vision.Overlay
                     PitStatusText: entry.IsOnPitRoad ? "PIT" : (entry.IsOutLap ? "OUT" : string.Empty),
                     PitVisibility: entry.IsOnPitRoad || entry.IsOutLap ? Visibility.Visible : Visibility.Collapsed,
                     IsReference: entry.IsReference,
-                    IsOtherClass: false,
+                    IsOtherClass: isOtherClass,
                     IsAlternatingHighlighted: widget.AlternatingRowsEnabled && rowIndex % 2 == 1,
                     AlternatingRowBrush: alternatingRowBrush,
                     OtherClassBrush: RelativeOverlayWindow.CreateBrush(widget.RelativeOtherClassColor, "#FF1E88FF", Math.Clamp(widget.RelativeOtherClassOpacity, 0.05, 0.8)),
