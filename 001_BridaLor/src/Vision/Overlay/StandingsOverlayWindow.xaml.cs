@@ -142,6 +142,11 @@ public partial class StandingsOverlayWindow : Window
         // reordering, which overrides the per-name widths set above whenever the order differs
         // from the XAML order.
         ApplyTableLayout(ColumnHeaderGrid, widget, isRow: false);
+        // Existing row containers are regenerated so their grids load again with the new layout.
+        if (_displayedItems.Count > 0)
+        {
+            StandingsRowsControl.Items.Refresh();
+        }
         // Nur neu zuweisen, wenn nötig.
         if (!FontFamily.Source.Equals(theme.FontFamily, StringComparison.OrdinalIgnoreCase))
         {
