@@ -79,9 +79,9 @@ internal sealed class StatusOverlayWindow : Window
         _bar.Background = Brush(theme.AccentColor, "#FFFF3D2E"); _accentBar.Background = Brush(theme.AccentColor, "#FFFF3D2E");
         _shapeEditor.Apply(w, _card.BorderBrush, w.ShowBorder ? theme.BorderThickness : 0, _accentBar.Background);
         FontFamily = VisionFontCatalog.Create(theme.FontFamily);
-        // LayoutTransform scales both axes by the same clamped factor, so the window's measured
-        // size grows with the content.
-        LayoutTransform = new System.Windows.Media.ScaleTransform(Math.Clamp(theme.FontScale, 0.5, 2.5), Math.Clamp(theme.FontScale, 0.5, 2.5));
+        // LayoutTransform scales both axes of the card by the same clamped factor, so the card's
+        // measured size grows with the content.
+        _card.LayoutTransform = new System.Windows.Media.ScaleTransform(Math.Clamp(theme.FontScale, 0.5, 2.5), Math.Clamp(theme.FontScale, 0.5, 2.5));
     }
     public void SetEditMode(bool enabled)
     {
