@@ -125,7 +125,7 @@ internal sealed class StreamChatOverlayWindow : Window, IDisposable
         _shapeEditor.Apply(_settings, _card.BorderBrush, _settings.ShowBorder ? _theme.BorderThickness : 0, _accentBar.Background);
         UpdateMessageInsets();
         FontFamily = VisionFontCatalog.Create(_theme.FontFamily);
-        LayoutTransform = new ScaleTransform(Math.Clamp(_theme.FontScale, 0.5, 2.5), Math.Clamp(_theme.FontScale, 0.5, 2.5));
+        _card.LayoutTransform = new ScaleTransform(Math.Clamp(_theme.FontScale, 0.5, 2.5), Math.Clamp(_theme.FontScale, 0.5, 2.5));
         // The client restarts only when platform or channel changes, so theme edits do not
         // reconnect chat.
         string configurationKey = $"{_settings.ChatPlatform}|{_settings.TwitchChannel}|{_settings.YouTubeChannel}|{_settings.YouTubeVideoId}|{_settings.YouTubeApiKey}";
