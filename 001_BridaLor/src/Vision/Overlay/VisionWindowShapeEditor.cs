@@ -250,13 +250,16 @@ internal sealed class VisionWindowShapeEditor : IDisposable
             : Math.Max(minimumHeight, _window.MaxHeight);
         // The new size comes from ActualWidth plus this step's change, so each DragDelta adds to
         // the size reached so far.
+        var delta = _resizeHandle.RenderTransform.Value.Transform(
+            new Vector(e.HorizontalChange, e.VerticalChange)
+        );
         _window.Width = Math.Clamp(
-            _window.ActualWidth + e.HorizontalChange,
+            _window.ActualWidth + delta.X,
             minimumWidth,
             maximumWidth
         );
         _window.Height = Math.Clamp(
-            _window.ActualHeight + e.VerticalChange,
+            _window.ActualHeight + delta.Y,
             minimumHeight,
             maximumHeight
         );
