@@ -530,12 +530,14 @@ internal static class VisionDriverFormatting
     private static void AddPolygon(DrawingGroup g, string color, params Point[] points)
     {
         var geometry = new StreamGeometry();
-        using var context = geometry.Open();
-        // The figure is filled and closed back to the first point. At least one point is required,
-        // since points[0] is read unconditionally. The stroke flags have no visible effect because
-        // the drawing gets no pen.
-        context.BeginFigure(points[0], true, true);
-        context.PolyLineTo(points[1..], true, false);
+        using (var context = geometry.Open())
+        {
+            // The figure is filled and closed back to the first point. At least one point is required,
+            // since points[0] is read unconditionally. The stroke flags have no visible effect because
+            // the drawing gets no pen.
+            context.BeginFigure(points[0], true, true);
+            context.PolyLineTo(points[1..], true, false);
+        }
         geometry.Freeze();
         g.Children.Add(new GeometryDrawing(Brush(color), null, geometry));
     }
