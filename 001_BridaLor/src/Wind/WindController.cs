@@ -161,7 +161,7 @@ public sealed class WindController : IDisposable
         {
             try
             {
-                await _updateTask;
+                await _updateTask.ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {
@@ -624,8 +624,8 @@ public sealed class WindController : IDisposable
 
         try
         {
-            // Blocks on the async stop. The loop awaits with ConfigureAwait(false), so this does
-            // not need the UI thread to finish.
+            // Blocks on the async stop. The loop and StopAsync await with ConfigureAwait(false),
+            // so this does not need the UI thread to finish.
             StopAsync().GetAwaiter().GetResult();
         }
         catch
