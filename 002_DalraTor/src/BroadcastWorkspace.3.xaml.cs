@@ -187,10 +187,10 @@ public partial class BroadcastWorkspace
         var dx = point.X - _dragStart.X; var dy = point.Y - _dragStart.Y;
         if (_resizing)
         {
-            // Width and height are capped so the element ends inside the 960 by 540 canvas; there
-            // is no lower bound here.
-            _selectedElement.Width = Math.Min(960 - _selectedElement.X, _startW + dx);
-            _selectedElement.Height = Math.Min(540 - _selectedElement.Y, _startH + dy);
+            // Width and height are capped so the element ends inside the 960 by 540 canvas, and
+            // never go below zero.
+            _selectedElement.Width = Math.Max(0, Math.Min(960 - _selectedElement.X, _startW + dx));
+            _selectedElement.Height = Math.Max(0, Math.Min(540 - _selectedElement.Y, _startH + dy));
             visual.Width = _selectedElement.Width; visual.Height = _selectedElement.Height;
         }
         else
