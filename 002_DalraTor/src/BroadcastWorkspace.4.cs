@@ -363,7 +363,7 @@ public partial class BroadcastWorkspace : UserControl
 
         // A first snapshot counts as a track change because the previous track name is null, so
         // the map is loaded and the view reset on start.
-        bool trackChanged = _lastRaceSnapshot?.TrackName != snapshot.TrackName;
+        bool trackChanged = _lastRaceSnapshot?.TrackName != snapshot.TrackName || _lastRaceSnapshot?.TrackMapKey != snapshot.TrackMapKey;
         // A session or map change clears the selected incident and is logged; the very first
         // snapshot is not reported as a change.
         if (_lastRaceSnapshot is not null && (_lastRaceSnapshot.SessionNumber != snapshot.SessionNumber || _lastRaceSnapshot.TrackMapKey != snapshot.TrackMapKey))
