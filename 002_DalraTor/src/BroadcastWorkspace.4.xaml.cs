@@ -262,12 +262,13 @@ public partial class BroadcastWorkspace : UserControl
                 incident.Source = RoomIdentityPolicy.Current.RoomName;
                 AddAudit(incident, operatorName, "RICHTUNG ZUEST\u00C4NDIG ZUGEWIESEN");
             }
-            // The record label is built from incident.Decision as it is stored now, not from the
-            // combo box. A room submission only records a vote here and never finalizes.
+            // The record label is built from the decision chosen in the combo box. A room
+            // submission only records a vote here and never finalizes.
+            var votedDecision = EnglishGermanText.NormalizeVisibleText(DecisionCombo.Text);
             var record = IncidentDecisionPolicy.CreateRecord(
                 Guid.NewGuid().ToString("N"),
                 operatorName,
-                "Schiedsrichtervotum: " + IncidentDecisionPolicy.LabelFor(incident.Decision),
+                "Schiedsrichtervotum: " + IncidentDecisionPolicy.LabelFor(votedDecision),
                 LimitText(DecisionNoteBox.Text, 4000),
                 System.DateTime.Now);
             AddAudit(incident, operatorName, assignedStewardSubmission
@@ -281,7 +282,7 @@ public partial class BroadcastWorkspace : UserControl
             {
                 Type = "decision",
                 Sender = operatorName,
-                Text = (assignedStewardSubmission ? "Reko-Votum: " : "Beweisstück für Leitung: ") + incident.Id + ": " + IncidentDecisionPolicy.LabelFor(incident.Decision),
+                Text = (assignedStewardSubmission ? "Reko-Votum: " : "Beweisstück für Leitung: ") + incident.Id + ": " + IncidentDecisionPolicy.LabelFor(votedDecision),
                 Incident = incident,
                 DecisionRecord = record,
                 CompareReviewRevision = true,
