@@ -139,14 +139,18 @@ namespace Calnevo.Localization
             // as other text.
             var text = new LocalTextBlock
             {
-                Style = ElementStyle,
-                FontFamily = FontFamily,
-                FontSize = FontSize,
-                FontStyle = FontStyle,
-                FontWeight = FontWeight
+                Style = ElementStyle
             };
-            // Foreground is copied only when it was set on this column itself, so the cell
-            // otherwise keeps its inherited brush.
+            // Font and foreground values are copied only when they were set on this column itself,
+            // so the cell otherwise keeps its inherited values.
+            if (ReadLocalValue(DataGridTextColumn.FontFamilyProperty) != DependencyProperty.UnsetValue)
+                text.FontFamily = FontFamily;
+            if (ReadLocalValue(DataGridTextColumn.FontSizeProperty) != DependencyProperty.UnsetValue)
+                text.FontSize = FontSize;
+            if (ReadLocalValue(DataGridTextColumn.FontStyleProperty) != DependencyProperty.UnsetValue)
+                text.FontStyle = FontStyle;
+            if (ReadLocalValue(DataGridTextColumn.FontWeightProperty) != DependencyProperty.UnsetValue)
+                text.FontWeight = FontWeight;
             if (ReadLocalValue(DataGridTextColumn.ForegroundProperty) != DependencyProperty.UnsetValue)
                 text.Foreground = Foreground;
             // With no binding the cell stays empty instead of showing the bound item.
