@@ -32,7 +32,8 @@ namespace DalraTor {
             _bitmap.AddDirtyRect(new Int32Rect(0,0,_bitmap.PixelWidth,_bitmap.PixelHeight));_bitmap.Unlock();_hasFrame=true;
           }finally{_context.Unmap(_staging,0);}
         }
-      }catch(SharpGen.Runtime.SharpGenException) {
+      }catch(SharpGen.Runtime.SharpGenException ex) {
+        if(ex.ResultCode==Vortice.DXGI.ResultCode.AccessLost){if(acquired)try{_duplication.ReleaseFrame();}catch{}acquired=false;BitmapSource? last=_hasFrame?_bitmap:null;DisposeResources();return last;}
         return _hasFrame?_bitmap:null;
       }finally {resource?.Dispose();if(acquired)try{_duplication.ReleaseFrame();}catch{}}
       return _bitmap;
