@@ -643,9 +643,16 @@ internal static class RaceAdvancedWidgets
                 $"\n{snapshot.Cars.Count} FAHRZEUGE   ·   {context.Incidents.Count(i => i.Status != "GESCHLOSSEN")} OFFENE MELDUNGEN";
         }
         var reportButton = ActionButton("PDF- UND CSV-BERICHT ERSTELLEN", () => {
-            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Calnevo", "Rennberichte");
-            var result = RaceReportService.Export(folder, context, workspaceState.RaceControlLog);
-            status.Text = "Erstellt:\n" + result.Pdf + "\n" + result.Csv;
+            try
+            {
+                var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Calnevo", "Rennberichte");
+                var result = RaceReportService.Export(folder, context, workspaceState.RaceControlLog);
+                status.Text = "Erstellt:\n" + result.Pdf + "\n" + result.Csv;
+            }
+            catch (Exception ex)
+            {
+                status.Text = "Bericht konnte nicht erstellt werden: " + ex.Message;
+            }
         });
         var diagnosticButton = ActionButton("IRACING-DIAGNOSE SPEICHERN", () =>
         {
