@@ -122,12 +122,12 @@ public static class ReplayEvidencePolicy
     private static bool ValidTime(double value) => double.IsFinite(value) && value is >= 0 and <= 864000;
 
     /// <summary>
-    /// Joins on single spaces after replacing CR and LF, then cuts to the maximum. Example: "  a\n
+    /// Joins on single spaces after replacing control characters such as CR, LF and tab, then cuts to the maximum. Example: "  a\n
     /// b " becomes "a b".
     /// </summary>
     private static string Compact(string? value, int maximum)
     {
-        var normalized = string.Join(" ", (value ?? "").Replace('\r', ' ').Replace('\n', ' ').Split(' ', StringSplitOptions.RemoveEmptyEntries));
+        var normalized = string.Join(" ", new string((value ?? "").Select(character => char.IsControl(character) ? ' ' : character).ToArray()).Split(' ', StringSplitOptions.RemoveEmptyEntries));
         return normalized[..Math.Min(maximum, normalized.Length)];
     }
 }
