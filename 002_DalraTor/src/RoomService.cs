@@ -304,8 +304,8 @@ public sealed class RoomService : IAsyncDisposable
 
                 try
                 {
-                    _socket?.Dispose();
-                    _cts?.Dispose();
+                    _socket?.Dispose(); _socket = null;
+                    _cts?.Dispose(); _cts = null;
                     await OpenSocketAsync(sessionToken);
                     return;
                 }

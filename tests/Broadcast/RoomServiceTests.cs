@@ -50,5 +50,13 @@ public class RoomServiceTests
         var ids = new[] { await owner.ReserveNextIdAsync("incident"), await guest.ReserveNextIdAsync("incident"), await guest.ReserveNextIdAsync("incident") };
         Assert.All(ids, Assert.NotNull);
         Assert.Equal(3, ids.Distinct().Count());
+
+        // The relay goes away and a reconnect attempt fails; leaving the room still works.
+        var reconnectFailed = new TaskCompletionSource();
+        guest.StatusChanged += status => { if (status.StartsWith("NEUVERBINDUNG IN ARBEIT")) reconnectFailed.TrySetResult(); };
+        server.Dispose();
+        await reconnectFailed.Task.WaitAsync(TimeSpan.FromSeconds(15));
+        await guest.StopAsync();
+        Assert.False(guest.IsConnected);
     }
 }
