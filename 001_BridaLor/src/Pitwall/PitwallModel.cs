@@ -261,24 +261,24 @@ public sealed class PitwallModel
                     if (bn > 0 && ValidLap(best) && !h.Laps.Any(l => l.Number == bn))
                         h.Laps.Add(new PitwallLap(bn, best, false, "—"));
                 }
-                double started2 = Get(frame.CarLapDistancePercent, i, float.NaN);
-                bool fresh = double.IsFinite(started2) && started2 is >= 0 and <= 1;
+                double lapPercent = Get(frame.CarLapDistancePercent, i, float.NaN);
+                bool fresh = double.IsFinite(lapPercent) && lapPercent is >= 0 and <= 1;
                 // A line crossing is stamped only on consecutive live frames on track, because it
                 // needs the previous percent and its time.
-                if (_recordEvents && add && pit == false && PitwallLineCrossing.Crossed(h.PreviousPct, started2, t - h.PreviousPctTime, session.TrackLengthMeters, false))
+                if (_recordEvents && add && pit == false && PitwallLineCrossing.Crossed(h.PreviousPct, lapPercent, t - h.PreviousPctTime, session.TrackLengthMeters, false))
                     h.LineCrossedUtc = now;
-                h.PreviousPct = fresh ? started2 : double.NaN;
+                h.PreviousPct = fresh ? lapPercent : double.NaN;
                 h.PreviousPctTime = t;
                 int surface = Get(frame.CarTrackSurface, i, -1);
                 if (_recordEvents)
                 {
-                    if (h.Stops.Observe(t, started2, surface, pit, session.TrackLengthMeters, i == frame.PlayerCarIdx && frame.LocalIsInCar == true ? frame.SpeedMetersPerSecond : null))
+                    if (h.Stops.Observe(t, lapPercent, surface, pit, session.TrackLengthMeters, i == frame.PlayerCarIdx && frame.LocalIsInCar == true ? frame.SpeedMetersPerSecond : null))
                         Add(d, $"Boxenstopp erkannt · {h.Stops.Count}");
-                    h.Sectors.Observe(t, lap, started2, pit == false && surface == 3, session.SectorStarts, session.TrackLengthMeters);
+                    h.Sectors.Observe(t, lap, lapPercent, pit == false && surface == 3, session.SectorStarts, session.TrackLengthMeters);
                 }
 
                 if (_recordEvents)
-                    _incidents.Observe(i, t, lap, started2, surface, pit, session.TrackLengthMeters, (message, at) => Add(d, message, at));
+                    _incidents.Observe(i, t, lap, lapPercent, surface, pit, session.TrackLengthMeters, (message, at) => Add(d, message, at));
                 string status = pit == true ? "In der Boxengasse" : !fresh ? "—" : surface == 0 ? "Neben der Strecke" : "Auf der Strecke";
                 if ((Get(frame.CarSessionFlags, i, 0) & 0x00010000) != 0) status += " · SCHWARZ";
                 if ((Get(frame.CarSessionFlags, i, 0) & 0x00100000) != 0) status += " · REPARATUR";

@@ -122,11 +122,11 @@ public partial class PitwallModuleView
             if(team is not null && team.Driver==row.Driver && (team.SampleTime??team.Inputs?.SessionTime) is {} sample)
                 _serviceHistory.Observe(_sessionIdentity,row.Number,row.Driver,sample,team.Lap,team.LapPercent,
                     team.InPit,team,true);
-            else if(frame.CarLap is {} laps && frame.CarLapDistancePercent is {} laps2 && frame.OnPitRoad is {} pit
-                && frame.CarTrackSurface is {} surfaces && idx>=0 && idx<laps.Length && idx<laps2.Length
-                && idx<pit.Length && idx<surfaces.Length && surfaces[idx]>=0 && !(laps2[idx]<0))
+            else if(frame.CarLap is {} laps && frame.CarLapDistancePercent is {} lapPercents && frame.OnPitRoad is {} pit
+                && frame.CarTrackSurface is {} surfaces && idx>=0 && idx<laps.Length && idx<lapPercents.Length
+                && idx<pit.Length && idx<surfaces.Length && surfaces[idx]>=0 && !(lapPercents[idx]<0))
                 _serviceHistory.Observe(_sessionIdentity,row.Number,row.Driver,frame.SessionTime,
-                    laps[idx],laps2[idx],pit[idx],null,false);
+                    laps[idx],lapPercents[idx],pit[idx],null,false);
         }
     }
     void PaintFuelCalculation(PitwallRow? row,float? fuel)

@@ -509,14 +509,14 @@ namespace BridaLor.Views
 				// After an exception the button is re-enabled by hand, because no state change may
 				// follow to do it.
 				FirmwareUpdateActionButton.IsEnabled = true;
-				Window window2 = Window.GetWindow(this);
-				if (window2 == null)
+				Window owner = Window.GetWindow(this);
+				if (owner == null)
 				{
 					MessageBox.Show(ex.Message, LocalizationService.Get("FirmwareUpdates"), MessageBoxButton.OK, MessageBoxImage.Hand);
 				}
 				else
 				{
-					MessageBox.Show(window2, ex.Message, LocalizationService.Get("FirmwareUpdates"), MessageBoxButton.OK, MessageBoxImage.Hand);
+					MessageBox.Show(owner, ex.Message, LocalizationService.Get("FirmwareUpdates"), MessageBoxButton.OK, MessageBoxImage.Hand);
 				}
 			}
 		}
