@@ -719,17 +719,17 @@ namespace BridaLor.Views
 		private static string GetApplicationVersion()
 		{
 			Assembly assembly = typeof(SettingsView).Assembly;
-			string text = ((AssemblyInformationalVersionAttribute)Attribute.GetCustomAttribute(assembly, typeof(AssemblyInformationalVersionAttribute)))?.InformationalVersion;
-			if (!string.IsNullOrWhiteSpace(text))
+			string version = ((AssemblyInformationalVersionAttribute)Attribute.GetCustomAttribute(assembly, typeof(AssemblyInformationalVersionAttribute)))?.InformationalVersion;
+			if (!string.IsNullOrWhiteSpace(version))
 			{
 				// Build metadata after '+' is cut off, so "1.2.3+abc" is shown as "1.2.3". A value
 				// without '+' is returned unchanged.
-				int num = text!.IndexOf('+');
-				if (num < 0)
+				int plus = version!.IndexOf('+');
+				if (plus < 0)
 				{
-					return text;
+					return version;
 				}
-				return text.Substring(0, num);
+				return version.Substring(0, plus);
 			}
 			// ToString(3) gives major.minor.build. The literal text is used only when the assembly
 			// has no version at all.

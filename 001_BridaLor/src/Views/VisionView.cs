@@ -146,9 +146,9 @@ public partial class VisionView : UserControl
             visionWidgetSettings.AlternatingRowOpacity = AlternatingRowOpacitySlider.Value / 100.0;
             // With no item selected the stored alternating-row colour is kept; a selected item
             // without a tag gives opaque white.
-            if (AlternatingRowColorComboBox.SelectedItem is ComboBoxItem comboBoxItem4)
+            if (AlternatingRowColorComboBox.SelectedItem is ComboBoxItem alternatingRowColorItem)
             {
-                visionWidgetSettings.AlternatingRowColor = comboBoxItem4.Tag?.ToString() ?? "#FFFFFFFF";
+                visionWidgetSettings.AlternatingRowColor = alternatingRowColorItem.Tag?.ToString() ?? "#FFFFFFFF";
             }
         }
         if (visionWidgetSettings.Kind == VisionWidgetKind.DeltaBar)
@@ -172,13 +172,13 @@ public partial class VisionView : UserControl
             visionWidgetSettings.TrackMapShowStartFinish = MapShowStartFinishCheckBox.IsChecked == true;
             // Marker colours change only on a selection; a tagless item falls back to the listed
             // default.
-            if (MapPlayerColorComboBox.SelectedItem is ComboBoxItem comboBoxItem5)
+            if (MapPlayerColorComboBox.SelectedItem is ComboBoxItem playerColorItem)
             {
-                visionWidgetSettings.TrackMapPlayerMarkerColor = comboBoxItem5.Tag?.ToString() ?? "#FFFF3D2E";
+                visionWidgetSettings.TrackMapPlayerMarkerColor = playerColorItem.Tag?.ToString() ?? "#FFFF3D2E";
             }
-            if (MapOtherColorComboBox.SelectedItem is ComboBoxItem comboBoxItem6)
+            if (MapOtherColorComboBox.SelectedItem is ComboBoxItem otherColorItem)
             {
-                visionWidgetSettings.TrackMapOtherMarkerColor = comboBoxItem6.Tag?.ToString() ?? "#FF20262E";
+                visionWidgetSettings.TrackMapOtherMarkerColor = otherColorItem.Tag?.ToString() ?? "#FF20262E";
             }
         }
         if (visionWidgetSettings.Kind == VisionWidgetKind.FuelCalculator)
@@ -224,9 +224,9 @@ public partial class VisionView : UserControl
         {
             // The platform changes only when the selected tag parses as a StreamChatPlatform;
             // otherwise the earlier platform stays.
-            if (ChatPlatformComboBox.SelectedItem is ComboBoxItem comboBoxItem7 && Enum.TryParse<StreamChatPlatform>(comboBoxItem7.Tag?.ToString(), out var result))
+            if (ChatPlatformComboBox.SelectedItem is ComboBoxItem platformItem && Enum.TryParse<StreamChatPlatform>(platformItem.Tag?.ToString(), out var platform))
             {
-                visionWidgetSettings.ChatPlatform = result;
+                visionWidgetSettings.ChatPlatform = platform;
             }
             visionWidgetSettings.TwitchChannel = TwitchChannelTextBox.Text.Trim();
             visionWidgetSettings.YouTubeChannel = YouTubeChannelTextBox.Text.Trim();
@@ -245,9 +245,9 @@ public partial class VisionView : UserControl
         }
         // Performance mode is global and read for every widget kind, but only when the tag parses
         // as a known mode.
-        if (PerformanceModeComboBox.SelectedItem is ComboBoxItem comboBoxItem8 && Enum.TryParse<VisionPerformanceMode>(comboBoxItem8.Tag?.ToString(), out var result2))
+        if (PerformanceModeComboBox.SelectedItem is ComboBoxItem modeItem && Enum.TryParse<VisionPerformanceMode>(modeItem.Tag?.ToString(), out var mode))
         {
-            _visionSettings.PerformanceMode = result2;
+            _visionSettings.PerformanceMode = mode;
         }
     }
 
