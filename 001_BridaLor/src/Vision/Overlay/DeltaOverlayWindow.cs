@@ -195,10 +195,9 @@ namespace BridaLor.Vision.Overlay
             if (_isEditMode)
             {
                 // Clearing transparent and no-activate lets the window receive clicks and focus so
-                // it can be dragged and resized; the literals match WsExTransparent and
-                // WsExNoActivate.
-                style &= ~0x20L;
-                style &= ~0x08000000L;
+                // it can be dragged and resized.
+                style &= ~WsExTransparent;
+                style &= ~WsExNoActivate;
             }
             else
             {
