@@ -84,12 +84,9 @@ public sealed class VisionBrowserServer : IDisposable
         // do not re-render.
         if (Volatile.Read(ref _state).Json.AsSpan().SequenceEqual(json))
             return;
-        using var gzip = new MemoryStream();
-        using (var encoder = new GZipStream(gzip, CompressionLevel.Fastest, leaveOpen: true))
-            encoder.Write(json);
         // The gzip body is built before the swap, so readers always see Json, Gzip and ETag from
         // the same publish; for example, session "ab" at revision 3 gives "ab-3".
-        Volatile.Write(ref _state, new(json, gzip.ToArray(), $"\"{_session}-{Interlocked.Increment(ref _revision)}\""));
+        Volatile.Write(ref _state, new(json, Compress(json), $"\"{_session}-{Interlocked.Increment(ref _revision)}\""));
     }
 
     private async Task AcceptAsync()
