@@ -308,7 +308,6 @@ public partial class BroadcastWorkspace : UserControl
         {
             if (_raceContext.Snapshot is { Session: not null } snapshot)
             {
-                _raceContext.Incidents.Clear();
                 var rows = snapshot.Incidents;
                 string filter = queueFilter.SelectedItem as string ?? "Alle Vorfälle";
                 if (filter is "Offene Vorfälle" or "Abgeschlossen")
@@ -320,6 +319,7 @@ public partial class BroadcastWorkspace : UserControl
                             null,
                             false,
                             search.Text));
+                _raceContext.Incidents.Clear();
                 foreach (var incident in rows)
                 {
                     if (queueFilter.SelectedItem as string != "Archiv")

@@ -295,7 +295,6 @@ public sealed class DashWidgetControl : Border
         if ((flags & 0x00200000) != 0) return ("SCORING INVALID", "#FF111111", "#FFFF3B30");
         if ((flags & 0x00020000) != 0) return ("DISQUALIFIED", "#FF111111", "#FFFFFFFF");
         if ((flags & 0x00100000) != 0) return ("REPAIR", "#FF111111", "#FFFF8A00");
-        if ((flags & 0x00040000) != 0) return ("SERVICE", "#FF111111", "#FFFF8A00");
 
         // Black / furled.
         if ((flags & 0x00010000) != 0) return ("BLACK FLAG", "#FF080808", "#FFFFFFFF");
@@ -329,6 +328,9 @@ public sealed class DashWidgetControl : Border
         if ((flags & 0x80000000) != 0 || (flags & 0x00000004) != 0) return ("GREEN", "#FF00A651", "#FFFFFFFF");
         if ((flags & 0x40000000) != 0) return ("SET", "#FFD50016", "#FFFFFFFF");
         if ((flags & 0x20000000) != 0) return ("READY", "#FFFFD400", "#FF111111");
+
+        // Service allowed is a status bit that stays set, not a flag: shown only when no flag is out.
+        if ((flags & 0x00040000) != 0) return ("SERVICE", "#FF111111", "#FFFF8A00");
 
         if (!snapshot.IsConnected) return ("OFFLINE", "#FF202225", "#FF8A8D93");
         return ("CLEAR", "#FF202225", "#FFFFFFFF");
